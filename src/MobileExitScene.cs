@@ -1,0 +1,56 @@
+using UnityEngine;
+using System.Runtime.InteropServices;
+using System.Collections;
+using UnityEngine.SceneManagement;
+using System;
+
+
+public class MobileExitScene : MonoBehaviour
+{
+
+	[DllImport("__Internal")]  
+	private static extern void _iosExit();
+
+	[DllImport("__Internal")]  
+	private static extern void _iosEntry2();
+
+	void Start ()
+	{
+		Screen.fullScreen = true;
+		StartCoroutine(mobileExit());
+	}
+		
+	public void loadNext ()
+	{
+		string[] sArgs = Environment.GetCommandLineArgs();
+		int sceneIndex = 2;
+
+		try
+		{
+			if (Application.isMobilePlatform)
+			{
+				_iosEntry2();
+			}else
+			{
+				if (sArgs.Length > 1)
+				{
+					sceneIndex = int.Parse(sArgs[sArgs.Length-1]);
+				}
+				SceneManager.LoadSceneAsync (sceneIndex);
+			}
+		} catch (Exception)
+		{
+
+		}
+	}
+
+	IEnumerator mobileExit() {
+		yield return new WaitForSeconds(0.5f);
+		_iosExit();
+	}
+
+	public void loadSingleScene (string index) {
+		SceneManager.LoadSceneAsync(Convert.ToInt32(index));
+	}
+
+}
