@@ -26,6 +26,7 @@ public class CMDReadScene : MonoBehaviour {
  	[SerializeField]
  	private ProgressRadialBehaviour progressRadialBehaviour;
     private WWW sceneDownload;
+    public string webHost = "203.0.113.10";
 
     [SerializeField]
     ProgressRadialBehaviour sceneLoadingRadialBehaviour;
@@ -105,7 +106,7 @@ public class CMDReadScene : MonoBehaviour {
 
         // The version is not part of the URL. It only decides whether LoadFromCacheOrDownload
         // reuses a cached copy.
-        StartCoroutine(Download("http://203.0.113.10/scenes/" + sceneName+ "."+platform+".unity3d", version));
+        StartCoroutine(Download("http://" + webHost + "/scenes/" + sceneName+ "."+platform+".unity3d", version));
     }
 
     public void loadSingleScene(string index){

@@ -27,6 +27,9 @@ public class GameManager : MonoBehaviour
 
 	private int matchId = 10;
 
+	public string clientIP = "127.0.0.1";
+	public string serverIP = "127.0.0.1";
+
 	public bool newPlayer;
 	private float updateFreq = 1.0f;
 	[HideInInspector]
@@ -673,7 +676,7 @@ public class GameManager : MonoBehaviour
 
 		clientHelper = SocketHelper.GetInstance ();
 		clientHelper.ReciviedEvent += OnClientReceivedEvent;
-		clientHelper.connect ("127.0.0.1", 8721);
+		clientHelper.connect (clientIP, 8721);
 
 		radiaBehaviour.Value = 40;
 
@@ -690,7 +693,7 @@ public class GameManager : MonoBehaviour
 
 		socketHelper = new GameNetwork ();
 		socketHelper.ReciviedEvent += onReceivedEvent;
-		socketHelper.connect ("127.0.0.1", 8080);
+		socketHelper.connect (serverIP, 8080);
 		loadState = SceneLoadState.CONNECTING_SERVER;
 
     }

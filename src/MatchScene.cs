@@ -130,9 +130,12 @@ public class MatchScene : MonoBehaviour {
     private float ctime = 1;
     private int waitingCounter = 5;
 
+    [SerializeField]
     private string clientIP = "127.0.0.1";
     private int clientPort = 8721;
+    [SerializeField]
     private string serverIP = "203.0.113.10";
+    public string webHost = "203.0.113.10";
     private int serverPort = 8084;
     private int matchPort = 8084;
     private int parkPort = 8085;
@@ -2084,7 +2087,7 @@ public class MatchScene : MonoBehaviour {
     }
 
     private IEnumerator loadNotice() {
-        WWW www = new WWW("http://203.0.113.10/bikegame/index.php?t=getMessage=" + GameDataManager.getInstance().MatchID);
+        WWW www = new WWW("http://" + webHost + "/bikegame/index.php?t=getMessage=" + GameDataManager.getInstance().MatchID);
         yield return www;
     }
 
@@ -3039,7 +3042,7 @@ public class MatchScene : MonoBehaviour {
         string uniqueId = hashString.ToLower();
         form.AddField("uniqueid", uniqueId);
 
-        WWW request = new WWW("http://203.0.113.10/bikegame/index.php?t=addQXRecord", form);
+        WWW request = new WWW("http://" + webHost + "/bikegame/index.php?t=addQXRecord", form);
         yield return request;
 
         if (!string.IsNullOrEmpty(request.error)) {

@@ -31,6 +31,7 @@ public class NetworkAgent
     private Game3DData recievedGameData = new Game3DData ();
 
     private int loopIndex;
+    [SerializeField]
     private string serverIP = "203.0.113.10";
     private int serverPort = 8084;
     private int matchPort = 8084;

@@ -18,6 +18,7 @@ public class NetworkPlayer : MonoBehaviour
     private readonly Queue<MyHandler> handlerQueue = new Queue<MyHandler>();
 
     //client params
+    [SerializeField]
     private String clientIP = "127.0.0.1";
 
     private int clientPort = 8721;
@@ -25,6 +26,7 @@ public class NetworkPlayer : MonoBehaviour
     private PlayType playType;
 
     //server params
+    [SerializeField]
     private String serverIP = "192.168.1.106";
 
     private int serverPort = 8080;
@@ -384,7 +386,7 @@ public class NetworkPlayer : MonoBehaviour
 		syncTimePackage.UserId = player.user.userId;
 		SyncTime data = new SyncTime ();
 		data.t1 = DateTime.Now.Millisecond;
-		byte[] sendBytes = new byte[NetPackage.INT_SIZE];
+		byte[] sendBytes = new byte[NetByteArray.INT_SIZE];
 		NetPackage.writeInt32 (DateTime.Now.Millisecond, sendBytes, 0);
 		syncTimePackage.ByteData = sendBytes;
 		syncTimePackage.populateNetPackage ();

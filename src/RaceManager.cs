@@ -41,7 +41,7 @@ public class RaceManager : MonoBehaviour
 	public float timer = 1f;
 	ArrayList removePlayers = new ArrayList ();
 	float lastSpeed;
-	Racer_Human bikeScript;
+	BikeControl bikeScript;
 	public Transform userBeacon;
 	public Transform _wayPointManager;
 	public float nextWPCoef = 10f;
@@ -240,7 +240,7 @@ public class RaceManager : MonoBehaviour
 		gp.position = user.p;
 		gp.rotation = user.rotation;
 		
-		Racer_Human pc = gp.transform.GetComponent<Racer_Human>();
+		BikeControl pc = gp.transform.GetComponent<BikeControl>();
 		pc.activeControl = false;
 
 		playerTable.Add(user.userId+"", gp);

@@ -20,7 +20,12 @@ public class ReadyScene : MonoBehaviour {
 
 	private bool entryGameBtnEnable = false;
 
+	[SerializeField]
 	private string clientIP = "127.0.0.1";
+
+	public string serverIP = "192.168.1.2";
+
+	public string webHost = "192.168.1.2";
 
 	private int clientPort = 8721;
 
@@ -165,7 +170,7 @@ public class ReadyScene : MonoBehaviour {
 
     void connectToServer()
     {
-        NetworkManager.getInstance().ServerConnect("192.168.1.2", 8080);
+        NetworkManager.getInstance().ServerConnect(serverIP, 8080);
     }
 
     public void OnNetworkManagerEvent(object sender, NetworkManager.NetworkManagerEventArgs args) {
@@ -341,7 +346,7 @@ public class ReadyScene : MonoBehaviour {
 
     IEnumerator loadBullet()
     {
-		WWW www = new WWW ("http://192.168.1.2/bikegame/index.php?t=getMatchNotice&match_id="+GameDataManager.getInstance().MatchID);
+		WWW www = new WWW ("http://" + webHost + "/bikegame/index.php?t=getMatchNotice&match_id="+GameDataManager.getInstance().MatchID);
 		yield return www;
         if (www.isDone)
         {

@@ -99,6 +99,8 @@ namespace RacingGameKit.Helpers
                 try
                 {
                     int ret = socket.Receive(msgDataHead, 0, 6, SocketFlags.None);
+                    // Receive may return part of the header: read on until all 6 bytes are in.
+                    for (int r; ret > 0 && ret < 6 && (r = socket.Receive(msgDataHead, ret, 6 - ret, SocketFlags.None)) > 0; ) ret += r;
                     if (ret <= 0)
                     {
                         socket.Close();
@@ -132,7 +134,8 @@ namespace RacingGameKit.Helpers
                     int msgLen = NetPackage.readInt32(msgDataHead, 1);
                     if (msgLen - 6 > 0)
                     {
-                        ret = socket.Receive(msgData, 0, msgLen - 6, SocketFlags.None);
+                        // Likewise the body may arrive in several parts.
+                        for (int got = 0; got < msgLen - 6 && (ret = socket.Receive(msgData, got, msgLen - 6 - got, SocketFlags.None)) > 0; ) got += ret;
                     }
           
 

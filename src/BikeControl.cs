@@ -3,7 +3,7 @@ using System.Collections;
 using System;
 using System.Collections.Generic;
 using EvdeDor.Entites;
-public class Racer_Human : MonoBehaviour
+public class BikeControl : MonoBehaviour
 {
     public ControlMode controlMode = ControlMode.simple;
     public bool activeControl;
@@ -120,6 +120,7 @@ public class Racer_Human : MonoBehaviour
 	public float steer;
     [HideInInspector]
 	public  bool brake;
+    public bool shouldBrake;//set by the route AI
     private float slip;
     [HideInInspector]
     public bool Backward;
@@ -303,7 +304,7 @@ public class Racer_Human : MonoBehaviour
     //ai数组
     private List<Collider> m_DetectedObjects;
 
-	List<Racer_Human> ThreatRivals;
+	List<BikeControl> ThreatRivals;
 
     [HideInInspector]
     public float SteerFactor = 0;
@@ -365,6 +366,26 @@ public class Racer_Human : MonoBehaviour
     #endregion
 
     //=====================
+    public float Mythrottle
+    {
+        get
+        {
+            return mythrottle;
+        }
+
+        set
+        {
+            mythrottle = value;
+        }
+    }
+
+    public void ChangeBikeData(float throttle, float speed, float cadence)
+    {
+        mythrottle = throttle;
+        deviceSpeed = speed;
+        cad = cadence;
+    }
+
     public bool Stopped
     {
         get
@@ -1483,7 +1504,7 @@ public class Racer_Human : MonoBehaviour
 
         if (ThreatRivals == null)//清理威胁者
         {
-            ThreatRivals = new List<Racer_Human>();
+            ThreatRivals = new List<BikeControl>();
 
         }
         ThreatRivals.Clear();
@@ -1502,7 +1523,7 @@ public class Racer_Human : MonoBehaviour
 
                 GameObject obj = null;
                 obj = GetParent(temp.transform);
-                Racer_Human iObj = obj.GetComponent<Racer_Human>();
+                BikeControl iObj = obj.GetComponent<BikeControl>();
                 if (iObj != null && obj != this.gameObject)
                 {
                     ThreatRivals.Add(iObj);
@@ -1659,10 +1680,10 @@ public class Racer_Human : MonoBehaviour
     protected float CalculateSteer()
     {
         SteerCoef = 0f; // Reset Steer Coefficient
-        Racer_Human threat = null; // Store the most threatening rival
+        BikeControl threat = null; // Store the most threatening rival
         float minimumTimeToCollision = CollisionAvoidTime;
         Vector3 ourPositionOnThreatMoment = Vector3.zero;// Store where we’ll be when the collision takes place
-        foreach (Racer_Human rival in ThreatRivals)
+        foreach (BikeControl rival in ThreatRivals)
         {
             if (rival != this)
             {
@@ -1718,7 +1739,7 @@ public class Racer_Human : MonoBehaviour
     }
 
     /* finds the predicted time remaining until we achieve the closest point of approach (CPA). */
-    public float PredictNearestApproachTime(Racer_Human other)
+    public float PredictNearestApproachTime(BikeControl other)
     {
         //Calculate the distance between the Velocity vector of the threat and the position of our vehicle 
         Vector3 relVel = Velocity;
@@ -1753,14 +1774,14 @@ public class Racer_Human : MonoBehaviour
     }
 
     /* Compute the points of avoide */
-    protected float ComputeNearestApproachPositions(Racer_Human other, float time, ref Vector3 ourPosition, ref Vector3 hisPosition)
+    protected float ComputeNearestApproachPositions(BikeControl other, float time, ref Vector3 ourPosition, ref Vector3 hisPosition)
     {
         return ComputeNearestApproachPositions(other, time, ref ourPosition,
                                                                ref hisPosition,
                                                                Speed, m_MyRootTransform.forward);
     }
 
-    protected float ComputeNearestApproachPositions(Racer_Human other, float time, ref Vector3 ourPosition, ref Vector3 hisPosition, float ourSpeed, Vector3 ourForward)
+    protected float ComputeNearestApproachPositions(BikeControl other, float time, ref Vector3 ourPosition, ref Vector3 hisPosition, float ourSpeed, Vector3 ourForward)
     {
         if (other.CachedTransform == null)
         {
@@ -1786,7 +1807,7 @@ public class Racer_Human : MonoBehaviour
                 m_WatchingCollider = collisionInfo.collider;
                 Vector3 WatchedDirection = (collisionInfo.transform.position - Position);
                 m_WatchingColliderCenterOffset = Vector3.Dot(WatchedDirection, transform.forward);
-                Racer_Human racer_humen = (Racer_Human)GetParent(m_WatchingCollider.transform).GetComponent(typeof(Racer_Human));
+                BikeControl racer_humen = (BikeControl)GetParent(m_WatchingCollider.transform).GetComponent(typeof(BikeControl));
                 if (racer_humen != null)
                 {
                     if (racer_humen.Speed + 5f > Speed && m_WatchingColliderCenterOffset > 0.2f)
@@ -1910,7 +1931,7 @@ public class Racer_Human : MonoBehaviour
                 m_LastDedectedObjectName = TargetHit.collider.name;
 
                 GameObject obj = GetParent(TargetHit.transform);
-                Racer_Human rj = (Racer_Human)obj.GetComponent(typeof(Racer_Human));
+                BikeControl rj = (BikeControl)obj.GetComponent(typeof(BikeControl));
                 if (rj != null)
                 {
                     if (Speed - rj.Speed > 0f)

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using EvdeDor.Entites;
 
-public class TrackRouteManager : MonoBehaviour
+public class RouteManager : MonoBehaviour
 {
     //Script that controls is used by player or by AI
     public Transform _wayPointManager; 
@@ -31,6 +31,10 @@ public class TrackRouteManager : MonoBehaviour
 
     public float totalDistance;
     public float distance;
+    public float loopTime;
+    public int wayManagerIndex = 0;//0 slow, 1 normal, 2 fast track
+    //one per waypoint: x = distance along the route from the first waypoint, y = altitude
+    public List<Vector2> distancesAndAltitudes = new List<Vector2>();
 
     public Transform frontCKPoint;
     public Transform backCKPoint;
@@ -434,9 +438,16 @@ public class TrackRouteManager : MonoBehaviour
     {
         //Add waypoints to list
         m_WPItems = new List<Transform>();
+        distancesAndAltitudes.Clear();
+        float routeDistance = 0f;
         foreach (WayPointItem point in wayPointManagerScript.GetWaypointItems())
         {
+            if (m_WPItems.Count > 0)
+            {
+                routeDistance += Vector3.Distance(m_WPItems[m_WPItems.Count - 1].position, point.transform.position);
+            }
             m_WPItems.Add(point.transform);
+            distancesAndAltitudes.Add(new Vector2(routeDistance, point.transform.position.y));
         }
 
 
@@ -1313,7 +1324,7 @@ public class TrackRouteManager : MonoBehaviour
 
 
 
-    public void calCurrentIndex() {
+    public void CalCurrentIndex() {
         this.m_CurrentWaypointIndex = this.gamePlayer.currentWaypointIndex;
 
         if (this.m_CurrentWaypointIndex >= this.m_WPItems.Count - 1)
@@ -1325,6 +1336,23 @@ public class TrackRouteManager : MonoBehaviour
         Debug.Log("m_CurrentWaypointIndex:" + m_CurrentWaypointIndex);
 
         cadSlope();
+    }
+
+    //Puts the bike on the road: the road height between the waypoint behind and the one ahead
+    public void OnGroundCheck()
+    {
+        Vector3 ahead = m_WPItems[m_CurrentWaypointIndex].position;
+        float height = ahead.y;
+        if (m_CurrentWaypointIndex > 0)
+        {
+            Vector3 behind = m_WPItems[m_CurrentWaypointIndex - 1].position;
+            Vector3 road = new Vector3(ahead.x - behind.x, 0f, ahead.z - behind.z);
+            Vector3 ridden = new Vector3(transform.position.x - behind.x, 0f, transform.position.z - behind.z);
+            float length2 = Vector3.Dot(road, road);
+            float t = length2 > 0f ? Mathf.Clamp(Vector3.Dot(ridden, road) / length2, 0f, 1f) : 1f;
+            height = Mathf.Lerp(behind.y, ahead.y, t);
+        }
+        transform.position = new Vector3(transform.position.x, height, transform.position.z);
     }
 
     #region Accessor

@@ -1,0 +1,5 @@
+namespace EvdeDor.API{
+	//RankUserControl imports this namespace and uses nothing from it
+	internal static class ApiNamespace{
+	}
+}

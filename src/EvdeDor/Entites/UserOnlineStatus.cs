@@ -1,0 +1,7 @@
+namespace EvdeDor.Entites{
+	//玩家状态
+	public enum UserOnlineStatus{
+		OFFLINE,
+		ONLINE
+	}
+}

@@ -1,0 +1,12 @@
+namespace ProgressBar.Utils
+{
+    public interface IIncrementable
+    {
+        void IncrementValue(float inc);
+    }
+
+    public interface IDecrementable
+    {
+        void DecrementValue(float dec);
+    }
+}

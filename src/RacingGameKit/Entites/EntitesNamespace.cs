@@ -1,0 +1,7 @@
+namespace RacingGameKit.Entites
+{
+    //NetworkAgent, NetworkManager and MatchTestScene import this namespace and use nothing from it
+    internal static class EntitesNamespace
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stands in for the engine's Rect: a rectangle by corner and size.
+namespace UnityEngine
+{
+    public struct Rect
+    {
+        public float x, y, width, height;
+
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+}

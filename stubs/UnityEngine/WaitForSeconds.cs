@@ -1,0 +1,10 @@
+// Stands in for the engine's WaitForSeconds: a coroutine yields it to pause for that much game time.
+namespace UnityEngine
+{
+    public sealed class WaitForSeconds
+    {
+        internal readonly float seconds;
+
+        public WaitForSeconds(float seconds) { this.seconds = seconds; }
+    }
+}
