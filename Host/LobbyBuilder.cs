@@ -31,7 +31,6 @@ namespace Host
             Btn("CloseButton", canvas, "关闭", lobby.closeMe);
             lobby.loading = loading;
             lobby.loadingBar = loading.Find("ProgressRadialHollow");
-            lobby.PC = true;
             Set(lobby, "clientIP", Settings.DeviceHost, "serverIP", Settings.ServerHost, "webHost", Settings.WebHost);
         }
     }

@@ -12,7 +12,7 @@ using UnityEngine;
 namespace Host
 {
     // The addresses and screen the builders put into the scenes' Inspector settings.
-    static class Settings
+    public static class Settings
     {
         public static string DeviceHost = "127.0.0.1";
         public static string ServerHost = "127.0.0.1";
@@ -20,7 +20,7 @@ namespace Host
         public static int ScreenWidth = 1920, ScreenHeight = 1080;
     }
 
-    static class Program
+    public static class Program
     {
         static void Main(string[] args)
         {
@@ -60,7 +60,7 @@ namespace Host
             typeof(Screen).GetProperty("height").GetSetMethod(true)?.Invoke(null, new object[] { height });
         }
 
-        static void Build(string scene)
+        public static void Build(string scene)
         {
             switch (scene) {
                 case "Loader": LoaderBuilder.Build(); break;

@@ -1,10 +1,10 @@
-// Stands in for the engine's Screen: a fixed full HD window.
+// Stands in for the engine's Screen: the player window, full HD unless the start sets another size.
 namespace UnityEngine
 {
     public static class Screen
     {
         public static bool fullScreen { get; set; }
-        public static int width { get { return 1920; } }
-        public static int height { get { return 1080; } }
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
     }
 }
