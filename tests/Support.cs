@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// The scenes share the engine's loop, the game's singletons and the servers' fixed ports: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// A stand-in server (stubs/Servers) run as its own process, as the README starts it; its output is kept.
+public sealed class StandIn : IDisposable
+{
+    readonly Process process;
+    readonly StringBuilder output = new StringBuilder();
+
+    public StandIn(string ready, params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Servers.dll"));
+        foreach (string arg in args) info.ArgumentList.Add(arg);
+        process = Process.Start(info);
+        process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        Assert.True(WaitFor(ready), "stand-in did not start: " + Output);
+    }
+
+    public string Output { get { lock (output) return output.ToString(); } }
+
+    public void Send(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
+
+    // Waits for the text in the output, in real time (the stand-in runs beside the loop).
+    public bool WaitFor(string text, double seconds = 15)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!Output.Contains(text)) { if (clock.Elapsed.TotalSeconds > seconds) return false; Thread.Sleep(50); }
+        return true;
+    }
+
+    public void Dispose() { try { process.Kill(true); process.WaitForExit(); } catch (InvalidOperationException) { } }
+
+    public static StandIn Game(params string[] options) => new StandIn("commands: stop, close", Join(new[] { "game" }, options));
+    public static StandIn Web() => new StandIn("listening on", "web");
+    public static StandIn Platform(params string[] options) => new StandIn("listening on", Join(new[] { "platform" }, options));
+
+    static string[] Join(string[] a, string[] b) { var all = new List<string>(a); all.AddRange(b); return all.ToArray(); }
+}
+
+// The start's scenes in the engine's player loop, as `Host` opens them.
+public static class Scenes
+{
+    public static void Open(params string[] buildList)
+    {
+        Player.Reset();
+        Player.SceneBuilder = Host.Program.Build;
+        Player.Start(buildList);
+    }
+
+    // Runs frames until the condition holds or the seconds of game time pass.
+    public static bool RunUntil(Func<bool> condition, float seconds = 15)
+    {
+        for (float t = 0; t < seconds; t += Time.deltaTime) { if (condition()) return true; Player.Step(); }
+        return condition();
+    }
+
+    public static string Text(string path) => GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
+}
