@@ -1,7 +1,7 @@
 // The test scene: MatchTestScene on "GameManager" (its button creates ten riders), a generated 2 km loop, the camera,
 // and a NetworkPlayer rider with NetworkPlayerNav and its own links; beside them the small camera and control pieces:
-// a free camera (MouseLook, WASD), a rear view (RearLookAt), the bike switch (BikeSwitch) and a rider riding by itself
-// (AIControl).
+// a free camera (MouseLook, WASD), a rear view behind the rider (RearLookAt), the bike switch (BikeSwitch, a button a
+// bike), a rider riding by itself (AIControl) and the riders' progress bar (RankUserProgress, a marker a rider).
 using EvdeDor.Entites;
 using UnityEngine;
 using static Host.Pieces;
@@ -35,9 +35,16 @@ namespace Host
             BikeSwitch bikeSwitch = Obj("BikeSwitch", null, typeof(BikeSwitch)).GetComponent<BikeSwitch>();
             bikeSwitch.Bikes = new[] { rider.transform, ai.transform };
             bikeSwitch.MyCamera = camera.transform;
+            for (int i = 0; i < 2; i++) {
+                int bike = i;
+                Btn("BikeButton" + i, canvas, bikeSwitch.Bikes[i].name, () => bikeSwitch.CurrentBikeActive(bike));
+            }
 
             Obj("FreeCamera", null, new Vector3(0, 10, -20), typeof(MouseLook), typeof(WASD));
-            Obj("RearCamera", null, start.position + new Vector3(0, 2, 3), typeof(RearLookAt)).GetComponent<RearLookAt>().target = rider.transform;
+            Obj("RearCamera", null, start.position - start.forward * 3f + Vector3.up * 2f, typeof(RearLookAt)).GetComponent<RearLookAt>().target = rider.transform;
+            RankUserProgress bar = UI("RankUserPositionBar", canvas, typeof(LineRenderer), typeof(RankUserProgress)).GetComponent<RankUserProgress>();
+            foreach (GameObject b in new[] { rider, ai })
+                bar.players.Add(new GamePlayer { user = new RankUser(), transform = Picture(b.name + "Marker", bar.transform) });
         }
     }
 }

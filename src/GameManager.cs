@@ -177,7 +177,7 @@ public class GameManager : MonoBehaviour
 
 	}
 
-	void OnDestory ()
+	void OnDestroy ()
 	{
 
 		closeSockets ();

@@ -134,6 +134,14 @@ public class GameNetwork
             try
             {
                 int bytesRead = state.workSocket.EndReceive(ar);
+                // 0 bytes: the socket was shut down. Unless Closed is already at work here (IsConnected
+                // false), the server closed it: close and report it as ReceiveSorket does.
+                if (bytesRead == 0)
+                {
+                    if (state.worker.IsConnected)
+                        state.worker.Closed();
+                    return;
+                }
                 if (bytesRead > 0)
                 {
                     System.Buffer.BlockCopy(state.buffer, 0, state.receivedBuffer, state.receivedBytes, bytesRead);

@@ -346,6 +346,9 @@ public class MatchScene : MonoBehaviour {
 
                 if (entryData.status != 1)
                 {
+                    // Close reports NOCONNECT (3) and the device link's ERROR: their 网络连接失败 would replace the refusal
+                    agent.NetwokrStateHandler -= networkStateHandler;
+                    NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
                     NetworkManager.getInstance().Close();
                     NetworkErrHandler(entryData.status);
                     ShowInfoDialog();
@@ -695,6 +698,9 @@ public class MatchScene : MonoBehaviour {
         NetworkManager.getInstance().ReceiviedEvent += OnNetworkManagerEvent;
 
         rankUserController = scrollableContent.GetComponent<RankUserControl>();
+        currentDistanceTextCmp = currentDistance.GetComponent<Text>();
+        playerCadenceTextCmp = playerCadence.GetComponent<Text>();
+        powerText = powerObj.GetComponent<Text>();
 
         matchTimeText = MatchTimeRemind.gameObject.GetComponent<UnityEngine.UI.Text>();
 
@@ -766,6 +772,12 @@ public class MatchScene : MonoBehaviour {
         updateNow();
 
         Update2Seconds();
+
+        rankTimer -= Time.deltaTime;
+        if (rankTimer <= 0) {
+            rankTimer = 1f;
+            updateUserBeacon();
+        }
 
 		if (playType == PlayType.Network) {
 			timer -= Time.deltaTime;
@@ -999,6 +1011,7 @@ public class MatchScene : MonoBehaviour {
             
             packet.populateNetPackage();
             NetworkManager.getInstance().SendServerMessage(packet.netPackageBytes());
+            RepeatRefreshMatchRank(true);
         }
     }
 
@@ -1085,6 +1098,7 @@ public class MatchScene : MonoBehaviour {
                         if (mdata.matchId == 0)
                         {
                             playType = PlayType.Single;
+                            GameDataManager.getInstance().MatchInfo = new MatchInfo();
                             GameDataManager.getInstance().Devices = mdata.devices;
                         }
                         else
@@ -2443,6 +2457,8 @@ public class MatchScene : MonoBehaviour {
         showCountDownTime = false;
         showMatchTime = false;
         gameInfoPanel.gameObject.SetActive(true);
+        rankUserListPanel.gameObject.SetActive(true);
+        HideGameDataInfo();
 
         gameOver.gameObject.SetActive(false);
 

@@ -164,7 +164,7 @@ public class NetworkManager
     }
 
     public Boolean SendServerMessage(byte[] data) {
-        if (socketHelper != null && ServerState == NetworkState.CONNECTED)
+        if (socketHelper != null && socketHelper.IsConnected)
         {
             socketHelper.SendMessage(data);
             return true;

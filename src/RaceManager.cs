@@ -255,7 +255,7 @@ public class RaceManager : MonoBehaviour
 			pc.steer = 0;
 			mainCameraScript.target = player;
 			mainCameraScript.setPlayerCamera ();
-			raceTotalDistance = pc.calRaceDistance();
+			raceTotalDistance = player.GetComponent<RouteManager>().calRaceDistance();
 			StartCoroutine(GameStartAction());
 		}else{
 			pc.Stopped = false;

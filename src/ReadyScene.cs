@@ -89,7 +89,7 @@ public class ReadyScene : MonoBehaviour {
         showPlayerList();
     }
 
-    void Destory()
+    void OnDestroy()
     {
         NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
     }
@@ -253,6 +253,8 @@ public class ReadyScene : MonoBehaviour {
                         NetworkManager.getInstance().SendServerMessage(np.netPackageBytes());
                         break;
                     case MessageType.CMD_GM_GAME_ENTRY:
+                        waitingPlayers.Add(JsonUtility.FromJson<ResponseData<RankUser>>(args.ServerPacket.Content).data);
+                        RefreshPlayerList = true;
                         break;
 					case MessageType.CMD_3D_GAME_ENTRY:
 						ResponseData<EntryGameData> entryGameResponse =  JsonUtility.FromJson<ResponseData<EntryGameData>>(args.ServerPacket.Content);

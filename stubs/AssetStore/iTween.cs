@@ -1,7 +1,7 @@
 // Stands in for the tweening package's iTween as the game calls it: Hash builds the argument
 // table, MoveTo/MoveBy move the object over time ("x"/"y"/"z", "time" default 1 s, "delay",
 // "isLocal", "easeType" easeInOutExpo or linear, "loopType" none/loop/pingPong). A new tween on an
-// object replaces the one it had.
+// object replaces the one it had; the same call again while that one runs leaves it running.
 using System;
 using System.Collections;
 using UnityEngine;
@@ -17,6 +17,7 @@ public class iTween : MonoBehaviour
     string easeType;
     string loopType;
     bool backwards;
+    Hashtable args;
 
     public static Hashtable Hash(params object[] args)
     {
@@ -45,6 +46,11 @@ public class iTween : MonoBehaviour
         {
             tween = target.AddComponent<iTween>();
         }
+        else if (tween.enabled && Same(tween.args, args))
+        {
+            return;
+        }
+        tween.args = args;
         tween.isLocal = by || (args.Contains("isLocal") && (bool)args["isLocal"]);
         tween.from = tween.isLocal ? target.transform.localPosition : target.transform.position;
         Vector3 end = tween.from;
@@ -59,6 +65,16 @@ public class iTween : MonoBehaviour
         tween.elapsed = 0f;
         tween.backwards = false;
         tween.enabled = true;
+    }
+
+    static bool Same(Hashtable a, Hashtable b)
+    {
+        if (a == null || a.Count != b.Count) return false;
+        foreach (DictionaryEntry e in b)
+        {
+            if (!a.ContainsKey(e.Key) || !Equals(a[e.Key], e.Value)) return false;
+        }
+        return true;
     }
 
     void Update()

@@ -149,7 +149,7 @@ public class GameServer
 
     void Handle(Conn c, NetPackage p)
     {
-        if (p.MessageType == 1000) return; // heartbeat
+        if (p.MessageType == 1000) { Program.Log("game", "<- " + c.port + "/s" + c.session + " heartbeat u" + p.UserId); return; }
         byte[] b = p.ByteData ?? new byte[0];
         int uid = p.UserId, mid = p.MessageId;
         MessageType type = (MessageType)p.MessageType;
@@ -269,10 +269,7 @@ public class GameServer
             c.member = true;
             if (lobby || racer) {
                 bool joined = newcomer || !r.online;
-                if (r == null) {
-                    riders[uid] = r = new Rider { user = (RankUser)known.Clone() };
-                    r.user.grade = known.grade; // Clone leaves it out
-                }
+                if (r == null) riders[uid] = r = new Rider { user = (RankUser)known.Clone() };
                 if (req.devices != null && req.devices.Length > 0) r.user.devices = req.devices;
                 r.conn = c;
                 r.online = true;

@@ -22,6 +22,7 @@ namespace EvdeDor.Entites{
 				nickname=nickname,
 				headimg=headimg,
 				sex=sex,
+				grade=grade,
 				arrivedTime=arrivedTime,
                 
                 distance=distance,

@@ -91,6 +91,8 @@ namespace RacingGameKit.Helpers
 
         private void ReceiveSorket()
         {
+            // This thread's own link: a later connect (the next scene's) replaces the field.
+            Socket socket = this.socket;
             this.sockRunning = true;
             byte[] msgDataHead = new byte[6];
             byte[] msgData = new byte[10240];
@@ -155,6 +157,7 @@ namespace RacingGameKit.Helpers
                 }
                 catch (Exception e)
                 {
+                    if (socket != this.socket) break; // an old link closed: the current one stays
                     Debug.Log("Failed to clientSocket error." + e);
                     onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.ERROR));
                     Closed();

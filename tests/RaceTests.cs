@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using EvdeDor.Entites;
+using UnityEngine;
+using Xunit;
+
+// Issue 6: the networked race on a course (MatchScene), match type 3: the owner starts, rides matchMiles, and the
+// result dialog shows the ride and the final ranking.
+public class RaceTests
+{
+    // The stand-in data file with match type 3 over 30 m, and a ride at the given speed.
+    static string Data() => Temp(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json"))
+        .Replace("\"matchType\": 1", "\"matchType\": 3").Replace("\"matchMiles\": 5000", "\"matchMiles\": 30"));
+    static string Ride(int kmh) => Temp(string.Concat(Enumerable.Repeat(kmh + " 80 140 200\n", 40)));
+    static string Temp(string text) { string path = Path.GetTempFileName(); File.WriteAllText(path, text); return path; }
+
+    static bool Entered()
+    {
+        Scenes.Open("Course1", "Course2");
+        return Scenes.RunUntil(() => GameObject.Find("Canvas/StartGameButton") != null, 5);
+    }
+
+    // Entry, the owner's start, the countdown, the readings on the dashboard, the finish at matchMiles, the result
+    // dialog with the ranking, 602 to the game server and the signed ride record accepted by the web server.
+    [Fact]
+    public void RaceOfTypeThreeEndsAtMatchMilesWithTheResultDialog()
+    {
+        string data = Data();
+        using var web = StandIn.Web();
+        using var game = StandIn.Game("--data", data);
+        using var platform = StandIn.Platform("--data", data, "--ride", Ride(36));
+        try {
+            Assert.True(Entered());
+            Player.Execute("click Canvas/StartGameButton");
+            Assert.True(Scenes.RunUntil(() => GameObject.Find("Canvas/GameResultDialog(Clone)") != null, 14), game.Output);
+            Assert.Equal("比赛结束", Scenes.Text("Canvas/GameResultDialog(Clone)/Title"));
+            Assert.Equal("Alice", Scenes.Text("Canvas/GameResultDialog(Clone)/UserName"));
+            Assert.True(Scenes.RunUntil(() => Scenes.Text("Canvas/GameResultDialog(Clone)/Rank") == "本次排名：<color=red>No.1</color>", 3));
+            Assert.Equal("36", Scenes.Text("Canvas/Dashboard/Speed"));
+            Assert.NotEqual("0.00km", Scenes.Text("Canvas/Dashboard/Distance"));
+        } finally {
+            Player.Reset();
+        }
+        Assert.Contains("<- 8084/s1 CMD_GM_GAME_FINISHED u1", game.Output);
+        Assert.True(web.WaitFor("record 1: rider 1, 0.0"), web.Output);
+        Assert.DoesNotContain("record refused", web.Output);
+    }
+
+    // A second racer (rider 2) speaking the game's frames to the stand-in server: it enters and reports a distance.
+    sealed class Rival : IDisposable
+    {
+        readonly TcpClient tcp = new TcpClient("127.0.0.1", 8084);
+
+        void Send(MessageType type, byte[] body)
+        {
+            NetPackage p = new NetPackage { Header = 0xBD, MessageType = (short)type, UserId = 2, ByteData = body };
+            p.populateNetPackage();
+            tcp.GetStream().Write(p.netPackageBytes());
+        }
+
+        public void Enter() => Send(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"matchId\":7,\"playType\":1,\"devices\":[32]}"));
+
+        public void Ride(float distance)
+        {
+            byte[] b = new byte[88];
+            NetPackage.writeInt32(7, b, 0);
+            NetPackage.writeFloat(distance, b, 16);
+            NetPackage.writeFloat(1, b, 68); // race time
+            Send(MessageType.CMD_GM_GAME_DATA, b);
+        }
+
+        public void Dispose() => tcp.Dispose();
+    }
+
+    static float Row(int userId) => ((RectTransform)GameObject.Find("Canvas/RankUserListPanel/Content")
+        .GetComponentsInChildren<RankUserItem>().First(r => r.user.userId == userId).transform).anchoredPosition.y;
+
+    // The rider list puts the rider farther along on top: the rival at 12 m, then the own rider passing it (its
+    // distance goes out as racerDistance); after the finish the dialog's ranking keeps refreshing, so the rival's
+    // later distance shows.
+    [Fact]
+    public void RowsFollowTheDistanceAndTheFinalRankingRefreshes()
+    {
+        string data = Data();
+        using var game = StandIn.Game("--data", data);
+        using var platform = StandIn.Platform("--data", data, "--ride", Ride(18));
+        try {
+            Assert.True(Entered());
+            using var rival = new Rival();
+            rival.Enter();
+            Assert.True(Scenes.RunUntil(() => UnityEngine.Object.FindObjectsOfType<RankUserItem>().Length == 2, 3), game.Output);
+            rival.Ride(12);
+            Player.Execute("click Canvas/StartGameButton");
+            Assert.True(Scenes.RunUntil(() => Row(2) == 0 && Row(1) == -34, 10));
+            Assert.True(Scenes.RunUntil(() => Row(1) == 0 && Row(2) == -34, 5));
+            Assert.True(Scenes.RunUntil(() => GameObject.Find("Canvas/GameResultDialog(Clone)") != null, 6));
+            rival.Ride(27);
+            Assert.True(Scenes.RunUntil(() => GameObject.Find("Canvas/GameResultDialog(Clone)/RankList").GetComponentsInChildren<TopRankItem>()
+                .Any(r => r.nameText.text == "Bruno" && r.raceTimeTextCmp.text == "0.03km"), 3));
+            Assert.Equal("本次排名：<color=red>No.1</color>", Scenes.Text("Canvas/GameResultDialog(Clone)/Rank"));
+        } finally {
+            Player.Reset();
+        }
+    }
+}
