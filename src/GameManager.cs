@@ -204,7 +204,7 @@ public class GameManager : MonoBehaviour
 	{
         updateNow();
 
-		if (waitingCounter != -1) {
+		if (waitingCounter != -1 && bikeScript != null) {
 			startCounter ();
 		}
 			
