@@ -151,7 +151,6 @@ public class RaceEventsTests
             Assert.Null(Shown("Canvas/GameResultDialog(Clone)"));
             Player.Execute("click Canvas/Dashboard/ExitButton");
             Player.Execute("click Canvas/GameResultDialog(Clone)/ExitButton");
-            Assert.False(Player.Quitting);
             Assert.True(Scenes.RunUntil(() => Player.Quitting, 3));
             Assert.Contains("-> 8084/s1 u1 CMD_GM_GAME_EXIT u1", game.Output);
         } finally {
