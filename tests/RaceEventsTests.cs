@@ -13,34 +13,6 @@ using Xunit;
 // other riders speak the game's frames to the stand-in server (Rival).
 public class RaceEventsTests
 {
-    sealed class Rival : IDisposable
-    {
-        readonly TcpClient tcp = new TcpClient("127.0.0.1", 8084);
-        readonly int userId;
-
-        public Rival(int userId) { this.userId = userId; }
-
-        public void Send(MessageType type, byte[] body)
-        {
-            NetPackage p = new NetPackage { Header = 0xBD, MessageType = (short)type, UserId = userId, ByteData = body };
-            p.populateNetPackage();
-            tcp.GetStream().Write(p.netPackageBytes());
-        }
-
-        public void Enter() => Send(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"matchId\":7,\"playType\":1}"));
-
-        // Rider data (603): match, speed, ...
-        public void Ride(float speed)
-        {
-            byte[] b = new byte[88];
-            NetPackage.writeInt32(7, b, 0);
-            NetPackage.writeFloat(speed, b, 4);
-            Send(MessageType.CMD_GM_GAME_DATA, b);
-        }
-
-        public void Dispose() => tcp.Dispose();
-    }
-
     static string Data(string from, string to)
     {
         string path = Path.GetTempFileName();

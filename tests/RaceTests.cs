@@ -49,32 +49,6 @@ public class RaceTests
         Assert.DoesNotContain("record refused", web.Output);
     }
 
-    // A second racer (rider 2) speaking the game's frames to the stand-in server: it enters and reports a distance.
-    sealed class Rival : IDisposable
-    {
-        readonly TcpClient tcp = new TcpClient("127.0.0.1", 8084);
-
-        void Send(MessageType type, byte[] body)
-        {
-            NetPackage p = new NetPackage { Header = 0xBD, MessageType = (short)type, UserId = 2, ByteData = body };
-            p.populateNetPackage();
-            tcp.GetStream().Write(p.netPackageBytes());
-        }
-
-        public void Enter() => Send(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"matchId\":7,\"playType\":1,\"devices\":[32]}"));
-
-        public void Ride(float distance)
-        {
-            byte[] b = new byte[88];
-            NetPackage.writeInt32(7, b, 0);
-            NetPackage.writeFloat(distance, b, 16);
-            NetPackage.writeFloat(1, b, 68); // race time
-            Send(MessageType.CMD_GM_GAME_DATA, b);
-        }
-
-        public void Dispose() => tcp.Dispose();
-    }
-
     static float Row(int userId) => ((RectTransform)GameObject.Find("Canvas/RankUserListPanel/Content")
         .GetComponentsInChildren<RankUserItem>().First(r => r.user.userId == userId).transform).anchoredPosition.y;
 
@@ -89,15 +63,15 @@ public class RaceTests
         using var platform = StandIn.Platform("--data", data, "--ride", Ride(18));
         try {
             Assert.True(Entered());
-            using var rival = new Rival();
+            using var rival = new Rival(2);
             rival.Enter();
             Assert.True(Scenes.RunUntil(() => UnityEngine.Object.FindObjectsOfType<RankUserItem>().Length == 2, 3), game.Output);
-            rival.Ride(12);
+            rival.Ride(0, 12);
             Player.Execute("click Canvas/StartGameButton");
             Assert.True(Scenes.RunUntil(() => Row(2) == 0 && Row(1) == -34, 10));
             Assert.True(Scenes.RunUntil(() => Row(1) == 0 && Row(2) == -34, 5));
             Assert.True(Scenes.RunUntil(() => GameObject.Find("Canvas/GameResultDialog(Clone)") != null, 6));
-            rival.Ride(27);
+            rival.Ride(0, 27);
             Assert.True(Scenes.RunUntil(() => GameObject.Find("Canvas/GameResultDialog(Clone)/RankList").GetComponentsInChildren<TopRankItem>()
                 .Any(r => r.nameText.text == "Bruno" && r.raceTimeTextCmp.text == "0.03km"), 3));
             Assert.Equal("本次排名：<color=red>No.1</color>", Scenes.Text("Canvas/GameResultDialog(Clone)/Rank"));

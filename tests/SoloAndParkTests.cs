@@ -20,7 +20,6 @@ public class SoloAndParkTests
     [Fact]
     public void SingleRideShowsTheReadingsAndExitPostsItsRecord()
     {
-        GameDataManager.getInstance().MatchID = 0; // as in a fresh process
         using var web = StandIn.Web();
         using var platform = StandIn.Platform("--match", "0", "--ride", TempFile(string.Concat(Enumerable.Repeat("0 0 70 0\n", 9)) + string.Concat(Enumerable.Repeat("30 80 130 230\n", 9))));
         try {

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using EvdeDor.Entites;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -54,6 +57,8 @@ public static class Scenes
     public static void Open(params string[] buildList)
     {
         Player.Reset();
+        // The game's data singleton starts empty, as in a new run of the program.
+        typeof(GameDataManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Player.SceneBuilder = Host.Program.Build;
         Player.Start(buildList);
     }
@@ -66,4 +71,35 @@ public static class Scenes
     }
 
     public static string Text(string path) => GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
+}
+
+// Another racer speaking the game's frames straight to the stand-in game server (match port).
+public sealed class Rival : IDisposable
+{
+    readonly TcpClient tcp = new TcpClient("127.0.0.1", 8084);
+    readonly int userId;
+
+    public Rival(int userId) { this.userId = userId; }
+
+    public void Send(MessageType type, byte[] body)
+    {
+        NetPackage p = new NetPackage { Header = 0xBD, MessageType = (short)type, UserId = userId, ByteData = body };
+        p.populateNetPackage();
+        tcp.GetStream().Write(p.netPackageBytes());
+    }
+
+    public void Enter() => Send(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"matchId\":7,\"playType\":1,\"devices\":[32]}"));
+
+    // Rider data (603): match, speed, distance and a race time of 1 s.
+    public void Ride(float speed, float distance = 0)
+    {
+        byte[] b = new byte[88];
+        NetPackage.writeInt32(7, b, 0);
+        NetPackage.writeFloat(speed, b, 4);
+        NetPackage.writeFloat(distance, b, 16);
+        NetPackage.writeFloat(1, b, 68);
+        Send(MessageType.CMD_GM_GAME_DATA, b);
+    }
+
+    public void Dispose() => tcp.Dispose();
 }
