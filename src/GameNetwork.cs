@@ -235,6 +235,15 @@ public class GameNetwork
                 }
                 ContinueReceive(state);
             }
+            catch (SocketException)
+            {
+                // The link was reset: lost (4), as ReceiveSorket reports it. Closed's own shutdown is no news.
+                if (state.worker.IsConnected)
+                {
+                    state.worker.IsConnected = false;
+                    state.worker.onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.LOSTCONNECTED));
+                }
+            }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());

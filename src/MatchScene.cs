@@ -2386,7 +2386,7 @@ public class MatchScene : MonoBehaviour {
 	public void DeviceConnected()
     {
         if (playType == PlayType.Network) {
-			EntryWithRacer ();
+			ShowRoleSelector ();
         }
         else {
 			doInit = true;
@@ -2503,6 +2503,7 @@ public class MatchScene : MonoBehaviour {
                 RouteManager gPlayer = gamePlayer.transform.GetComponent<RouteManager>();
 
                 raceTotalDistance = gPlayer.calRaceDistance();
+                InitMilesGraph();
                 return true;
             }
         }
@@ -2854,7 +2855,7 @@ public class MatchScene : MonoBehaviour {
                 if (currentBike == null) {
                     return;
                 }
-                dashboard.RefreshData(Mathf.RoundToInt(bikeScript.slope * 100), RaceTime, currentBike.position.y);
+                dashboard.RefreshData(Mathf.RoundToInt(currentBike.GetComponent<BikeControl>().slope * 100), RaceTime, currentBike.position.y);
             }
         }
     }
@@ -2963,6 +2964,10 @@ public class MatchScene : MonoBehaviour {
     }
 
     private void InitMilesGraph() {
+        Transform currentBike = roleType == 1 ? currentBiker : selectedObTransform;
+        if (currentBike == null) {
+            return;
+        }
         Transform milesGraphTransform = GameObject.Find("MilesGraph").GetComponent<Transform>();
         myBeacon = milesGraphTransform.Find("CurrentPlayerBeacon").GetComponent<RectTransform>();
         myBeacon.anchoredPosition = new Vector2(0.5f, 0.5f);
@@ -2979,7 +2984,7 @@ public class MatchScene : MonoBehaviour {
         background.SetActive(false);
 
         List<Vector2> altitudePoints = new List<Vector2>();
-        List<Vector2> distancesAndAltitudes = currentBiker.GetComponent<RouteManager>().distancesAndAltitudes;
+        List<Vector2> distancesAndAltitudes = currentBike.GetComponent<RouteManager>().distancesAndAltitudes;
         for (int i = 0; i < distancesAndAltitudes.Count; i++) {
             Vector2 item = distancesAndAltitudes[i];
             altitudePoints.Add(new Vector2(i, item.y + baseHeight));

@@ -35,7 +35,7 @@ public class RaceEventsTests
     static bool Entered()
     {
         Scenes.Open("Course1");
-        return Scenes.RunUntil(() => Shown("Canvas/StartGameButton") != null, 5);
+        return Scenes.Role("RacerButton") && Scenes.RunUntil(() => Shown("Canvas/StartGameButton") != null, 5);
     }
 
     static bool Finished(StandIn game)
@@ -85,6 +85,7 @@ public class RaceEventsTests
             using var owner = new Rival(1);
             owner.Enter();
             Scenes.Open("Course1");
+            Assert.True(Scenes.Role("RacerButton"));
             Assert.True(Scenes.RunUntil(() => Bikes().Length == 2, 5));
             owner.Send(MessageType.CMD_GM_GAME_START, new byte[4]);
             Assert.True(Scenes.RunUntil(() => Scene().IsRaceStared, 8));
@@ -130,7 +131,9 @@ public class RaceEventsTests
         }
     }
 
-    [Fact(Skip = "not reachable: MatchScene.DeviceConnected enters as racer (EntryWithRacer); nothing calls ShowRoleSelector")]
+    // The observer enters through the role selector: no bike of its own and no ride data; a clicked row puts the
+    // camera on that rider and the dashboard follows them.
+    [Fact]
     public void ObserverFollowsTheRiderWhoseRowIsClicked()
     {
         using var game = StandIn.Game();
@@ -139,8 +142,7 @@ public class RaceEventsTests
             using var racer = new Rival(1);
             racer.Enter();
             Scenes.Open("Course1");
-            Assert.True(Scenes.RunUntil(() => Shown("Canvas/RoleSelector") != null, 5));
-            Player.Execute("click Canvas/RoleSelector/ObserverButton");
+            Assert.True(Scenes.Role("ObserverButton"));
             Assert.True(Scenes.RunUntil(() => Rows().Length == 1, 3));
             Assert.Single(Bikes());
             Assert.Null(Scene().currentBiker);
@@ -151,6 +153,7 @@ public class RaceEventsTests
             Assert.Equal(Bikes()[0].transform, Scene().mainCamera.GetComponent<BikeCamera>().target);
             Assert.Equal("image_player", Rows()[0].backgroundImage.sprite.name);
             Assert.True(Scenes.RunUntil(() => { racer.Ride(30); return Scenes.Text("Canvas/Dashboard/Distance") != "0.00km"; }, 5));
+            Assert.True(Scenes.RunUntil(() => Scenes.Text("Canvas/Dashboard/Timer") != "00:00:00", 2));
         } finally {
             Player.Reset();
         }
@@ -165,6 +168,7 @@ public class RaceEventsTests
             using (StandIn.Game("--data", Data("\"spawnPoints\": 4", "\"spawnPoints\": 0")))
             using (StandIn.Platform("--ride", "-")) {
                 Scenes.Open("Course1");
+                Assert.True(Scenes.Role("RacerButton"));
                 Assert.True(Scenes.RunUntil(() => Shown("Canvas/InfoDialog") != null, 5));
                 Scenes.RunUntil(() => false, 1);
                 Assert.Equal(("提示", "比赛人数已满"), (Scenes.Text("Canvas/InfoDialog/Title"), Scenes.Text("Canvas/InfoDialog/Content")));
@@ -188,6 +192,29 @@ public class RaceEventsTests
             }
         } finally {
             Host.Settings.DeviceHost = "127.0.0.1";
+            Player.Reset();
+        }
+    }
+
+    // A link reset by the game server is lost (4): the network dialog; reconnect enters again, quit ends the game.
+    [Fact]
+    public void LostLinkShowsTheNetworkDialogToReconnectOrQuit()
+    {
+        using var game = StandIn.Game();
+        using var platform = StandIn.Platform("--ride", "-");
+        try {
+            Assert.True(Entered());
+            game.Send("drop");
+            Assert.True(Scenes.RunUntil(() => Shown("Canvas/NetworkDialog") != null, 3));
+            Player.Execute("click Canvas/NetworkDialog/ReconnectButton");
+            Assert.True(Scenes.RunUntil(() => Shown("Canvas/NetworkDialog") == null, 3));
+            Assert.True(Scenes.RunUntil(() => game.Output.Contains("<- 8084/s2 CMD_3D_GAME_ENTRY u1"), 3));
+            Assert.Null(Shown("Canvas/InfoDialog"));
+            game.Send("drop");
+            Assert.True(Scenes.RunUntil(() => Shown("Canvas/NetworkDialog") != null, 3));
+            Player.Execute("click Canvas/NetworkDialog/QuitButton");
+            Assert.True(Player.Quitting);
+        } finally {
             Player.Reset();
         }
     }

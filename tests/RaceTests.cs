@@ -20,7 +20,7 @@ public class RaceTests
     static bool Entered()
     {
         Scenes.Open("Course1", "Course2");
-        return Scenes.RunUntil(() => GameObject.Find("Canvas/StartGameButton") != null, 5);
+        return Scenes.Role("RacerButton") && Scenes.RunUntil(() => GameObject.Find("Canvas/StartGameButton") != null, 5);
     }
 
     // Entry, the owner's start, the countdown, the readings on the dashboard, the finish at matchMiles, the result

@@ -49,6 +49,7 @@ public class SoloAndParkTests
         using var platform = StandIn.Platform("--data", data, "--ride", TempFile("0 0 0 0\n"));
         try {
             Scenes.Open("Course1");
+            Assert.True(Scenes.Role("RacerButton"));
             Assert.True(Scenes.RunUntil(() => GameObject.Find("Canvas/StartGameButton") != null, 5));
             Assert.Equal("本周单圈排名", Scenes.Text("Canvas/GameInfoPanel/RankTitleText"));
             Player.Execute("click Canvas/StartGameButton");

@@ -70,6 +70,14 @@ public static class Scenes
         return condition();
     }
 
+    // A networked course opens on the role selector: the rider takes the role's button.
+    public static bool Role(string button)
+    {
+        if (!RunUntil(() => GameObject.Find("Canvas/RoleSelector") != null, 5)) return false;
+        Player.Execute("click Canvas/RoleSelector/" + button);
+        return true;
+    }
+
     public static string Text(string path) => GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
 }
 

@@ -56,7 +56,7 @@ public class GameServer
             listener.Start();
             new Thread(() => { while (true) { TcpClient c = listener.AcceptTcpClient(); new Thread(() => server.Serve(c, port)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
         }
-        Program.Log("game", "match " + match.id + " \"" + match.name + "\" on " + host + ":8080/8084/8085; commands: stop, close");
+        Program.Log("game", "match " + match.id + " \"" + match.name + "\" on " + host + ":8080/8084/8085; commands: stop, close, drop");
         // A match with startModel 1 starts by itself at its start time.
         new Thread(() => {
             while (true) {
@@ -73,8 +73,10 @@ public class GameServer
                 switch (line.Trim()) {
                     case "stop": server.ToAll(MessageType.CMD_GM_GAME_STOP, 0, 0, null); break;
                     case "close": server.ToAll(MessageType.CMD_3D_GAME_EXIT, 0, 0, null); break;
+                    // The links are lost as in a crash or an outage: each is reset (RST), not closed.
+                    case "drop": foreach (Conn c in server.conns.ToArray()) { c.stream.Socket.LingerState = new LingerOption(true, 0); c.stream.Socket.Close(); } break;
                     case "": break;
-                    default: Program.Log("game", "commands: stop, close"); break;
+                    default: Program.Log("game", "commands: stop, close, drop"); break;
                 }
         Thread.Sleep(Timeout.Infinite);
     }
