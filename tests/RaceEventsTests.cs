@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using EvdeDor.Entites;
 using UnityEngine;
 using Xunit;
@@ -204,19 +205,27 @@ public class RaceEventsTests
         using var platform = StandIn.Platform("--ride", "-");
         try {
             Assert.True(Entered());
-            game.Send("drop");
+            Drop(game, "s1");
             Assert.True(Scenes.RunUntil(() => Shown("Canvas/NetworkDialog") != null, 3));
             Player.Execute("click Canvas/NetworkDialog/ReconnectButton");
             Assert.True(Scenes.RunUntil(() => Shown("Canvas/NetworkDialog") == null, 3));
             Assert.True(Scenes.RunUntil(() => game.Output.Contains("<- 8084/s2 CMD_3D_GAME_ENTRY u1"), 3));
             Assert.Null(Shown("Canvas/InfoDialog"));
-            game.Send("drop");
+            Drop(game, "s2");
             Assert.True(Scenes.RunUntil(() => Shown("Canvas/NetworkDialog") != null, 3));
             Player.Execute("click Canvas/NetworkDialog/QuitButton");
             Assert.True(Player.Quitting);
         } finally {
             Player.Reset();
         }
+    }
+
+    // No frame runs until the reader met the reset: a send that meets it first reports DISCONNECTED (6, the info dialog).
+    static void Drop(StandIn game, string session)
+    {
+        game.Send("drop");
+        Assert.True(game.WaitFor("8084/" + session + " u1 disconnected"));
+        Thread.Sleep(300);
     }
 
     [Fact]
