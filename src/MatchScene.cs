@@ -2850,7 +2850,7 @@ public class MatchScene : MonoBehaviour {
         if (ctime <= 0) {
             ctime = 1;
             if (IsRaceStared) {
-                CheckPlayerSpeedZero();
+                if (!IsRaceFinished) CheckPlayerSpeedZero();
                 Transform currentBike = roleType == 1 ? currentBiker : selectedObTransform;
                 if (currentBike == null) {
                     return;

@@ -115,6 +115,7 @@ public class OlderScenesTests
             Assert.True(Until(() => TextOf("Canvas/GameInfoPanel/PlayerCadence") == "70" && Count(game, "CMD_GM_GAME_DATA u1 48 bytes") >= 2));
             Transform beacon = GameObject.Find("Canvas/GameInfoPanel/PlayersBeaconPanel/PlayerBeacon(Clone)").transform;
             Assert.True(Until(() => beacon.localPosition.x < -90f), "rider 2's data moves its beacon");
+            Assert.False(Until(() => own.deviceSpeed != 5f || own.cad != 70f, 2), "the own bike keeps its readings, not its relayed data");
             rider2.Dispose();
             Assert.True(Until(() => Bikes() == 1), "rider 2 dropped, removed");
             Player.Execute("click Canvas/CloseButton");

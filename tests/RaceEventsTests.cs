@@ -61,6 +61,8 @@ public class RaceEventsTests
             Assert.True(Finished(game), game.Output);
             Assert.Equal("比赛结束", Scenes.Text("Canvas/GameResultDialog(Clone)/Title"));
             Assert.Null(Shown("Canvas/RankUserListPanel"));
+            Scenes.RunUntil(() => false, 5); // the finished bike stands still: the dialog keeps the restart
+            Assert.Equal("比赛结束", Scenes.Text("Canvas/GameResultDialog(Clone)/Title"));
             Player.Execute("click Canvas/GameResultDialog(Clone)/RestartButton");
             Assert.True(Scenes.RunUntil(() => Shown("Canvas/StartGameButton") != null, 3), game.Output);
             Assert.True(game.WaitFor("<- 8084/s1 CMD_GM_GAME_RESTART u1"));

@@ -40,12 +40,13 @@ public class SoloAndParkTests
 
     // The park: the owner starts; the data dialog asks for the records (624); the bike is moved along its lane's
     // waypoints (the stand-in has no physics): the lap's time goes out (610) and the reply fills the dialog's list
-    // with the lap and the week rank.
+    // with the lap and the week rank. The exit posts the park's record and then quits.
     [Fact]
     public void ParkLapFillsTheDataDialogWithTheLapsAndWeekRank()
     {
         string data = TempFile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")).Replace("\"matchType\": 1", "\"matchType\": 2"));
         using var game = StandIn.Game("--data", data);
+        using var web = StandIn.Web();
         using var platform = StandIn.Platform("--data", data, "--ride", TempFile("0 0 0 0\n"));
         try {
             Scenes.Open("Course1");
@@ -70,8 +71,15 @@ public class SoloAndParkTests
             Scenes.RunUntil(() => false, 0.5f);
             Assert.Single(GameObject.Find("Canvas/GameResultDialog(Clone)/RankList").GetComponentsInChildren<TopRankItem>());
             Assert.Single(Regex.Matches(game.Output, "<- 8085/s1 CMD_3D_GAME_LOOP_FINISHED"));
+            Player.Execute("click Canvas/GameResultDialog(Clone)/ExitButton");
+            Assert.True(Scenes.RunUntil(() => Player.Quitting, 3));
         } finally {
             Player.Reset();
         }
+        // The exit (606) goes to the others only; the game quits once the type-4 record is posted.
+        Assert.True(game.WaitFor("<- 8085/s1 CMD_GM_GAME_EXIT u1"));
+        Assert.DoesNotContain("-> 8085/s1 u1 CMD_GM_GAME_EXIT", game.Output);
+        Assert.True(web.WaitFor("type 4"), web.Output);
+        Assert.Matches("record 1: rider 1, .* type 4", web.Output);
     }
 }

@@ -4,7 +4,7 @@
 // -1 a new racer entering a running race (the park takes riders any time), -2 the match has ended, -4 the match is full.
 // Riders not in the data file are refused with 0. Operator commands on standard input: `stop`, `close`.
 // --older-entry answers the lobby entry with a plain list of riders (GameManager); --older-data relays rider data
-// with speed and cadence first and the rider only in the header (GameManager, RaceManager).
+// to the other riders, with speed and cadence first and the rider only in the header (GameManager, RaceManager).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -190,7 +190,8 @@ public class GameServer
             case MessageType.CMD_GM_GAME_POSITION:
                 if (r == null || b.Length < 48) break;
                 Keep(r, b, type == MessageType.CMD_GM_GAME_POSITION);
-                if (type == MessageType.CMD_GM_GAME_DATA) ToAll(MessageType.CMD_GM_GAME_DATA, uid, mid, Relay(r));
+                if (type == MessageType.CMD_GM_GAME_DATA && olderData) ToOthers(uid, MessageType.CMD_GM_GAME_DATA, mid, Relay(r));
+                else if (type == MessageType.CMD_GM_GAME_DATA) ToAll(MessageType.CMD_GM_GAME_DATA, uid, mid, Relay(r));
                 break;
             case MessageType.CMD_3D_GAME_RANK_LIST:
                 Send(c, type, uid, mid, Reply(1, match.matchType == 2 ? LapRanking() : Ranking()));
@@ -227,8 +228,10 @@ public class GameServer
                 break;
             case MessageType.CMD_GM_GAME_EXIT: {
                 RankUser leaver = r != null ? r.user : data.Rider(uid) ?? new RankUser { userId = uid };
-                if (r != null && r.racer) ToAll(MessageType.CMD_GM_GAME_EXIT, uid, mid, Reply(1, leaver));
-                else Send(c, MessageType.CMD_GM_GAME_EXIT, uid, mid, Reply(1, leaver));
+                // The park's exit posts its record and then quits by itself: only the others hear of it.
+                if (r != null && r.racer && match.matchType == 2) ToOthers(uid, MessageType.CMD_GM_GAME_EXIT, mid, Reply(1, leaver));
+                else if (r != null && r.racer) ToAll(MessageType.CMD_GM_GAME_EXIT, uid, mid, Reply(1, leaver));
+                else if (match.matchType != 2) Send(c, MessageType.CMD_GM_GAME_EXIT, uid, mid, Reply(1, leaver));
                 if (r == null) break;
                 riders.Remove(uid);
                 Left(r, mid);
