@@ -2,7 +2,7 @@
 // lobby port 8080. Frames are the game's NetPackage (19-byte header, then a JSON or binary body); replies are
 // ResponseData<T> JSON with status 1, or a refusal code that MatchScene.NetworkErrHandler names:
 // -1 a new racer entering a running race (the park takes riders any time), -2 the match has ended, -4 the match is full.
-// Riders not in the data file are refused with 0. Operator commands on standard input: `stop`, `close`.
+// Riders not in the data file are refused with 0. Operator commands on standard input: `stop`, `close`, `drop`.
 // --older-entry answers the lobby entry with a plain list of riders (GameManager); --older-data relays rider data
 // to the other riders, with speed and cadence first and the rider only in the header (GameManager, RaceManager).
 using System;
