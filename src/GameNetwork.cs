@@ -247,6 +247,12 @@ public class GameNetwork
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                // Reading stops here too (a handler threw): a link still up is reported lost (4) as well.
+                if (state.worker.IsConnected)
+                {
+                    state.worker.IsConnected = false;
+                    state.worker.onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.LOSTCONNECTED));
+                }
             }
         }
         /// <summary>
@@ -370,6 +376,8 @@ public class GameNetwork
             catch (SocketException e)
             {
                 UnityEngine.Debug.Log(e.StackTrace);
+                // Shutdown throws on a socket that is not connected (a connect that timed out): close it all the same.
+                socket.Close();
             }
             finally
             {
@@ -397,6 +405,8 @@ public class GameNetwork
             catch (SocketException e)
             {
                 UnityEngine.Debug.Log(e.StackTrace);
+                // Shutdown throws on a socket that is not connected (a connect that timed out): close it all the same.
+                socket.Close();
             }
             finally
             {
@@ -409,6 +419,10 @@ public class GameNetwork
         public void SendMessage(String str)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(str);
+            if (socket == null)
+            {
+                return;
+            }
             if (!socket.Connected)
             {
                 socket.Close();
@@ -451,6 +465,8 @@ public class GameNetwork
                 {
                     socket.Close();
                     UnityEngine.Debug.Log("Failed to SendMessage server.");
+                    IsConnected = false;
+                    onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.DISCONNECTED));
                 }
             }
             catch (Exception e)

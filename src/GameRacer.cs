@@ -137,10 +137,12 @@ public class GameRacer : MonoBehaviour
 
     //主线程干活
     void Update(){
-        // Drains all queued work each frame, in arrival order.
-        while(handlerQueue.Count != 0){
-            MyHandler handler = handlerQueue.Dequeue();
-            handler();
+        // Drains all queued work each frame, in arrival order, under the lock the network callbacks enqueue with.
+        lock(handlerQueue){
+            while(handlerQueue.Count != 0){
+                MyHandler handler = handlerQueue.Dequeue();
+                handler();
+            }
         }
     }
 
@@ -316,7 +318,7 @@ public class GameRacer : MonoBehaviour
                                 Player.raceTime = scene.RaceTime;
 
                                 //send call
-                                handlerQueue.Enqueue(updatePosition);
+                                lock(handlerQueue) handlerQueue.Enqueue(updatePosition);
                                 
                             }
                         }
@@ -395,7 +397,7 @@ public class GameRacer : MonoBehaviour
 
                             updatedGameData = true;
 
-                            handlerQueue.Enqueue(updatePosition);
+                            lock(handlerQueue) handlerQueue.Enqueue(updatePosition);
                         }
 
                     }
@@ -422,7 +424,7 @@ public class GameRacer : MonoBehaviour
             Player.distance = updateData.distance;
             Player.raceTime = scene.RaceTime;
 
-            handlerQueue.Enqueue(updatePosition);
+            lock(handlerQueue) handlerQueue.Enqueue(updatePosition);
         }
     }     
 }

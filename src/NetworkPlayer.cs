@@ -117,9 +117,11 @@ public class NetworkPlayer : MonoBehaviour
         }
         updatePosition();
 
-		while (handlerQueue.Count != 0) {
-			MyHandler func = handlerQueue.Dequeue ();
-			func ();
+		lock (handlerQueue) {
+			while (handlerQueue.Count != 0) {
+				MyHandler func = handlerQueue.Dequeue ();
+				func ();
+			}
 		}
     }
 
@@ -196,10 +198,12 @@ public class NetworkPlayer : MonoBehaviour
                             syncTimeCMD();
                             break;
                         case (int)MessageType.CMD_GM_GAME_DATA:
-                            int fixSize = 40;
+                            // Each record: userId, speed, cadence, steer, distance, position, forward, wayPointIndex, wayManagerIndex.
+                            int fixSize = 52;
                             int size = args.ServerPacket.ByteData.Length / fixSize;
                             int userid = 0;
                             int offset = 0;
+                            lock (handlerQueue) // updatePosition reads updateData under the same lock
                             for (int i = 0; i < size; i++)
                             {
                                 offset = i * fixSize;
@@ -233,7 +237,7 @@ public class NetworkPlayer : MonoBehaviour
 							}
 							break;
 						case (int)MessageType.CMD_GM_GAME_START:
-							handlerQueue.Enqueue(startMatch);
+							lock (handlerQueue) handlerQueue.Enqueue(startMatch);
 							Debug.Log("CMD_GM_GAME_START");
 							break;
 						case (int)MessageType.CMD_GM_GAME_STOP:
@@ -294,7 +298,7 @@ public class NetworkPlayer : MonoBehaviour
 									if (player.userId == this.player.user.userId)
 									{
 										spawnIndex = index;
-										handlerQueue.Enqueue(SpwanPosition);
+										lock (handlerQueue) handlerQueue.Enqueue(SpwanPosition);
 										break;
 									}
 
@@ -303,7 +307,7 @@ public class NetworkPlayer : MonoBehaviour
 
 								if (GameDataManager.getInstance().MatchInfo.gameStatus != 0)
 								{
-									handlerQueue.Enqueue(startMatch);
+									lock (handlerQueue) handlerQueue.Enqueue(startMatch);
 								}
 							}
 							break;
@@ -335,7 +339,7 @@ public class NetworkPlayer : MonoBehaviour
                                     if (player.userId == this.player.user.userId)
                                     {
                                         spawnIndex = readyIndex;
-                                        handlerQueue.Enqueue(SpwanPosition);
+                                        lock (handlerQueue) handlerQueue.Enqueue(SpwanPosition);
                                         break;
                                     }
 
@@ -386,8 +390,8 @@ public class NetworkPlayer : MonoBehaviour
 		syncTimePackage.UserId = player.user.userId;
 		SyncTime data = new SyncTime ();
 		data.t1 = DateTime.Now.Millisecond;
-		byte[] sendBytes = new byte[NetByteArray.INT_SIZE];
-		NetPackage.writeInt32 (DateTime.Now.Millisecond, sendBytes, 0);
+		byte[] sendBytes = new byte[8];
+		NetPackage.writeInt64 (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds (), sendBytes, 0);
 		syncTimePackage.ByteData = sendBytes;
 		syncTimePackage.populateNetPackage ();
 
@@ -404,7 +408,7 @@ public class NetworkPlayer : MonoBehaviour
 		entryGamePackage.UserId = player.user.userId;
 
 		Game3DDataReq data = new Game3DDataReq ();
-		data.MatchId = 1;
+		data.MatchId = GameDataManager.getInstance().MatchID;
 		data.Speed = 0f;
 		data.Cadence = 0f;
 		data.Steer = 0f;
@@ -480,7 +484,8 @@ public class NetworkPlayer : MonoBehaviour
 
         gameDataPackage.populateNetPackage();
         
-        gameDataPackage.netPackageBytes(dataPackage);
+        // A new array each time: the send thread sends a whole packet, never one half rewritten.
+        dataPackage = gameDataPackage.netPackageBytes();
     }
 
     void GameReadyAction()
@@ -493,7 +498,7 @@ public class NetworkPlayer : MonoBehaviour
 		gameReadyPackage.UserId = player.user.userId;
 
 		Game3DDataReq data = new Game3DDataReq ();
-		data.MatchId = 1;
+		data.MatchId = GameDataManager.getInstance().MatchID;
 		data.Speed = 0f;
 		data.Cadence = 0f;
 		data.Steer = 0f;
@@ -507,6 +512,7 @@ public class NetworkPlayer : MonoBehaviour
     bool updatedGameData = false;
     private void updatePosition()
     {
+        lock (handlerQueue)
         if(updatedGameData)
         {
             bikeScript.Mythrottle = convertSpeedToThrottle(updateData.speed * 1f);
@@ -522,7 +528,7 @@ public class NetworkPlayer : MonoBehaviour
 	{
         if (speed == 0) {
             return 0;
-        } else if (speed > 0 && speed < 2) {
+        } else if (speed > 0 && speed < 5) {
             return speed % 5 * 0.001f;
         } else if (speed >= 5 && speed < 9) {
             return 0.01f + speed % 5 * 0.001f;
@@ -532,7 +538,7 @@ public class NetworkPlayer : MonoBehaviour
             return 0.03f + speed % 5 * 0.001f;
         } else if (speed >= 19 && speed < 24) {
             return 0.04f + speed % 5 * 0.001f;
-        } else if (speed >= 24 && speed < 29) {
+        } else if (speed >= 24 && speed < 34) {
             return 0.05f + speed % 5 * 0.001f;
         } else if (speed >= 34 && speed < 39) {
             return 0.06f + speed % 5 * 0.001f;
@@ -564,8 +570,8 @@ public class NetworkPlayer : MonoBehaviour
             if (IsRaceStared)
             {
                 network.SendServerMessage(dataPackage);
-                Thread.Sleep(200);
             }
+            Thread.Sleep(200);
         }
     }
     Thread sendThread;

@@ -169,7 +169,7 @@ public class GameServer
                     t.t1 = (int)(t1 % 86400000);
                     t.t3 = t.t1 + (int)(now - t1);
                 } else {
-                    // The test scene sends only its clock's milliseconds within the second.
+                    // A 4-byte body holds only the client clock's milliseconds within the second.
                     t.t1 = b.Length >= 4 ? NetPackage.readInt32(b, 0) : 0;
                     t.t3 = t.t1 + (DateTime.Now.Millisecond - t.t1 + 1500) % 1000 - 500;
                 }

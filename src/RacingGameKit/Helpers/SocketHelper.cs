@@ -59,7 +59,8 @@ namespace RacingGameKit.Helpers
             }
             else
             {
-                //success
+                //success, or refused: the wait handle is signalled either way
+                success = ((Socket)result.AsyncState).Connected;
             }
             return success;
         }
@@ -128,12 +129,16 @@ namespace RacingGameKit.Helpers
                     if (head != 0)
                     {
                         ret = socket.Receive(msgDataHead, 6 - head, head, SocketFlags.None);
+                        // Likewise until the header's missing bytes are all in.
+                        for (int r; ret > 0 && ret < head && (r = socket.Receive(msgDataHead, 6 - head + ret, head - ret, SocketFlags.None)) > 0; ) ret += r;
 
                     }
        
 
                     // Read data length from head  
                     int msgLen = NetPackage.readInt32(msgDataHead, 1);
+                    // The body must fit in msgData (10240 bytes); a shorter length is no frame.
+                    if (msgLen < 6 || msgLen - 6 > msgData.Length) continue;
                     if (msgLen - 6 > 0)
                     {
                         // Likewise the body may arrive in several parts.
@@ -157,7 +162,7 @@ namespace RacingGameKit.Helpers
                 }
                 catch (Exception e)
                 {
-                    if (socket != this.socket) break; // an old link closed: the current one stays
+                    if (socket != this.socket || !this.sockRunning) break; // an old link closed, or Closed/ShutDown closed this one: no error
                     Debug.Log("Failed to clientSocket error." + e);
                     onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.ERROR));
                     Closed();
@@ -173,7 +178,7 @@ namespace RacingGameKit.Helpers
             sockRunning = false;
             try
             {
-                if (socket != null && socket.Connected)
+                if (socket != null)
                 {
 
                     socket.Close();
@@ -197,7 +202,7 @@ namespace RacingGameKit.Helpers
             sockRunning = false;
             try
             {
-                if (socket != null && socket.Connected)
+                if (socket != null)
                 {
 
                     socket.Close();
@@ -222,6 +227,10 @@ namespace RacingGameKit.Helpers
             byte[] byteStr = System.Text.Encoding.UTF8.GetBytes(str);
      
 
+            if (socket == null)
+            {
+                return;
+            }
             if (!socket.Connected)
             {
                 socket.Close();
@@ -247,6 +256,10 @@ namespace RacingGameKit.Helpers
 
         public void SendMessage(byte[] msg)
         {           
+            if (socket == null)
+            {
+                return;
+            }
             if (!socket.Connected)
             {
                 socket.Close();
@@ -273,7 +286,15 @@ namespace RacingGameKit.Helpers
         private void SendCallback(IAsyncResult asyncConnect)
         {
             Socket socket = asyncConnect.AsyncState as Socket;
-            socket.EndSend(asyncConnect);
+            try
+            {
+                socket.EndSend(asyncConnect);
+            }
+            catch (Exception e)
+            {
+                // The send timed out and closed the socket, or the link dropped.
+                Debug.Log(e.Message);
+            }
 
         }
 
