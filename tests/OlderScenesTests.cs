@@ -150,7 +150,7 @@ public class OlderScenesTests
         using var game = StandIn.Game("--data", data);
         using var p1 = StandIn.Platform("--ride", "-");
         using var p2 = StandIn.Platform("--host", "127.0.0.2", "--user", "2", "--ride", "-");
-        Ride(p1, 0, "5 70 120 150");
+        Ride(p1, 0, "30 70 120 150");
         using var rider2 = new SecondRider("Test");
         Assert.True(game.WaitFor("u2 CMD_3D_GAME_ENTRY u2 {\"status\":1", 15));
         Quietly(() => {
@@ -163,6 +163,7 @@ public class OlderScenesTests
             GameObject rider = GameObject.Find("NetworkPlayer");
             BikeControl bike = rider.GetComponent<BikeControl>();
             Assert.True(Scenes.RunUntil(() => game.Output.Contains("u1 CMD_3D_GAME_ENTRY u1 {\"status\":1")));
+            Assert.Contains("CMD_3D_GAME_ENTRY u1 {\"matchId\":7,", game.Output); // the platform's match
             Assert.Equal(3, Regex.Matches(game.Output.Substring(0, game.Output.IndexOf("CMD_3D_GAME_ENTRY u1")), "<- \\S+ CMD_3D_GAME_SYNC_TIME u1").Count);
             Assert.True(Scenes.RunUntil(() => Vector3.Distance(rider.transform.position, GameObject.Find("SpawnPoints").transform.GetChild(1).position) < 0.01f), "second in the list");
             Assert.True(bike.Stopped);
@@ -170,7 +171,8 @@ public class OlderScenesTests
             Scenes.RunUntil(() => false, 2);
             Assert.InRange(Count(game, "CMD_GM_GAME_DATA u1 68 bytes") - sent, 7, 13);
             Assert.True(Scenes.RunUntil(() => !bike.Stopped, 12), "the start unstops the bike");
-            Assert.True(Scenes.RunUntil(() => bike.deviceSpeed == 5f && bike.cad == 70f), "relayed data sets the bike's speed");
+            Assert.True(Scenes.RunUntil(() => bike.deviceSpeed == 30f && bike.cad == 70f), "relayed data sets the bike's speed");
+            Assert.Equal(0.05f, bike.mythrottle); // the band of 24 to 34 km/h
         });
     }
 }

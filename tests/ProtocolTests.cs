@@ -102,4 +102,59 @@ public class ProtocolTests
         Assert.Equal(new byte[] { 1, 2, 2 }, got.Select(f => f.type).ToArray());
         Assert.Equal(new[] { "{\"matchId\":0}", "{\"speed\":25.5}", "{\"speed\":25.5}" }, got.Select(f => f.data).ToArray());
     }
+
+    // The server closing the link (a 0-byte read) is reported as NOCONNECT, and a send after that does nothing.
+    [Fact]
+    public void GameNetworkReportsTheServersCloseAndSendsNoMore()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var states = new ConcurrentQueue<NetworkState>();
+        var network = new GameNetwork();
+        network.ReciviedEvent += (s, e) => { if (e.DataType == DataType.STATE) states.Enqueue(e.State); };
+        network.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        listener.AcceptTcpClient().Close();
+        listener.Stop();
+        Assert.Contains(NetworkState.NOCONNECT, WaitFor(states, 2));
+        Assert.False(network.IsConnected);
+        network.SendMessage("{}");
+    }
+
+    // A handler that throws stops the reader: the link is reported lost (the network dialog), not left up in silence.
+    [Fact]
+    public void GameNetworkReportsTheLinkLostWhenAHandlerThrows()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var connected = new ManualResetEventSlim();
+        var server = new Thread(() => Serve(listener, connected, Package(601, "{}").netPackageBytes()));
+        server.Start();
+        var states = new ConcurrentQueue<NetworkState>();
+        var network = new GameNetwork();
+        network.ReciviedEvent += (s, e) => {
+            if (e.DataType == DataType.DATA) throw new InvalidOperationException("handler");
+            if (e.State == NetworkState.CONNECTED) connected.Set(); else states.Enqueue(e.State);
+        };
+        network.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        var got = WaitFor(states, 1);
+        server.Join();
+        listener.Stop();
+        Assert.Equal(new[] { NetworkState.LOSTCONNECTED }, got);
+        Assert.False(network.IsConnected);
+    }
+
+    // With no platform app listening the connect is refused and returns false; a send once closed does nothing.
+    [Fact]
+    public void SocketHelperReportsARefusedConnectAndSendsNothingOnceClosed()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var helper = new SocketHelper();
+        Assert.False(helper.connect("127.0.0.1", port));
+        helper.Closed();
+        helper.SendMessage("{\"slope\":0}");
+        helper.SendMessage(ClientFrame(3, "{\"slope\":0}"));
+    }
 }
