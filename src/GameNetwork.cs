@@ -463,9 +463,9 @@ public class GameNetwork
                 var success = result.AsyncWaitHandle.WaitOne(5000, true);
                 if (!success)
                 {
+                    IsConnected = false;
                     socket.Close();
                     UnityEngine.Debug.Log("Failed to SendMessage server.");
-                    IsConnected = false;
                     onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.DISCONNECTED));
                 }
             }
