@@ -54,7 +54,7 @@ public class AIControl : MonoBehaviour
         if(speed == 0.0f){
                 return 0.0f;              
             }
-        if(speed > 0.0f && speed < 2.0f){      
+        if(speed > 0.0f && speed < 5.0f){      
                 return speed % 5 * 0.001f;                
             }
         if(speed >= 5.0f && speed < 9.0f){      
@@ -69,7 +69,7 @@ public class AIControl : MonoBehaviour
         if(speed >= 19.0f && speed < 24.0f){      
                 return 0.04f + speed % 5 * 0.001f;                
             }
-        if(speed >= 24.0f && speed < 29.0f){      
+        if(speed >= 24.0f && speed < 34.0f){      
                 return 0.05f + speed % 5 * 0.001f;                
             }        
         if(speed >= 34.0f && speed < 39.0f){      

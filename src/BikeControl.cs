@@ -1273,6 +1273,7 @@ public class BikeControl : MonoBehaviour
                             gameManager.IsRaceFinished = true;
                             Stopped = true;
                         }
+                        m_CurrentWaypointIndex = 0;
                     }
                     else
                     {
@@ -1282,9 +1283,9 @@ public class BikeControl : MonoBehaviour
                 }
                 else
                 {
+                    m_CurrentWaypointIndex = 0;
                     if (m.matchType != 3) //mile  check it somewhere deal
                     {
-                        m_CurrentWaypointIndex = 0;
                         processLoopResult();
                     }
                 }
@@ -1512,12 +1513,8 @@ public class BikeControl : MonoBehaviour
         Collider[] gObj = Physics.OverlapSphere(transform.position, DedectionRadius, 1 << LayerMask.NameToLayer("Player"));
         foreach (Collider temp in gObj)// 遍历碰撞到的 Racer
         {
-            foreach (Collider tempMy in m_MyColliders)//排除自己
+            if (!m_MyColliders.Contains(temp))//排除自己
             {
-                if (tempMy == temp)// if its same
-                {
-                    break;
-                }
                 // if its not same
                 m_DetectedObjects.Add(temp);
 
@@ -1562,6 +1559,7 @@ public class BikeControl : MonoBehaviour
             NextDedectionCycle = DedectionFrequency;
             DetectAIs();
             CalculateStress();
+            SteerFactor = CalculateSteer();
             if (SteerFactor != 0)
             {
                 AIWillAvoid = true;
@@ -1799,6 +1797,10 @@ public class BikeControl : MonoBehaviour
 
     void OnCollisionStay(Collision collisionInfo)
     {
+        if (m_DetectedObjects == null)
+        {
+            return;
+        }
         if (!m_AIReversing)
         {
             m_WatchingColliderCenterOffset = 0f;
@@ -2261,7 +2263,7 @@ public class BikeControl : MonoBehaviour
             _nextIndex = 0;
         }
         Vector3 _nextWaypointPosition = m_WPItems[_nextIndex].position;
-        slope = Mathf.Tan(( _nextWaypointPosition.y- _CurrentWaypointPosition.y)*Mathf.Deg2Rad);
+        slope = (_nextWaypointPosition.y - _CurrentWaypointPosition.y) / new Vector3(_nextWaypointPosition.x - _CurrentWaypointPosition.x, 0f, _nextWaypointPosition.z - _CurrentWaypointPosition.z).magnitude;
         
     }
     //==========check race is Finished===========

@@ -224,7 +224,7 @@ public class NetworkPlayerNav : MonoBehaviour {
 				checkRaceFinished ();
 				bikeScript.steer = Mathf.MoveTowards(bikeScript.steer, RGKSteerFirst + SteerFactor, 0.1f);
 
-				if (AISoftBraking){
+				if (AISoftBraking || AIHardBraking || AISuperBraking){
 					bikeScript.shouldBrake = true;
 				} else {
 					bikeScript.shouldBrake = false;
@@ -298,6 +298,7 @@ public class NetworkPlayerNav : MonoBehaviour {
 							gameManager.IsRaceFinished = true;
 							bikeScript.Stopped = true;
 						}
+						m_CurrentWaypointIndex = 0;
 					} else {
 						m_CurrentWaypointIndex = 0; 
 						gameManager.CurrentLoop = currentLoop;
@@ -516,10 +517,9 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 		Collider[] detected = Physics.OverlapSphere(transform.position, DedectionRadius, AIRacerDedectionLayer);
 		foreach (Collider detectedCol in detected)
 		{
-			foreach (Collider myCol in m_MyColliders)
+			// Don't detect Self!
+			if (!m_MyColliders.Contains(detectedCol))
 			{
-				// Don't detect Self!
-				if (myCol == detectedCol) break;
 				m_DetectedObjects.Add(detectedCol);
 				GameObject parent = null;
 				parent = this.GetParent (detectedCol.transform);
@@ -858,8 +858,8 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 	protected float ComputeNearestApproachPositions( NetworkPlayerNav other, float time , ref Vector3 ourPosition, ref Vector3 hisPosition, float ourSpeed, Vector3 ourForward) 
 	{
 		if( other.CachedTransform == null ) return 0; // Handle the pathological case.
-		Vector3 myTravel  = ourForward * ourSpeed * time;
-		Vector3    hisTravel = other.CachedTransform.forward * other.Speed * time;
+		Vector3 myTravel  = ourForward * ourSpeed / 3.6f * time;
+		Vector3    hisTravel = other.CachedTransform.forward * other.Speed / 3.6f * time;
 		ourPosition         = Position + myTravel;
 		hisPosition         = other.Position + hisTravel;
 		return             Vector3.Distance( ourPosition, hisPosition ); 
@@ -1241,12 +1241,12 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 			nextPoint = 0;
 		}
 		Vector3 nextPos = m_WPItems[nextPoint].position;
-		bikeScript.slope = Mathf.Tan((nextPos.y - currentPos.y) * Mathf.Deg2Rad);
+		bikeScript.slope = (nextPos.y - currentPos.y) / new Vector3(nextPos.x - currentPos.x, 0f, nextPos.z - currentPos.z).magnitude;
 		ClientPacket packet;
 		packet = new ClientPacket ();
 		packet.head = 189;
 		packet.type = 3;
-		string rd = "{\"slope\":" + bikeScript.slope + "}";
+		string rd = "{\"slope\":" + bikeScript.slope.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 		packet.data = rd;
 		packet.length = rd.Length + 7;
 

@@ -168,6 +168,7 @@ public class RaceManager : MonoBehaviour
 	void OnDestroy ()
 	{
 		DestroyObject(DistanceTransformContainer);
+		NetworkManager.getInstance ().ReceiviedEvent -= OnNetworkManagerEvent;
 		NetworkManager.getInstance ().Close ();
 	}
 	
@@ -436,11 +437,12 @@ public class RaceManager : MonoBehaviour
 	/// <returns>The speed to throttle.</returns>
 	float convertSpeedToThrottle (float speed)
 	{
+		speed = Mathf.CeilToInt (speed);
 		if (speed == 0) {
 			return 0;
 		} else if (speed == 1) {
 			return 0.08582407f;
-		} else if (speed == 3) {
+		} else if (speed <= 3) {
 			return 0.159291f;
 		} else if (speed == 4) {
 			return 0.27717f;
@@ -738,6 +740,9 @@ public class RaceManager : MonoBehaviour
 		GamePlayer gp = (GamePlayer)playerTable [userId];
 		if (gp != null) {
 			Destroy(gp.transform.gameObject);
+			if (gp.beacon != null) {
+				Destroy(gp.beacon.gameObject);
+			}
 			rankUserController.removeItem (userId);
 			gp.transform = null;
 		}

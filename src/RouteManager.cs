@@ -338,7 +338,7 @@ public class RouteManager : MonoBehaviour
                     RGKSteerFirst + SteerFactor,
                     .1f); //Max steer delta
 
-                if (AISoftBraking)
+                if (AISoftBraking || AIHardBraking || AISuperBraking)
                 {
                     bikeScript.shouldBrake = true;
                 }
@@ -408,6 +408,7 @@ public class RouteManager : MonoBehaviour
                             gameManager.IsRaceFinished = true;
                             bikeScript.Stopped = true;
                         }
+                        m_CurrentWaypointIndex = 0;
                     }
                     else
                     {
@@ -583,7 +584,7 @@ public class RouteManager : MonoBehaviour
                 }
 
                 if (Physics.Raycast(StartLeftSensorFront, RightSidesensorDirection, out hitSide, 3f, AIRacerDedectionLayer) ||
-                    Physics.Raycast(StartLeftSensorFront, RightSidesensorDirection, out hitSide, 3f, AIRacerDedectionLayer))
+                    Physics.Raycast(StartRightSensorFront, RightSidesensorDirection, out hitSide, 3f, AIRacerDedectionLayer))
                 {
                     if (ShowNavDebugLines)
                     {
@@ -669,9 +670,8 @@ public class RouteManager : MonoBehaviour
         Collider[] Overlaped = Physics.OverlapSphere(transform.position, DedectionRadius, AIRacerDedectionLayer);
         foreach (Collider Racers in Overlaped)
         {
-            foreach (Collider MyCollider in m_MyColliders)
+            if (!m_MyColliders.Contains(Racers))
             {
-                if (MyCollider == Racers) break;
                 m_DetectedObjects.Add(Racers);
                 
                 GameObject ParentHolder=null;
@@ -946,8 +946,8 @@ public class RouteManager : MonoBehaviour
     {
         if (other.CachedTransform == null) return 0;
 
-        Vector3 myTravelDistance = ourForward * ourSpeed * time;
-        Vector3 otherTravelDistance = other.CachedTransform.forward * other.Speed * time;
+        Vector3 myTravelDistance = ourForward * ourSpeed / 3.6f * time;
+        Vector3 otherTravelDistance = other.CachedTransform.forward * other.Speed / 3.6f * time;
 
         ourPosition = Position + myTravelDistance;
         hisPosition = other.Position + otherTravelDistance;
@@ -1429,12 +1429,12 @@ public class RouteManager : MonoBehaviour
         }
         Vector3 nextPosition = m_WPItems[nextIndex].position;
         float h = (float) (nextPosition.y - currentPosition.y);
-        bikeScript.slope = Mathf.Tan(h * Mathf.Deg2Rad);
+        bikeScript.slope = h / new Vector3(nextPosition.x - currentPosition.x, 0f, nextPosition.z - currentPosition.z).magnitude;
 
         ClientPacket clientPacket = new ClientPacket();
         clientPacket.head = 0xBD;
         clientPacket.type = 3;
-        string jsonStr = "{\"slope\":" + this.bikeScript.slope + "}";
+        string jsonStr = "{\"slope\":" + this.bikeScript.slope.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
         clientPacket.data = jsonStr;
         clientPacket.length = jsonStr.Length + 7;
         NetworkManager.getInstance().SendClientMessage(clientPacket.netPackageBytes());
@@ -1495,5 +1495,6 @@ public class RouteManager : MonoBehaviour
         {
             wayPointManagerScript = normalWayTrackManager;
         }
+        GetWaypoints();
     }
 }

@@ -99,6 +99,10 @@ public class ComponentTests : IDisposable
         Assert.Equal(speed, bike.deviceSpeed);
         Assert.Equal(60f, bike.cad);
         Assert.InRange(bike.mythrottle, 0.04f, 0.1f);
+        // A cruising speed drawn between 29 and 30 rides in the 24 band: 0.05 + 4.5 * 0.001.
+        typeof(AIControl).GetField("deviceSpeed", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bike.GetComponent<AIControl>(), 29.5f);
+        Player.Wait(0.1f);
+        Assert.InRange(bike.mythrottle, 0.0544f, 0.0546f);
     }
 
     [Fact]
