@@ -63,7 +63,7 @@ public class OlderScenesTests
         using var web = StandIn.Web();
         using var p1 = StandIn.Platform("--ride", "-");
         using var p2 = StandIn.Platform("--host", "127.0.0.2", "--user", "2", "--ride", "-");
-        Ride(p1, 9, "5 70 120 150");
+        Ride(p1, 9, "2 70 120 150");
         Ride(p2, 11, "4 60 110 120");
         Quietly(() => {
             Scenes.Open("Ready", "Race");
@@ -77,7 +77,8 @@ public class OlderScenesTests
                 Assert.True(Until(() => Bikes() == 2), "rider 2's bike from its lobby entry");
                 Assert.True(Until(() => TextOf("Canvas/GameInfoPanel/heart") == "120" && TextOf("Canvas/GameInfoPanel/PlayerCadence") == "70"));
                 BikeControl own = GameObject.Find("Main Camera").GetComponent<BikeCamera>().target.GetComponent<BikeControl>();
-                Assert.True(Until(() => own.activeControl && own.deviceSpeed == 5f && own.cad == 70f && own.mythrottle > 0f), "readings drive the camera's bike");
+                // The reading 2 converts to 7.2: the throttle of the next speed in the table, 8.
+                Assert.True(Until(() => own.activeControl && own.deviceSpeed == 2f && own.cad == 70f && own.mythrottle == 0.552345f), "readings drive the camera's bike");
                 Assert.Equal("Alice ", TextOf("Canvas/GameInfoPanel/TopRankContent/TopRankItem2(Clone)/Name"));
                 Assert.Equal("0.00", TextOf("Canvas/GameInfoPanel/CurrentDistance"));
                 Assert.Equal("0.00 %", TextOf("Canvas/GameInfoPanel/DistancePrecent"));

@@ -1,8 +1,11 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using EvdeDor.Entites;
 using UnityEngine;
 using Xunit;
@@ -47,6 +50,45 @@ public class RaceTests
         Assert.Contains("<- 8084/s1 CMD_GM_GAME_FINISHED u1", game.Output);
         Assert.True(web.WaitFor("record 1: rider 1, 0.0"), web.Output);
         Assert.DoesNotContain("record refused", web.Output);
+    }
+
+    // Match type 1 over one lap, the rider's culture writing a decimal comma: the bike is moved along its lane's
+    // waypoints (no physics here); each waypoint sends the road's slope ahead (rise over run) to the platform, and
+    // the last waypoint finishes the race with the route back on the first waypoint.
+    [Fact]
+    public void LapRaceSendsTheSlopeAheadAndFinishesOnTheLastLap()
+    {
+        string data = Temp(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")).Replace("\"matchLoop\": 2", "\"matchLoop\": 0"));
+        using var game = StandIn.Game("--data", data);
+        using var platform = StandIn.Platform("--data", data, "--ride", Ride(18));
+        CultureInfo culture = CultureInfo.CurrentCulture, comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        float slope;
+        try {
+            Assert.True(Entered());
+            Player.Execute("click Canvas/StartGameButton");
+            MatchScene scene = UnityEngine.Object.FindObjectOfType<MatchScene>();
+            RouteManager route = scene.currentBiker.GetComponent<RouteManager>();
+            Assert.True(Scenes.RunUntil(() => !route.GetComponent<BikeControl>().Stopped, 9));
+            CultureInfo.CurrentCulture = comma;
+            Transform lane = GameObject.Find("_WayPointManagerSlow").transform;
+            for (int i = 0; i < lane.childCount; i++) {
+                scene.currentBiker.position = lane.GetChild(i).position;
+                scene.currentBiker.rotation = lane.GetChild(i).rotation;
+                Scenes.RunUntil(() => false, 0.04f);
+            }
+            Assert.True(scene.IsRaceFinished);
+            Assert.Equal(0, route.m_CurrentWaypointIndex);
+            Vector3 rise = lane.GetChild(11).position - lane.GetChild(10).position;
+            slope = rise.y / new Vector3(rise.x, 0, rise.z).magnitude;
+        } finally {
+            CultureInfo.CurrentCulture = culture;
+            Player.Reset();
+        }
+        Assert.True(SpinWait.SpinUntil(() => Regex.Matches(platform.Output, "<- type 3").Count >= 40, 5000), platform.Output);
+        string[] sent = Regex.Matches(platform.Output, "<- type 3 (.*)").Select(m => m.Groups[1].Value.Trim()).ToArray();
+        Assert.All(sent, json => Assert.Matches("^\\{\"slope\":-?[0-9.]+(E-?[0-9]+)?\\}$", json));
+        Assert.Contains(sent, json => Math.Abs(float.Parse(json.Substring(9, json.Length - 10), CultureInfo.InvariantCulture) - slope) < 1e-5f);
     }
 
     static float Row(int userId) => ((RectTransform)GameObject.Find("Canvas/RankUserListPanel/Content")
