@@ -1278,13 +1278,16 @@ public class BikeControl : MonoBehaviour
                     else
                     {
                         m_CurrentWaypointIndex = 0;
-                        GameDataManager.getInstance().CurrentLoop = finishedLoop;
+                        if (activeControl)
+                        {
+                            GameDataManager.getInstance().CurrentLoop = finishedLoop;
+                        }
                     }
                 }
                 else
                 {
                     m_CurrentWaypointIndex = 0;
-                    if (m.matchType != 3) //mile  check it somewhere deal
+                    if (m.matchType != 3 && activeControl) //mile  check it somewhere deal
                     {
                         processLoopResult();
                     }

@@ -413,7 +413,10 @@ public class RouteManager : MonoBehaviour
                     else
                     {
                         m_CurrentWaypointIndex = 0;
-                        GameDataManager.getInstance().CurrentLoop = CurrentLoop;
+                        if (this.bikeScript.activeControl)
+                        {
+                            GameDataManager.getInstance().CurrentLoop = CurrentLoop;
+                        }
                     }
                 }
                 else if (matchInfo.matchType == 3)
@@ -424,7 +427,10 @@ public class RouteManager : MonoBehaviour
                 else
                 {
                     m_CurrentWaypointIndex = 0;
-                    processLoopResult();
+                    if (this.bikeScript.activeControl)
+                    {
+                        processLoopResult();
+                    }
                 }
             }
 

@@ -91,6 +91,32 @@ public class RaceTests
         Assert.Contains(sent, json => Math.Abs(float.Parse(json.Substring(9, json.Length - 10), CultureInfo.InvariantCulture) - slope) < 1e-5f);
     }
 
+    // A rival's bike going once round its lane is the rival's lap, not the own rider's: the lap count stays.
+    [Fact]
+    public void RivalsLapIsNotCountedAsTheOwnLap()
+    {
+        using var game = StandIn.Game();
+        using var platform = StandIn.Platform("--ride", Ride(18));
+        try {
+            Assert.True(Entered());
+            using var rival = new Rival(2);
+            rival.Enter();
+            Assert.True(Scenes.RunUntil(() => UnityEngine.Object.FindObjectsOfType<RankUserItem>().Length == 2, 3), game.Output);
+            Player.Execute("click Canvas/StartGameButton");
+            Transform bike = UnityEngine.Object.FindObjectsOfType<RouteManager>().Single(r => r.gamePlayer.user.userId == 2).transform;
+            Transform lane = GameObject.Find("_WayPointManagerSlow").transform;
+            Assert.True(Scenes.RunUntil(() => UnityEngine.Object.FindObjectOfType<MatchScene>().IsRaceStared, 9));
+            for (int i = 0; i < lane.childCount; i++) {
+                bike.position = lane.GetChild(i).position;
+                bike.rotation = lane.GetChild(i).rotation;
+                Scenes.RunUntil(() => false, 0.04f);
+            }
+            Assert.Equal(0, GameDataManager.getInstance().CurrentLoop);
+        } finally {
+            Player.Reset();
+        }
+    }
+
     static float Row(int userId) => ((RectTransform)GameObject.Find("Canvas/RankUserListPanel/Content")
         .GetComponentsInChildren<RankUserItem>().First(r => r.user.userId == userId).transform).anchoredPosition.y;
 
