@@ -738,6 +738,7 @@ public class MatchScene : MonoBehaviour {
     void OnDestroy(){
         GameObject.DestroyObject(DistanceTransformContainer);
         NetworkManager.getInstance().Close();
+        NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
         infoDialogObj.InfoDialogClickEvent -= OnInfoDialogClicked;
 
         RepeatRefreshMatchRank(false);
@@ -1209,6 +1210,7 @@ public class MatchScene : MonoBehaviour {
                                                       NetPackage.readFloat(args.ServerPacket.ByteData, offset + 4),
                                                       NetPackage.readFloat(args.ServerPacket.ByteData, offset + 8));
                             recievedGameData.forward = forward;
+                            recievedGameData.rotation = Quaternion.LookRotation(forward);
                             offset += 12;
                             recievedGameData.wayPointIndex = NetPackage.readInt32(args.ServerPacket.ByteData, offset);
                             offset += 4;
@@ -1874,7 +1876,9 @@ public class MatchScene : MonoBehaviour {
             {
                 GamePlayer player = (GamePlayer)addedPlayerList[i];
                 Debug.Log("add player:" + player.user.userId);
-                GameDataManager.getInstance().PlayerList.Add(player.user);
+                if (!GameDataManager.getInstance().PlayerList.Contains(player.user)) {
+                    GameDataManager.getInstance().PlayerList.Add(player.user);
+                }
                 addPlayer(player.user, player.steer, player.speed, player.cadence);
 
             }
@@ -2217,7 +2221,7 @@ public class MatchScene : MonoBehaviour {
         packet.populateNetPackage();
         NetworkManager.getInstance().SendServerMessage(packet.netPackageBytes());
 
-        if(GameDataManager.getInstance().MatchInfo.matchType == 2){
+        if(GameDataManager.getInstance().MatchInfo.matchType == 2 && roleType == 1){
             StartCoroutine(ReportGameResult(true));
 		}else if (roleType == 2) {
 
@@ -2280,6 +2284,7 @@ public class MatchScene : MonoBehaviour {
             newUser.p = bikerTransform.position;
             addPlayer(newUser, 0, 0, 0);
         }
+        spawnIndex = spawnList.Count;
 
         playerInited = true;
 

@@ -82,4 +82,24 @@ public class SoloAndParkTests
         Assert.True(web.WaitFor("type 4"), web.Output);
         Assert.Matches("record 1: rider 1, .* type 4", web.Output);
     }
+
+    // An observer of the park leaves by the data dialog's exit: the exit (606) goes out and the game quits.
+    [Fact]
+    public void ParkObserverExitQuits()
+    {
+        string data = TempFile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")).Replace("\"matchType\": 1", "\"matchType\": 2"));
+        using var game = StandIn.Game("--data", data);
+        using var platform = StandIn.Platform("--data", data, "--user", "2", "--ride", "-");
+        try {
+            Scenes.Open("Course1");
+            Assert.True(Scenes.Role("ObserverButton"));
+            Assert.True(Scenes.RunUntil(() => Scenes.Text("Canvas/GameInfoPanel/RankTitleText") == "本周单圈排名", 5));
+            Player.Execute("click Canvas/Dashboard/ExitButton");
+            Player.Execute("click Canvas/GameResultDialog(Clone)/ExitButton");
+            Assert.True(Scenes.RunUntil(() => Player.Quitting, 3));
+        } finally {
+            Player.Reset();
+        }
+        Assert.True(game.WaitFor("<- 8085/s1 CMD_GM_GAME_EXIT u2"));
+    }
 }
