@@ -994,7 +994,7 @@ public class MatchScene : MonoBehaviour {
 		ShowGameDataInfo (false);
 
         if (GameDataManager.getInstance().MatchID != 0 && IsCircular != true) {
-		    if(GameDataManager.getInstance().MatchInfo.matchType != 2){
+		    if(GameDataManager.getInstance().MatchInfo.matchType != 2 && roleType == 1){
 				StartCoroutine (ReportGameResult (false));
 			}
             NetPackage packet;
