@@ -2455,6 +2455,7 @@ public class MatchScene : MonoBehaviour {
 
         playerTable.Clear();
         RaceTime = 0;
+        GameDataManager.getInstance().CurrentLoop = 0;
         IsRaceStared = false;
         IsRaceFinished = false;
 

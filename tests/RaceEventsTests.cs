@@ -39,12 +39,25 @@ public class RaceEventsTests
         return Scenes.Role("RacerButton") && Scenes.RunUntil(() => Shown("Canvas/StartGameButton") != null, 5);
     }
 
-    static bool Finished(StandIn game)
+    static bool Finished(StandIn game, Action riding = null)
     {
         Player.Execute("click Canvas/StartGameButton");
         if (!Scenes.RunUntil(() => Scene().IsRaceStared, 8)) return false;
+        riding?.Invoke();
         game.Send("stop");
         return Scenes.RunUntil(() => Shown("Canvas/GameResultDialog(Clone)") != null, 3);
+    }
+
+    // The own bike, pedalling, moved once round its lane (no physics here): a lap of the race's laps.
+    static void RideALap()
+    {
+        Transform lane = GameObject.Find("_WayPointManagerSlow").transform;
+        Assert.True(Scenes.RunUntil(() => !Scene().currentBiker.GetComponent<BikeControl>().Stopped, 3));
+        for (int i = 0; i < lane.childCount; i++) {
+            Scene().currentBiker.position = lane.GetChild(i).position;
+            Scene().currentBiker.rotation = lane.GetChild(i).rotation;
+            Scenes.RunUntil(() => false, 0.04f);
+        }
     }
 
     [Fact]
@@ -58,7 +71,8 @@ public class RaceEventsTests
             rival.Enter();
             Assert.True(Scenes.RunUntil(() => Bikes().Length == 2 && Beacons() == 1, 3));
             BikeControl[] before = Bikes();
-            Assert.True(Finished(game), game.Output);
+            Assert.True(Finished(game, () => { platform.Send("18 80 140 200"); RideALap(); }), game.Output);
+            Assert.Equal(1, GameDataManager.getInstance().CurrentLoop);
             Assert.Equal("比赛结束", Scenes.Text("Canvas/GameResultDialog(Clone)/Title"));
             Assert.Null(Shown("Canvas/RankUserListPanel"));
             Scenes.RunUntil(() => false, 5); // the finished bike stands still: the dialog keeps the restart
@@ -66,6 +80,7 @@ public class RaceEventsTests
             Player.Execute("click Canvas/GameResultDialog(Clone)/RestartButton");
             Assert.True(Scenes.RunUntil(() => Shown("Canvas/StartGameButton") != null, 3), game.Output);
             Assert.True(game.WaitFor("<- 8084/s1 CMD_GM_GAME_RESTART u1"));
+            Assert.Equal(0, GameDataManager.getInstance().CurrentLoop); // the new race counts its laps from the first
             Assert.Equal(2, Count(game, "<- 8084/s1 CMD_3D_GAME_ENTRY u1"));
             Assert.Null(Shown("Canvas/GameResultDialog(Clone)"));
             Assert.Empty(Bikes().Intersect(before));
