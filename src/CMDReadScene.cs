@@ -84,11 +84,11 @@ public class CMDReadScene : MonoBehaviour {
                 file = arg[arg.Length - 1];
             }
             
-            // A malformed argument throws inside LoadSceneFromServer and is swallowed here, so
+            // A malformed argument throws inside LoadSceneFromServer and is logged here, so
             // nothing loads.
             LoadSceneFromServer (file + ".pc");
-        } catch (Exception) {
-
+        } catch (Exception e) {
+            Debug.Log(e.Message);
         }
     }
 
@@ -166,9 +166,9 @@ public class CMDReadScene : MonoBehaviour {
     }
 
     public void ExitGame(){
-        // On iOS the native _iosEntry is called instead of Application.Quit.
+        // On iOS the native _iosExit is called instead of Application.Quit.
         if(Application.platform == RuntimePlatform.IPhonePlayer){
-            _iosEntry();
+            _iosExit();
         }else{
             Application.Quit();
         }

@@ -974,7 +974,7 @@ public class GameManager : MonoBehaviour
 			return( 0.03f + (speed % 5) * 0.001f);
 		} else if (speed >= 19 && speed < 24) {
 			return( 0.04f + (speed % 5) * 0.001f);
-		} else if (speed >= 24 && speed < 29) {
+		} else if (speed >= 24 && speed < 34) {
 			return( 0.05f + (speed % 5) * 0.001f);
 		} else if (speed >= 34 && speed < 39) {
 			return( 0.06f + (speed % 5) * 0.001f);

@@ -24,7 +24,7 @@ public class InfoDialog : MonoBehaviour
     {
         this.titleText = title.GetComponent<Text>();
         this.contentText = content.GetComponent<Text>();
-        this.closeBtn = content.GetComponent<Button>();
+        this.closeBtn = btn.GetComponent<Button>();
 
     }
 

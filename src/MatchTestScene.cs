@@ -44,7 +44,7 @@ public class MatchTestScene : MonoBehaviour {
    public void createPlayers() {
       var count = 10;
       for (int i = 0; i < count; ++i) {
-         var playerObj = GameObject.Instantiate(bikerPrefab);
+         var playerObj = GameObject.Instantiate(bikerPrefab, m_SPItems[i].position, m_SPItems[i].rotation);
          Transform player = playerObj.GetComponent<Transform>();
          player.localScale = new Vector3(playerScale, playerScale, playerScale);
          BikeControl playerControl = player.GetComponent<BikeControl>();

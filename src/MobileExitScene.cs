@@ -32,9 +32,10 @@ public class MobileExitScene : MonoBehaviour
 				_iosEntry2();
 			}else
 			{
-				if (sArgs.Length > 1)
+				int argIndex;
+				if (sArgs.Length > 1 && int.TryParse(sArgs[sArgs.Length-1], out argIndex))
 				{
-					sceneIndex = int.Parse(sArgs[sArgs.Length-1]);
+					sceneIndex = argIndex;
 				}
 				SceneManager.LoadSceneAsync (sceneIndex);
 			}
@@ -46,7 +47,10 @@ public class MobileExitScene : MonoBehaviour
 
 	IEnumerator mobileExit() {
 		yield return new WaitForSeconds(0.5f);
-		_iosExit();
+		if (Application.platform == RuntimePlatform.IPhonePlayer)
+		{
+			_iosExit();
+		}
 	}
 
 	public void loadSingleScene (string index) {

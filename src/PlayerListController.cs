@@ -44,6 +44,7 @@ public class PlayerListController : MonoBehaviour
             PlayerItem itemComp = item.GetComponent<PlayerItem>();
             itemComp.popComps();
             itemComp.setUser(user);
+            item.name = user.userId + string.Empty;
         }
     }
 

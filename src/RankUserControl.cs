@@ -106,6 +106,7 @@ public class RankUserControl : MonoBehaviour
     /// </summary>
     public void addItem(RankUser user, bool isMe, MatchScene scene)
     {
+        if (user == null) return;
         RectTransform prefab = Instantiate(rankUserItemPrefab);
         prefab.SetParent(this.transform, false);
         prefab.anchorMax = Vector2.up;
@@ -175,6 +176,7 @@ public class RankUserControl : MonoBehaviour
     /// </summary>
     public void addItem(RankUser user, bool isMe, MatchTestScene scene)
     {
+        if (user == null) return;
         RectTransform prefab = Instantiate(rankUserItemPrefab);
 
         prefab.transform.localPosition = Vector3.zero;

@@ -42,13 +42,13 @@ public class RankUserProgress : MonoBehaviour {
     {
     }
     /// <summary>
-    /// Every physics step starts another 2-unit x MoveBy, ping-ponging, for each player.
+    /// Starts a 2-unit x MoveBy, ping-ponging, for each player that has no tween yet.
     /// </summary>
     void FixedUpdate()
     {
         foreach (var a in players)
         {
-           
+            if (a.transform.GetComponent<iTween>() != null) continue;
             var moveByHaah = iTween.Hash(
                 "x",
                 2,

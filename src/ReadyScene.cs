@@ -388,7 +388,7 @@ public class ReadyScene : MonoBehaviour {
 		if(!string.IsNullOrEmpty(p)) {
 			clientIP = p;
 		
-			initGame();
+			connectToClient();
 
 		}
 	}

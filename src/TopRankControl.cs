@@ -106,12 +106,14 @@ public class TopRankControl : MonoBehaviour {
         yield return www;
         if (www.isDone)
         {
-            if (www.texture != null)
+            Texture2D texture = www.texture;
+            if (texture != null)
             {
-                Sprite sprite = Sprite.Create(www.texture, new Rect(0, 0, www.texture.width, www.texture.height), new Vector2(0.5f, 0.5f));
+                Sprite sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
                 item.avatarImage.sprite = sprite;
             }
         }
+        www.Dispose();
     }
 
     public void removeAllObj()

@@ -132,6 +132,24 @@ public class ComponentTests : IDisposable
         Assert.Equal(("100 %", 1f, 1), (text.text, ring.GetComponent<Image>().fillAmount, completed));
     }
 
+    // A rank list row asked for without a rider (a null user) takes no place: the list sorts, lays out and removes on.
+    [Fact]
+    public void RankListTakesNoRowWithoutARider()
+    {
+        Scenes.Open("Game");
+        Player.Step();
+        RankUserControl list = Find("Canvas/RankUserListPanel/Content").GetComponent<RankUserControl>();
+        list.addItem(new EvdeDor.Entites.RankUser { userId = 1, nickname = "Alice", distance = 40 }, true, (MatchScene)null);
+        list.addItem(null, false, (MatchScene)null);
+        list.addItem(new EvdeDor.Entites.RankUser { userId = 2, nickname = "Bruno", distance = 1500 }, false, (MatchScene)null);
+        list.updateDistance();
+        Player.Step();
+        list.removeItem("1");
+        Player.Step();
+        Assert.Equal(2, Assert.Single(list.playerList).user.userId);
+        Assert.Equal("1.5km", Find("Canvas/RankUserListPanel/Content/RankUserItem(Clone)/Km").GetComponent<Text>().text);
+    }
+
     [Fact]
     public void ProgressBarMovesEachRidersMarkerBackAndForth()
     {

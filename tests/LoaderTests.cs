@@ -58,9 +58,9 @@ public class LoaderTests
         Assert.DoesNotContain("Course1.pc.unity3d", web.Output);
     }
 
-    // The native exit fails on the desktop (logged) and the scene goes on; loadSingleScene opens the index.
+    // The native exit is left to iOS: on the desktop the scene goes on; loadSingleScene opens the index.
     [Fact]
-    public void BootLogsTheFailedExitAndOpensTheIndex()
+    public void BootWaitsOnTheDesktopAndOpensTheIndex()
     {
         string output = Run(log => {
             Scenes.Open("Boot", "Course1", "Course2");
@@ -70,6 +70,6 @@ public class LoaderTests
             Assert.True(Scenes.RunUntil(() => GameObject.Find("GameManager") != null, 1));
             Assert.Equal(2, SceneManager.GetActiveScene().buildIndex);
         });
-        Assert.Contains("[exception] System.DllNotFoundException", output);
+        Assert.DoesNotContain("DllNotFoundException", output);
     }
 }

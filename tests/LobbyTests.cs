@@ -9,7 +9,7 @@ using Xunit;
 // The lobby (ReadyScene) as the start builds it, against the stand-in platform, game and web servers.
 public class LobbyTests
 {
-    const string Row = "Canvas/PlayerList/PlayerItem(Clone)";
+    const string Row = "Canvas/PlayerList/1"; // a row is named after its rider's id
 
     static int Rows() => GameObject.Find("Canvas/PlayerList").transform.childCount;
 
@@ -49,7 +49,29 @@ public class LobbyTests
             Assert.Equal("Evening Criterium", Scenes.Text("Canvas/MatchTitle"));
             Assert.Equal("map-7-320x180.png", GameObject.Find("Canvas/Map").GetComponent<UnityEngine.UI.Image>().sprite.name);
             Assert.Equal("Two laps; the owner starts the race.", Scenes.Text("Canvas/BulletIn"));
+            GameObject.Find("Canvas/PlayerList").GetComponent<PlayerListController>().removeObj(new User { userId = 1 });
+            Player.Step();
+            Assert.Equal(0, Rows());
         });
+    }
+
+    // The device's address comes by message (clientMessage) after the start, the first address having no platform:
+    // the lobby links and enters once, one row.
+    [Fact]
+    public void LateDeviceAddressEntersOnce()
+    {
+        string device = Host.Settings.DeviceHost;
+        Host.Settings.DeviceHost = "127.0.0.3";
+        try {
+            Run(game => {
+                Player.Step();
+                UnityEngine.Object.FindObjectOfType<ReadyScene>().clientMessage("127.0.0.1");
+                Assert.True(Scenes.RunUntil(() => Scenes.Text("Canvas/BulletIn") != "", 10));
+                Scenes.RunUntil(() => false, 1);
+                Assert.Equal(1, Rows());
+                Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(game.Output, "8080/s\\d+ connected from").Count);
+            });
+        } finally { Host.Settings.DeviceHost = device; }
     }
 
     // Another rider's entry (CMD_GM_GAME_ENTRY) adds a row, its drop (CMD_GM_GAME_OFFLINE) removes it, and the

@@ -123,6 +123,22 @@ public class OlderScenesTests
         });
     }
 
+    // A reading of 31 km/h takes the 24-34 band's throttle (0.05 and a part), not the top one.
+    [Fact]
+    public void GameManagerThrottlesThirtyOneKmHInItsBand()
+    {
+        using var game = StandIn.Game("--older-entry", "--older-data");
+        using var p1 = StandIn.Platform("--ride", "-");
+        Ride(p1, 10, "31 80 130 200");
+        Quietly(() => {
+            Scenes.Open("Game");
+            Assert.True(Until(() => Bikes() == 1), "own bike");
+            BikeControl own = GameObject.Find("Main Camera").GetComponent<BikeCamera>().target.GetComponent<BikeControl>();
+            Assert.True(Until(() => own.mythrottle > 0f, 20), "the race started and the readings reach the bike");
+            Assert.InRange(own.mythrottle, 0.05f, 0.06f);
+        });
+    }
+
     // Its loading pane waits for the links: with no device link the ring stays (it is shown once the server is being
     // connected, not from the scene's first frame).
     [Fact]
@@ -159,6 +175,8 @@ public class OlderScenesTests
             Player.Execute("click Canvas/CreatePlayersButton");
             Assert.Equal(10, Bikes());
             Assert.Same(Riders()[9].transform, GameObject.Find("Main Camera").GetComponent<BikeCamera>().target);
+            Transform spawns = GameObject.Find("SpawnPoints").transform;
+            for (int i = 0; i < 10; i++) Assert.Equal(spawns.GetChild(i).position, Riders()[i].transform.position);
 
             GameObject rider = GameObject.Find("NetworkPlayer");
             BikeControl bike = rider.GetComponent<BikeControl>();

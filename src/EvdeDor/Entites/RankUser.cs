@@ -30,6 +30,7 @@ namespace EvdeDor.Entites{
 				score=score,
 			status	=status,
 			raceTime=raceTime,
+				cadence=cadence,
 				rotation=rotation,
 				forward=forward,
                 currentWaypointIndex=currentWaypointIndex,
