@@ -123,7 +123,8 @@ public class OlderScenesTests
         });
     }
 
-    // A reading of 31 km/h takes the 24-34 band's throttle (0.05 and a part), not the top one.
+    // A reading of 31 km/h takes the 24-34 band's throttle (0.05 and a part), not the top one; the scene's end closes
+    // its links.
     [Fact]
     public void GameManagerThrottlesThirtyOneKmHInItsBand()
     {
@@ -137,22 +138,26 @@ public class OlderScenesTests
             Assert.True(Until(() => own.mythrottle > 0f, 20), "the race started and the readings reach the bike");
             Assert.InRange(own.mythrottle, 0.05f, 0.06f);
         });
+        Assert.True(game.WaitFor("u1 disconnected", 5), "links closed at the scene's end");
     }
 
     // Its loading pane waits for the links: with no device link the ring stays (it is shown once the server is being
-    // connected, not from the scene's first frame).
+    // connected, not from the scene's first frame), and the countdown waits for the bike.
     [Fact]
     public void GameManagerKeepsLoadingUntilConnected()
     {
         string device = Host.Settings.DeviceHost;
         Host.Settings.DeviceHost = "127.0.0.3";
+        var log = new StringWriter();
         try {
             Quietly(() => {
+                Console.SetOut(log);
                 Scenes.Open("Game");
                 Scenes.RunUntil(() => false, 4);
                 Assert.NotNull(GameObject.Find("Canvas/LoadingPane/ProgressRadialHollow"));
             });
         } finally { Host.Settings.DeviceHost = device; }
+        Assert.DoesNotContain("[exception]", log.ToString());
     }
 
     [Fact]
