@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 // The start builds each scene as its scene file held it; the scripts' Awake, Start and first frames run on it.
-// (The boot scene logs its native exit failing, and the race scene opens from the lobby: their own tests cover them.)
+// (The boot scene and the race scene, which opens from the lobby, have their own tests.)
 public class StartTests
 {
     [Theory]
