@@ -55,8 +55,8 @@ public class LobbyTests
         });
     }
 
-    // The device's address comes by message (clientMessage) after the start, the first address having no platform:
-    // the lobby links and enters once, one row.
+    // The device's address comes by message (clientMessage) after the start, once the link to the first address (no
+    // platform there) has failed: the lobby links and enters once, one row.
     [Fact]
     public void LateDeviceAddressEntersOnce()
     {
@@ -65,6 +65,8 @@ public class LobbyTests
         try {
             Run(game => {
                 Player.Step();
+                Assert.True(Scenes.RunUntil(() => NetworkManager.getInstance().ClientState == NetworkState.NOCONNECT, 5));
+                Scenes.RunUntil(() => false, 0.2f);
                 UnityEngine.Object.FindObjectOfType<ReadyScene>().clientMessage("127.0.0.1");
                 Assert.True(Scenes.RunUntil(() => Scenes.Text("Canvas/BulletIn") != "", 10));
                 Scenes.RunUntil(() => false, 1);
