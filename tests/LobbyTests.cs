@@ -71,7 +71,7 @@ public class LobbyTests
                 Assert.True(Scenes.RunUntil(() => Scenes.Text("Canvas/BulletIn") != "", 10));
                 Scenes.RunUntil(() => false, 1);
                 Assert.Equal(1, Rows());
-                Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(game.Output, "8080/s\\d+ connected from").Count);
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(game.Output, "8080/s\\d+ connected from"));
             });
         } finally { Host.Settings.DeviceHost = device; }
     }
