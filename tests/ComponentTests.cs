@@ -113,15 +113,11 @@ public class ComponentTests : IDisposable
         Scenes.Open("Test");
         Player.Step();
         GameDataManager.getInstance().MatchInfo = new EvdeDor.Entites.MatchInfo { matchType = 1, matchLoop = 0 };
-        Transform rider = Find("NetworkPlayer"), lane = Find("_WayPointManager");
+        Transform rider = Find("NetworkPlayer");
         NetworkPlayerNav nav = rider.GetComponent<NetworkPlayerNav>();
         BikeControl bike = rider.GetComponent<BikeControl>();
         bike.Stopped = false;
-        for (int i = 0; i < lane.childCount; i++) {
-            rider.position = lane.GetChild(i).position;
-            rider.rotation = lane.GetChild(i).rotation;
-            Player.Wait(0.04f);
-        }
+        Transform lane = Scenes.RideLane(rider, "_WayPointManager");
         Assert.Equal(0, nav.m_CurrentWaypointIndex);
         Vector3 rise = lane.GetChild(1).position - lane.GetChild(0).position;
         Assert.InRange(bike.slope / (rise.y / new Vector3(rise.x, 0, rise.z).magnitude), 0.9999f, 1.0001f);

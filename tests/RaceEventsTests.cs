@@ -51,13 +51,8 @@ public class RaceEventsTests
     // The own bike, pedalling, moved once round its lane (no physics here): a lap of the race's laps.
     static void RideALap()
     {
-        Transform lane = GameObject.Find("_WayPointManagerSlow").transform;
         Assert.True(Scenes.RunUntil(() => !Scene().currentBiker.GetComponent<BikeControl>().Stopped, 3));
-        for (int i = 0; i < lane.childCount; i++) {
-            Scene().currentBiker.position = lane.GetChild(i).position;
-            Scene().currentBiker.rotation = lane.GetChild(i).rotation;
-            Scenes.RunUntil(() => false, 0.04f);
-        }
+        Scenes.RideLane(Scene().currentBiker);
     }
 
     [Fact]

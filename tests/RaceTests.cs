@@ -71,12 +71,7 @@ public class RaceTests
             RouteManager route = scene.currentBiker.GetComponent<RouteManager>();
             Assert.True(Scenes.RunUntil(() => !route.GetComponent<BikeControl>().Stopped, 9));
             CultureInfo.CurrentCulture = comma;
-            Transform lane = GameObject.Find("_WayPointManagerSlow").transform;
-            for (int i = 0; i < lane.childCount; i++) {
-                scene.currentBiker.position = lane.GetChild(i).position;
-                scene.currentBiker.rotation = lane.GetChild(i).rotation;
-                Scenes.RunUntil(() => false, 0.04f);
-            }
+            Transform lane = Scenes.RideLane(scene.currentBiker);
             Assert.True(scene.IsRaceFinished);
             Assert.Equal(0, route.m_CurrentWaypointIndex);
             Vector3 rise = lane.GetChild(11).position - lane.GetChild(10).position;
@@ -104,13 +99,8 @@ public class RaceTests
             Assert.True(Scenes.RunUntil(() => UnityEngine.Object.FindObjectsOfType<RankUserItem>().Length == 2, 3), game.Output);
             Player.Execute("click Canvas/StartGameButton");
             Transform bike = UnityEngine.Object.FindObjectsOfType<RouteManager>().Single(r => r.gamePlayer.user.userId == 2).transform;
-            Transform lane = GameObject.Find("_WayPointManagerSlow").transform;
             Assert.True(Scenes.RunUntil(() => UnityEngine.Object.FindObjectOfType<MatchScene>().IsRaceStared, 9));
-            for (int i = 0; i < lane.childCount; i++) {
-                bike.position = lane.GetChild(i).position;
-                bike.rotation = lane.GetChild(i).rotation;
-                Scenes.RunUntil(() => false, 0.04f);
-            }
+            Scenes.RideLane(bike);
             Assert.Equal(0, GameDataManager.getInstance().CurrentLoop);
         } finally {
             Player.Reset();

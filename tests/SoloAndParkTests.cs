@@ -59,12 +59,7 @@ public class SoloAndParkTests
             Assert.True(Scenes.RunUntil(() => !bike.Stopped, 9));
             Player.Execute("click Canvas/Dashboard/ExitButton");
             Assert.True(game.WaitFor("<- 8085/s1 CMD_3D_GAME_RECORDS u1"));
-            Transform lane = GameObject.Find("_WayPointManagerSlow").transform;
-            for (int i = 0; i < lane.childCount; i++) {
-                scene.currentBiker.position = lane.GetChild(i).position;
-                scene.currentBiker.rotation = lane.GetChild(i).rotation;
-                Scenes.RunUntil(() => false, 0.04f);
-            }
+            Scenes.RideLane(scene.currentBiker);
             Assert.True(game.WaitFor("<- 8085/s1 CMD_3D_GAME_LOOP_FINISHED u1", 3));
             Assert.True(Scenes.RunUntil(() => Scenes.Text("Canvas/GameResultDialog(Clone)/Rank") == "本周排名：<color=red>No.1</color>", 3));
             Assert.Equal("历史成绩", Scenes.Text("Canvas/GameResultDialog(Clone)/ListTitle"));

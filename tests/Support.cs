@@ -78,6 +78,18 @@ public static class Scenes
         return true;
     }
 
+    // Moves a bike once along a lane's waypoints, a few frames at each (the engine stand-in has no physics).
+    public static Transform RideLane(Transform bike, string lane = "_WayPointManagerSlow")
+    {
+        Transform waypoints = GameObject.Find(lane).transform;
+        for (int i = 0; i < waypoints.childCount; i++) {
+            bike.position = waypoints.GetChild(i).position;
+            bike.rotation = waypoints.GetChild(i).rotation;
+            RunUntil(() => false, 0.04f);
+        }
+        return waypoints;
+    }
+
     public static string Text(string path) => GameObject.Find(path).GetComponent<UnityEngine.UI.Text>().text;
 }
 
