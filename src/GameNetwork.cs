@@ -159,8 +159,7 @@ public class GameNetwork
                     // Resynchronise on the 0xBD marker; bytes without it cannot start a packet.
                     for (int i = 0; i < state.receivedBytes; i++)
                     {
-                        byte ppp = state.receivedBuffer[i];
-                        if (ppp == 0xBD)
+                        if (state.receivedBuffer[i] == 0xBD)
                         {
                             pos = i;
                             break;
@@ -278,8 +277,7 @@ public class GameNetwork
                     int pos = -1;
                     for (int i = 0; i < returnBytes; i++)
                     {
-                        byte ppp = header[i];
-                        if (ppp == 0xBD)
+                        if (header[i] == 0xBD)
                         {
                             pos = i;
                             break;
@@ -293,11 +291,11 @@ public class GameNetwork
                     p++;
                     int meslen = NetPackage.readInt32(header, p);
                     p += sizeof(int);
-                    int seslen = NetPackage.readInt32(header, p);
+                    int sessionId = NetPackage.readInt32(header, p);
                     p += sizeof(int);
                     Int16 mestype = NetPackage.readInt16(header, p);
                     p += sizeof(Int16);
-                    int yutype = NetPackage.readInt32(header, p);
+                    int messageId = NetPackage.readInt32(header, p);
                     p += sizeof(int);
                     int userid = NetPackage.readInt32(header, p);
                     p += sizeof(int);
@@ -323,8 +321,8 @@ public class GameNetwork
                     reqData.Header = 0xBD;
                     reqData.PackageLength = meslen;
                     reqData.MessageType = mestype;
-                    reqData.MessageId = yutype;
-                    reqData.SessionId = seslen;
+                    reqData.MessageId = messageId;
+                    reqData.SessionId = sessionId;
                     reqData.UserId = userid;
                     if (meslen - 19 > 0)
                     {
