@@ -66,8 +66,7 @@ namespace EvdeDor.Entites{
 		public string Content{
 			get{ 
 				if (content == null && ByteData != null) {
-					string content1 = Encoding.UTF8.GetString(ByteData);
-					content = content1;
+					content = Encoding.UTF8.GetString(ByteData);
 				}
 				return content;
 			
@@ -153,43 +152,43 @@ namespace EvdeDor.Entites{
 			int index = 0;
 			index += 1;
 			//包长度
-			byte[] packageLenBytes = System.BitConverter.GetBytes (PackageLength);
+			byte[] fieldBytes = System.BitConverter.GetBytes (PackageLength);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				bytes [index + i] = packageLenBytes [i];
+				bytes [index + i] = fieldBytes [i];
 			}
 			index += 4;
 			//会话id
-			packageLenBytes = BitConverter.GetBytes (SessionId);
+			fieldBytes = BitConverter.GetBytes (SessionId);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				bytes [index + i] = packageLenBytes [i];
+				bytes [index + i] = fieldBytes [i];
 			}
 			index += 4;
 			//消息类型
-			packageLenBytes = BitConverter.GetBytes (MessageType);
+			fieldBytes = BitConverter.GetBytes (MessageType);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 2; i++) {
-				bytes [index + i] = packageLenBytes [i];
+				bytes [index + i] = fieldBytes [i];
 			}
 			index += 2; 
 			//消息Id
-			packageLenBytes = BitConverter.GetBytes (this.MessageId);
+			fieldBytes = BitConverter.GetBytes (this.MessageId);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				bytes [index + i] = packageLenBytes [i];
+				bytes [index + i] = fieldBytes [i];
 			}
 			index += 4; 
 			//UserId
-			packageLenBytes = BitConverter.GetBytes (UserId);
+			fieldBytes = BitConverter.GetBytes (UserId);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				bytes [index + i] = packageLenBytes [i];
+				bytes [index + i] = fieldBytes [i];
 			}
 			index += 4; 
 
@@ -209,43 +208,43 @@ namespace EvdeDor.Entites{
 			int index = 0;
 			index += 1;
 			//包长度
-			byte[] packageLenBytes = System.BitConverter.GetBytes (PackageLength);
+			byte[] fieldBytes = System.BitConverter.GetBytes (PackageLength);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				data [index + i] = packageLenBytes [i];
+				data [index + i] = fieldBytes [i];
 			}
 			index += 4;
 			//会话id
-			packageLenBytes = BitConverter.GetBytes (SessionId);
+			fieldBytes = BitConverter.GetBytes (SessionId);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				data [index + i] = packageLenBytes [i];
+				data [index + i] = fieldBytes [i];
 			}
 			index += 4;
 			//消息类型
-			packageLenBytes = BitConverter.GetBytes (MessageType);
+			fieldBytes = BitConverter.GetBytes (MessageType);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 2; i++) {
-				data [index + i] = packageLenBytes [i];
+				data [index + i] = fieldBytes [i];
 			}
 			index += 2; 
 			//消息Id
-			packageLenBytes = BitConverter.GetBytes (this.MessageId);
+			fieldBytes = BitConverter.GetBytes (this.MessageId);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				data [index + i] = packageLenBytes [i];
+				data [index + i] = fieldBytes [i];
 			}
 			index += 4; 
 			//UserId
-			packageLenBytes = BitConverter.GetBytes (UserId);
+			fieldBytes = BitConverter.GetBytes (UserId);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (packageLenBytes);
+				Array.Reverse (fieldBytes);
 			for (int i = 0; i < 4; i++) {
-				data [index + i] = packageLenBytes [i];
+				data [index + i] = fieldBytes [i];
 			}
 			index += 4; 
 
@@ -265,11 +264,11 @@ namespace EvdeDor.Entites{
 		/// <param name="data">Data.</param>
 		/// <param name="startIndex">Start index.</param>
 		public static long readInt64(byte[] data,int startIndex){
-			byte[] messageIdB=new byte[8];
-			Array.ConstrainedCopy (data, startIndex, messageIdB, 0, 8);
+			byte[] bytes=new byte[8];
+			Array.ConstrainedCopy (data, startIndex, bytes, 0, 8);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (messageIdB);
-			return System.BitConverter.ToInt64 (messageIdB,0);
+				Array.Reverse (bytes);
+			return System.BitConverter.ToInt64 (bytes,0);
 		}
 		/// <summary>
 		/// 字节数组解析到Int类型
@@ -277,11 +276,11 @@ namespace EvdeDor.Entites{
 		/// <param name="data">Data.</param>
 		/// <param name="startIndex">Start index.</param>
 		public static int readInt32(byte[] data,int startIndex){
-			byte[] messageIdB=new byte[4];
-			Array.ConstrainedCopy (data, startIndex, messageIdB, 0, 4);
+			byte[] bytes=new byte[4];
+			Array.ConstrainedCopy (data, startIndex, bytes, 0, 4);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (messageIdB);
-			return System.BitConverter.ToInt32 (messageIdB,0);
+				Array.Reverse (bytes);
+			return System.BitConverter.ToInt32 (bytes,0);
 		}
 		/// <summary>
 		/// 字节数组解析到Short类型
@@ -289,11 +288,11 @@ namespace EvdeDor.Entites{
 		/// <param name="data">Data.</param>
 		/// <param name="startIndex">Start index.</param>
 		public static short readInt16(byte[] data,int startIndex){
-			byte[] messageIdB=new byte[2];
-			Array.ConstrainedCopy (data, startIndex, messageIdB, 0, 2);
+			byte[] bytes=new byte[2];
+			Array.ConstrainedCopy (data, startIndex, bytes, 0, 2);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (messageIdB);
-			return System.BitConverter.ToInt16 (messageIdB,0);
+				Array.Reverse (bytes);
+			return System.BitConverter.ToInt16 (bytes,0);
 		}
 		/// <summary>
 		/// 写入int类型到byte[]中
@@ -345,11 +344,11 @@ namespace EvdeDor.Entites{
 		/// <param name="data">Data.</param>
 		/// <param name="startIndex">Start index.</param>
 		public static float readFloat(byte[] data,int startIndex){
-			byte[] messageIdB=new byte[4];
-			Array.ConstrainedCopy (data, startIndex, messageIdB, 0, 4);
+			byte[] bytes=new byte[4];
+			Array.ConstrainedCopy (data, startIndex, bytes, 0, 4);
 			if (BitConverter.IsLittleEndian)
-				Array.Reverse (messageIdB);
-			return System.BitConverter.ToSingle (messageIdB,0);
+				Array.Reverse (bytes);
+			return System.BitConverter.ToSingle (bytes,0);
 		}
 		/// <summary>
 		/// 写入long类型到byte[]中
