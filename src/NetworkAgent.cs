@@ -428,7 +428,7 @@ public class NetworkAgent
         {
             case DataType.STATE:
                 NetPackage statePacket = new NetPackage();
-                statePacket.MessageType = -1;
+                statePacket.MessageType = (short)MessageType.CMD_NETWORK_STATE;
                 statePacket.ByteData = new byte[4];
                 NetPackage.writeInt32((int)args.NetworkState, statePacket.ByteData, 0);
                 lock (packtQueue)
