@@ -96,7 +96,7 @@ public class NetworkPlayer : MonoBehaviour
     void OnDestroy()
     {
         network.ReceiviedEvent -= OnNetworkManagerEvent;
-        stopSendThread = false;
+        sendThreadRunning = false;
         network.Close();
     }
 
@@ -147,11 +147,11 @@ public class NetworkPlayer : MonoBehaviour
             case EvdeDor.Entites.DataType.DATA:
                 try
                 {
-                    EvdeDor.Entites.ClientPacket work = args.ClientPacket;
-					if (work.type == (int)ClientDataType.MSG_INIT)
+                    EvdeDor.Entites.ClientPacket packet = args.ClientPacket;
+					if (packet.type == (int)ClientDataType.MSG_INIT)
                     {
-						MessageData msgData = (EvdeDor.Entites.MessageData)JsonUtility.FromJson<EvdeDor.Entites.MessageData>(work.data);
-                        Debug.Log("userid: "+work.data);
+						MessageData msgData = JsonUtility.FromJson<EvdeDor.Entites.MessageData>(packet.data);
+                        Debug.Log("userid: "+packet.data);
                         playType = PlayType.Network;
 
                         if (!serverConnected)
@@ -162,11 +162,11 @@ public class NetworkPlayer : MonoBehaviour
                             serverConnected = true;
                         }
                     }
-					else if(work.type == (int)ClientDataType.MSG_SPD)
+					else if(packet.type == (int)ClientDataType.MSG_SPD)
 					{
 						if (bikeScript != null)
 						{
-                            EvdeDor.Entites.SPD tempData = (EvdeDor.Entites.SPD)JsonUtility.FromJson(work.data, typeof(EvdeDor.Entites.SPD));
+                            EvdeDor.Entites.SPD tempData = (EvdeDor.Entites.SPD)JsonUtility.FromJson(packet.data, typeof(EvdeDor.Entites.SPD));
                             speed = tempData.speed;
                             cadence = tempData.cadence;
                         }
@@ -562,10 +562,10 @@ public class NetworkPlayer : MonoBehaviour
         }
     }
 
-    bool stopSendThread = true;
+    bool sendThreadRunning = true;
     private void SendGameThread()
     {
-        while (stopSendThread)
+        while (sendThreadRunning)
         {
             if (IsRaceStared)
             {
