@@ -73,7 +73,7 @@ public class GameRacer : MonoBehaviour
     float escapedDistance;
 
     // 逃逸距离
-    bool stopSendThread = true;
+    bool sendThreadRunning = true;
 
     float oneSecond = 1;
 
@@ -97,7 +97,6 @@ public class GameRacer : MonoBehaviour
 
         bikeScript = GetComponent<BikeControl>();
         route = GetComponent<RouteManager>();
-        GameObject go = GameObject.Find("GameManager");
         gameManager = GameObject.Find("GameManager").transform.GetComponent<MatchScene> ();
 
         // Takes only this rider's data, matched by userId.
@@ -379,9 +378,9 @@ public class GameRacer : MonoBehaviour
                     ClientPacket gamePacket = args.ClientPacket;
                     // Type 1 is ignored. Type 2 carries JSON speed and cadence, while distance
                     // comes from the scene.
-                    if(gamePacket.type == 1)
+                    if(gamePacket.type == (int)ClientDataType.MSG_INIT)
                     {
-                    }else if(gamePacket.type == 2)
+                    }else if(gamePacket.type == (int)ClientDataType.MSG_SPD)
                     {
                         if(bikeScript!=null)
                         {
