@@ -282,7 +282,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 602;
+		np.MessageType = (int)MessageType.CMD_GM_GAME_FINISHED;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		byte[] data = new byte[8];
 		int length = 0;		
@@ -312,7 +312,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 603;
+		np.MessageType = (int)MessageType.CMD_GM_GAME_DATA;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		
 		byte[] data = new byte[60];
@@ -618,7 +618,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 609;
+		np.MessageType = (int)MessageType.CMD_GM_GAME_READY;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		Game3DDataReq gd = new Game3DDataReq ();
 		gd.MatchId = GameDataManager.getInstance ().MatchID;
@@ -639,7 +639,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 608;
+		np.MessageType = (int)MessageType.CMD_3D_GAME_RANK_LIST;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		
 		byte[] data = new byte[4];
