@@ -231,7 +231,7 @@ public class RaceManager : MonoBehaviour
 		}
 
 		rankUserController.updateDistance ();
-		Transform player = (Transform)Instantiate(biker1Prefab);
+		Transform player = Instantiate(biker1Prefab);
 		GamePlayer gp = new GamePlayer();
 		gp.user = user;
 		gp.transform = player;
@@ -698,7 +698,7 @@ public class RaceManager : MonoBehaviour
 	/// <param name="user">User.</param>
 	public void addUserPosition (GamePlayer user)
 	{
-		RectTransform item = (RectTransform)Instantiate (playerBeaconPrefab);
+		RectTransform item = Instantiate (playerBeaconPrefab);
 		item.SetParent (playersBeaconPanel);
 		item.localPosition = Vector3.zero;
 		user.beacon = item;
