@@ -523,10 +523,10 @@ public class RaceManager : MonoBehaviour
 						Debug.Log("CMD_GM_GAME_ENTRY"+ args.ServerPacket.Content);
 						ResponseData<RankUser>  rp =JsonUtility.FromJson<ResponseData<RankUser>>(args.ServerPacket.Content); 
 						if(rp.data.userId != GameDataManager.getInstance().CurrentPlayer.userId){
-							RankUser ru1 = rp.data.Clone() as RankUser;
-							GameDataManager.getInstance().PlayerList.Add(ru1);
+							RankUser ru = rp.data.Clone() as RankUser;
+							GameDataManager.getInstance().PlayerList.Add(ru);
 							GamePlayer gp = new GamePlayer();
-							gp.user = ru1;
+							gp.user = ru;
 							gp.speed=0;
 							gp.steer=0;
 							gp.cadence=0;
@@ -561,14 +561,14 @@ public class RaceManager : MonoBehaviour
 								}
 							}
 
-							GamePlayer gp2 = new GamePlayer();
-							gp2.user = logonUser;
-							gp2.speed=0;
-							gp2.steer=0;
-							gp2.cadence=0;
-							gp2.position=logonUser.p;
-							gp2.rotation=logonUser.rotation;
-							addedPlayerList.Add(gp2);
+							GamePlayer logonPlayer = new GamePlayer();
+							logonPlayer.user = logonUser;
+							logonPlayer.speed=0;
+							logonPlayer.steer=0;
+							logonPlayer.cadence=0;
+							logonPlayer.position=logonUser.p;
+							logonPlayer.rotation=logonUser.rotation;
+							addedPlayerList.Add(logonPlayer);
 							playerInited = true;
 						}
 						break;      
@@ -712,10 +712,10 @@ public class RaceManager : MonoBehaviour
 		foreach (Game3DData gd in updatePlayerList) {
 			GamePlayer gp = (GamePlayer)playerTable [string.Empty + gd.userId];
 			if (gp != null && gp.user.userId != GameDataManager.getInstance ().CurrentPlayer.userId) {
-				BikeControl bikeControl2 = gp.transform.GetComponent<BikeControl> ();
-				bikeControl2.mythrottle = convertSpeedToThrottle (gd.speed);
-				bikeControl2.deviceSpeed = gd.speed;
-				bikeControl2.cad=gd.cadence;
+				BikeControl bikeControl = gp.transform.GetComponent<BikeControl> ();
+				bikeControl.mythrottle = convertSpeedToThrottle (gd.speed);
+				bikeControl.deviceSpeed = gd.speed;
+				bikeControl.cad=gd.cadence;
 				gp.speed = gd.speed;
 				gp.cadence = gd.cadence;
 				RouteManager rm = gp.transform.GetComponent<RouteManager> ();
