@@ -685,9 +685,9 @@ public class RaceManager : MonoBehaviour
 	void updateNow(){
 		ctime -= Time.deltaTime;
 		if (ctime <= 0) {
-			int s = (int)(RaceTime / 60);
-			int m = (int)RaceTime % 60;
-			currentTimeTextCmp.text = string.Format("{0:00}:{1:00}",s,m);
+			int minutes = (int)(RaceTime / 60);
+			int seconds = (int)RaceTime % 60;
+			currentTimeTextCmp.text = string.Format("{0:00}:{1:00}",minutes,seconds);
 			ctime = 1f;
 		}
 	}
