@@ -4,12 +4,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine.UI;
 using EvdeDor.Entites;
-using 
-RacingGameKit
-;
-using 
-RacingGameKit.Helpers
-;
+using RacingGameKit;
+using RacingGameKit.Helpers;
 
 public class RaceManager : MonoBehaviour
 {
