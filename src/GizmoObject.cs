@@ -1,5 +1,4 @@
 using UnityEngine;
-using System.Runtime.CompilerServices;
 public class GizmoObject : MonoBehaviour
 {
     public Color GColor = Color.white;
