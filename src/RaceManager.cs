@@ -483,13 +483,13 @@ public class RaceManager : MonoBehaviour
 						break;
 					case MessageType.CMD_GM_GAME_EXIT:
 					case MessageType.CMD_GM_GAME_OFFLINE:
-						ResponseData<Game3DData> rdd = null;
-						rdd =JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
+						ResponseData<Game3DData> leaveResponse = null;
+						leaveResponse =JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
 						
 						RankUser removedUser = null; 
-						removePlayers.Add(rdd.data.userId +"");
+						removePlayers.Add(leaveResponse.data.userId +"");
 						foreach(RankUser ud in GameDataManager.getInstance().PlayerList){
-							if(ud.userId == rdd.data.userId){
+							if(ud.userId == leaveResponse.data.userId){
 								removedUser = ud;
 								break;
 							}
@@ -532,13 +532,13 @@ public class RaceManager : MonoBehaviour
 						}
 						break;      
 					case MessageType.CMD_3D_GAME_READY:
-						ResponseData<List<RankUser>> prp =JsonUtility.FromJson<ResponseData<List<RankUser>>>(args.ServerPacket.Content); 
-						if(prp != null){
-							if(prp.status != 1){
+						ResponseData<List<RankUser>> readyResponse =JsonUtility.FromJson<ResponseData<List<RankUser>>>(args.ServerPacket.Content); 
+						if(readyResponse != null){
+							if(readyResponse.status != 1){
 								return;
 							}
 							RankUser logonUser = GameDataManager.getInstance ().CurrentPlayer;
-							foreach (RankUser u in prp.data) {
+							foreach (RankUser u in readyResponse.data) {
 								if(u.userId != logonUser.userId){
 									RankUser ru = u.Clone() as RankUser;
 									GameDataManager.getInstance ().PlayerList.Add(ru);
@@ -569,10 +569,10 @@ public class RaceManager : MonoBehaviour
 						}
 						break;      
 					case MessageType.CMD_GM_GAME_REFRESH_PLAYERS:
-						ResponseData<RefreshData> tmprp =JsonUtility.FromJson<ResponseData<RefreshData>>(args.ServerPacket.Content); 
-						if(tmprp != null){
+						ResponseData<RefreshData> refreshResponse =JsonUtility.FromJson<ResponseData<RefreshData>>(args.ServerPacket.Content); 
+						if(refreshResponse != null){
 							RankUser logonUser = GameDataManager.getInstance ().CurrentPlayer;
-							foreach (RankUser u in tmprp.data.appened) {
+							foreach (RankUser u in refreshResponse.data.appened) {
 								if(u.userId != logonUser.userId){
 									RankUser ru = u.Clone() as RankUser;
 									GameDataManager.getInstance ().PlayerList.Add(ru);
@@ -586,7 +586,7 @@ public class RaceManager : MonoBehaviour
 									addedPlayerList.Add(gp);
 								}
 							}
-							foreach (RankUser u in tmprp.data.removed) {
+							foreach (RankUser u in refreshResponse.data.removed) {
 								if(u.userId != logonUser.userId){
 									RankUser ru = u.Clone() as RankUser;
 									removePlayers.Add(ru.userId + "");
