@@ -4,12 +4,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine.UI;
 using EvdeDor.Entites;
-using 
-RacingGameKit
-;
-using 
-RacingGameKit.Helpers
-;
+using RacingGameKit;
+using RacingGameKit.Helpers;
 
 public class RaceManager : MonoBehaviour
 {
@@ -231,7 +227,7 @@ public class RaceManager : MonoBehaviour
 		}
 
 		rankUserController.updateDistance ();
-		Transform player = (Transform)Instantiate(biker1Prefab);
+		Transform player = Instantiate(biker1Prefab);
 		GamePlayer gp = new GamePlayer();
 		gp.user = user;
 		gp.transform = player;
@@ -282,7 +278,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 602;
+		np.MessageType = (int)MessageType.CMD_GM_GAME_FINISHED;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		byte[] data = new byte[8];
 		int length = 0;		
@@ -312,7 +308,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 603;
+		np.MessageType = (int)MessageType.CMD_GM_GAME_DATA;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		
 		byte[] data = new byte[60];
@@ -487,13 +483,13 @@ public class RaceManager : MonoBehaviour
 						break;
 					case MessageType.CMD_GM_GAME_EXIT:
 					case MessageType.CMD_GM_GAME_OFFLINE:
-						ResponseData<Game3DData> rdd = null;
-						rdd =JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
+						ResponseData<Game3DData> leaveResponse = null;
+						leaveResponse =JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
 						
 						RankUser removedUser = null; 
-						removePlayers.Add(rdd.data.userId +"");
+						removePlayers.Add(leaveResponse.data.userId +"");
 						foreach(RankUser ud in GameDataManager.getInstance().PlayerList){
-							if(ud.userId == rdd.data.userId){
+							if(ud.userId == leaveResponse.data.userId){
 								removedUser = ud;
 								break;
 							}
@@ -523,10 +519,10 @@ public class RaceManager : MonoBehaviour
 						Debug.Log("CMD_GM_GAME_ENTRY"+ args.ServerPacket.Content);
 						ResponseData<RankUser>  rp =JsonUtility.FromJson<ResponseData<RankUser>>(args.ServerPacket.Content); 
 						if(rp.data.userId != GameDataManager.getInstance().CurrentPlayer.userId){
-							RankUser ru1 = rp.data.Clone() as RankUser;
-							GameDataManager.getInstance().PlayerList.Add(ru1);
+							RankUser ru = rp.data.Clone() as RankUser;
+							GameDataManager.getInstance().PlayerList.Add(ru);
 							GamePlayer gp = new GamePlayer();
-							gp.user = ru1;
+							gp.user = ru;
 							gp.speed=0;
 							gp.steer=0;
 							gp.cadence=0;
@@ -536,13 +532,13 @@ public class RaceManager : MonoBehaviour
 						}
 						break;      
 					case MessageType.CMD_3D_GAME_READY:
-						ResponseData<List<RankUser>> prp =JsonUtility.FromJson<ResponseData<List<RankUser>>>(args.ServerPacket.Content); 
-						if(prp != null){
-							if(prp.status != 1){
+						ResponseData<List<RankUser>> readyResponse =JsonUtility.FromJson<ResponseData<List<RankUser>>>(args.ServerPacket.Content); 
+						if(readyResponse != null){
+							if(readyResponse.status != 1){
 								return;
 							}
 							RankUser logonUser = GameDataManager.getInstance ().CurrentPlayer;
-							foreach (RankUser u in prp.data) {
+							foreach (RankUser u in readyResponse.data) {
 								if(u.userId != logonUser.userId){
 									RankUser ru = u.Clone() as RankUser;
 									GameDataManager.getInstance ().PlayerList.Add(ru);
@@ -561,22 +557,22 @@ public class RaceManager : MonoBehaviour
 								}
 							}
 
-							GamePlayer gp2 = new GamePlayer();
-							gp2.user = logonUser;
-							gp2.speed=0;
-							gp2.steer=0;
-							gp2.cadence=0;
-							gp2.position=logonUser.p;
-							gp2.rotation=logonUser.rotation;
-							addedPlayerList.Add(gp2);
+							GamePlayer logonPlayer = new GamePlayer();
+							logonPlayer.user = logonUser;
+							logonPlayer.speed=0;
+							logonPlayer.steer=0;
+							logonPlayer.cadence=0;
+							logonPlayer.position=logonUser.p;
+							logonPlayer.rotation=logonUser.rotation;
+							addedPlayerList.Add(logonPlayer);
 							playerInited = true;
 						}
 						break;      
 					case MessageType.CMD_GM_GAME_REFRESH_PLAYERS:
-						ResponseData<RefreshData> tmprp =JsonUtility.FromJson<ResponseData<RefreshData>>(args.ServerPacket.Content); 
-						if(tmprp != null){
+						ResponseData<RefreshData> refreshResponse =JsonUtility.FromJson<ResponseData<RefreshData>>(args.ServerPacket.Content); 
+						if(refreshResponse != null){
 							RankUser logonUser = GameDataManager.getInstance ().CurrentPlayer;
-							foreach (RankUser u in tmprp.data.appened) {
+							foreach (RankUser u in refreshResponse.data.appened) {
 								if(u.userId != logonUser.userId){
 									RankUser ru = u.Clone() as RankUser;
 									GameDataManager.getInstance ().PlayerList.Add(ru);
@@ -590,7 +586,7 @@ public class RaceManager : MonoBehaviour
 									addedPlayerList.Add(gp);
 								}
 							}
-							foreach (RankUser u in tmprp.data.removed) {
+							foreach (RankUser u in refreshResponse.data.removed) {
 								if(u.userId != logonUser.userId){
 									RankUser ru = u.Clone() as RankUser;
 									removePlayers.Add(ru.userId + "");
@@ -618,7 +614,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 609;
+		np.MessageType = (int)MessageType.CMD_GM_GAME_READY;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		Game3DDataReq gd = new Game3DDataReq ();
 		gd.MatchId = GameDataManager.getInstance ().MatchID;
@@ -639,7 +635,7 @@ public class RaceManager : MonoBehaviour
 		np.Header = 0xBD;
 		np.SessionId = GameDataManager.getInstance ().SessionID;
 		np.MessageId = DateTime.Now.Millisecond;
-		np.MessageType = 608;
+		np.MessageType = (int)MessageType.CMD_3D_GAME_RANK_LIST;
 		np.UserId = GameDataManager.getInstance ().CurrentPlayer.userId;
 		
 		byte[] data = new byte[4];
@@ -685,9 +681,9 @@ public class RaceManager : MonoBehaviour
 	void updateNow(){
 		ctime -= Time.deltaTime;
 		if (ctime <= 0) {
-			int s = (int)(RaceTime / 60);
-			int m = (int)RaceTime % 60;
-			currentTimeTextCmp.text = string.Format("{0:00}:{1:00}",s,m);
+			int minutes = (int)(RaceTime / 60);
+			int seconds = (int)RaceTime % 60;
+			currentTimeTextCmp.text = string.Format("{0:00}:{1:00}",minutes,seconds);
 			ctime = 1f;
 		}
 	}
@@ -698,7 +694,7 @@ public class RaceManager : MonoBehaviour
 	/// <param name="user">User.</param>
 	public void addUserPosition (GamePlayer user)
 	{
-		RectTransform item = (RectTransform)Instantiate (playerBeaconPrefab);
+		RectTransform item = Instantiate (playerBeaconPrefab);
 		item.SetParent (playersBeaconPanel);
 		item.localPosition = Vector3.zero;
 		user.beacon = item;
@@ -712,10 +708,10 @@ public class RaceManager : MonoBehaviour
 		foreach (Game3DData gd in updatePlayerList) {
 			GamePlayer gp = (GamePlayer)playerTable [string.Empty + gd.userId];
 			if (gp != null && gp.user.userId != GameDataManager.getInstance ().CurrentPlayer.userId) {
-				BikeControl bikeControl2 = gp.transform.GetComponent<BikeControl> ();
-				bikeControl2.mythrottle = convertSpeedToThrottle (gd.speed);
-				bikeControl2.deviceSpeed = gd.speed;
-				bikeControl2.cad=gd.cadence;
+				BikeControl bikeControl = gp.transform.GetComponent<BikeControl> ();
+				bikeControl.mythrottle = convertSpeedToThrottle (gd.speed);
+				bikeControl.deviceSpeed = gd.speed;
+				bikeControl.cad=gd.cadence;
 				gp.speed = gd.speed;
 				gp.cadence = gd.cadence;
 				RouteManager rm = gp.transform.GetComponent<RouteManager> ();
