@@ -1102,11 +1102,11 @@ public class BikeControl : MonoBehaviour
         // 获取必须的变量
 
         m_MyRootTransform = transform;
-        GameObject obj = GameObject.Find("GameManager");
+        GameObject gameManagerObject = GameObject.Find("GameManager");
         _wayPointManager = GameObject.Find("_WayPointManager").transform;
 
-        gameManagerTransform = obj.transform;
-        gameManager = obj.transform.GetComponent<MatchScene>();
+        gameManagerTransform = gameManagerObject.transform;
+        gameManager = gameManagerObject.transform.GetComponent<MatchScene>();
         wayPointManagerScript = _wayPointManager.GetComponent<WayPointManager>();
         GetWaypoints(); // 获取路点
         AICurrentRoadPosition = eAIRoadPosition.UnKnown;
@@ -1127,10 +1127,10 @@ public class BikeControl : MonoBehaviour
             Debug.Log("Reverse Point Missing!");
         }
         m_MyColliders = new List<Collider>();
-        Collider[] col = this.GetComponentsInChildren<Collider>();//获取自己的子集
-        for (int i = 0; i < col.Length; i++)
+        Collider[] colliders = this.GetComponentsInChildren<Collider>();//获取自己的子集
+        for (int i = 0; i < colliders.Length; i++)
         {
-            m_MyColliders.Add(col[i]);
+            m_MyColliders.Add(colliders[i]);
         }
         totalDistance = calRaceDistance();
     }
@@ -1148,7 +1148,7 @@ public class BikeControl : MonoBehaviour
         //========
         if (!AIBrakingForForwardCollision)
         {
-            ForwardSensorDistance = ForwardSensorDistanceHighSpeed * ForwardSensorSpeedCurve.Evaluate((float)(this.Speed / 150));
+            ForwardSensorDistance = ForwardSensorDistanceHighSpeed * ForwardSensorSpeedCurve.Evaluate(this.Speed / 150);
             if (ForwardSensorDistance < ForwardSensorDistanceOriginal)
             {
                 ForwardSensorDistance = ForwardSensorDistanceOriginal;
@@ -1317,12 +1317,12 @@ public class BikeControl : MonoBehaviour
         }
         else
         {
-            float tneValue = RelativeWaypointPositionNew.x / RelativeWaypointPositionNew.magnitude;
-            if ((tneValue < 0 && RGKSteerFirst > 0) || (RGKSteerFirst < 0 && tneValue > 0))
+            float steerTarget = RelativeWaypointPositionNew.x / RelativeWaypointPositionNew.magnitude;
+            if ((steerTarget < 0 && RGKSteerFirst > 0) || (RGKSteerFirst < 0 && steerTarget > 0))
             {
                 RGKSteerFirst = 0;
             }
-            RGKSteerFirst = Mathf.Lerp(RGKSteerFirst, tneValue, Time.deltaTime * UnityEngine.Random.Range(SteerSmoothingLow / 10, SteerSmoothingHigh / 10));
+            RGKSteerFirst = Mathf.Lerp(RGKSteerFirst, steerTarget, Time.deltaTime * UnityEngine.Random.Range(SteerSmoothingLow / 10, SteerSmoothingHigh / 10));
         }
     }
 
@@ -1399,8 +1399,8 @@ public class BikeControl : MonoBehaviour
                         Debug.DrawRay(LeftNavPoint2, fwd, Color.black);
                     }
 
-                    GameObject obj = GetParent(LeftHit.transform);
-                    if (obj.GetComponent(typeof(RouteManager)) != null)
+                    GameObject parent = GetParent(LeftHit.transform);
+                    if (parent.GetComponent(typeof(RouteManager)) != null)
                     {
                         hasspace = false;
                     }
@@ -1432,8 +1432,8 @@ public class BikeControl : MonoBehaviour
                         Debug.DrawRay(RightNavPoint2, fwd, Color.black);
                     }
 
-                    GameObject obj = GetParent(RightHit.transform);
-                    if (obj.GetComponent(typeof(RouteManager)) != null)
+                    GameObject parent = GetParent(RightHit.transform);
+                    if (parent.GetComponent(typeof(RouteManager)) != null)
                     {
                         hasspace = false;
                     }
@@ -1513,20 +1513,20 @@ public class BikeControl : MonoBehaviour
         }
         ThreatRivals.Clear();
 
-        Collider[] gObj = Physics.OverlapSphere(transform.position, DedectionRadius, 1 << LayerMask.NameToLayer("Player"));
-        foreach (Collider temp in gObj)// 遍历碰撞到的 Racer
+        Collider[] detected = Physics.OverlapSphere(transform.position, DedectionRadius, 1 << LayerMask.NameToLayer("Player"));
+        foreach (Collider detectedCol in detected)// 遍历碰撞到的 Racer
         {
-            if (!m_MyColliders.Contains(temp))//排除自己
+            if (!m_MyColliders.Contains(detectedCol))//排除自己
             {
                 // if its not same
-                m_DetectedObjects.Add(temp);
+                m_DetectedObjects.Add(detectedCol);
 
-                GameObject obj = null;
-                obj = GetParent(temp.transform);
-                BikeControl iObj = obj.GetComponent<BikeControl>();
-                if (iObj != null && obj != this.gameObject)
+                GameObject parent = null;
+                parent = GetParent(detectedCol.transform);
+                BikeControl detectedAi = parent.GetComponent<BikeControl>();
+                if (detectedAi != null && parent != this.gameObject)
                 {
-                    ThreatRivals.Add(iObj);
+                    ThreatRivals.Add(detectedAi);
                 }
             }
         }
@@ -1692,9 +1692,9 @@ public class BikeControl : MonoBehaviour
                 float timeToCollision = PredictNearestApproachTime(rival); // Calculate the time of collision between this line. if it will collide AND if the time is less than prev obstacles then it becomes the threat.
                 if (timeToCollision >= 0 && timeToCollision < minimumTimeToCollision)
                 {
-                    Vector3 outPosition = Vector3.zero; // Calculate the position of collision then check the distance between two collision positions at the threatning moment, if its less than our runtime collision radius. then target rival becomes the threat
+                    Vector3 ourPosition = Vector3.zero; // Calculate the position of collision then check the distance between two collision positions at the threatning moment, if its less than our runtime collision radius. then target rival becomes the threat
                     Vector3 hisPositionOnThreatMoment = Vector3.zero;
-                    float dist = ComputeNearestApproachPositions(rival, timeToCollision, ref outPosition, ref hisPositionOnThreatMoment);
+                    float dist = ComputeNearestApproachPositions(rival, timeToCollision, ref ourPosition, ref hisPositionOnThreatMoment);
                     if (dist < combinedRadius)
                     {
                         minimumTimeToCollision = timeToCollision;
@@ -1935,13 +1935,13 @@ public class BikeControl : MonoBehaviour
                 /* END of Distance check */
                 m_LastDedectedObjectName = TargetHit.collider.name;
 
-                GameObject obj = GetParent(TargetHit.transform);
-                BikeControl rj = (BikeControl)obj.GetComponent(typeof(BikeControl));
-                if (rj != null)
+                GameObject parent = GetParent(TargetHit.transform);
+                BikeControl rival = (BikeControl)parent.GetComponent(typeof(BikeControl));
+                if (rival != null)
                 {
-                    if (Speed - rj.Speed > 0f)
+                    if (Speed - rival.Speed > 0f)
                     {
-                        m_PredictedAiCollisionTime = PredictNearestApproachTime(rj); // Calling Dedicated function to prediction
+                        m_PredictedAiCollisionTime = PredictNearestApproachTime(rival); // Calling Dedicated function to prediction
 
                         if (DecideBreaking(m_PredictedAiCollisionTime)) /* PURE BREAK ZONE */
                         {
@@ -2042,7 +2042,7 @@ public class BikeControl : MonoBehaviour
                         AIBrakingForForwardCollision = false;
 
                         /* If Rival is so close and speed difference does not allow to AI Brake */
-                        m_PredictedAiCollisionTime = PredictNearestApproachTime(rj);
+                        m_PredictedAiCollisionTime = PredictNearestApproachTime(rival);
                         if (m_PredictedAiCollisionTime > 0 && m_PredictedAiCollisionTime <= 0.03f && Speed > 20)
                         {
                             AISoftBraking = true;
@@ -2084,10 +2084,10 @@ public class BikeControl : MonoBehaviour
                     Physics.Raycast(wallsnavPoint1, wallsnavDirectionWall1, out CenterHit, WallSensorDistance, ObstacleDedectionLayer) ||
                     Physics.Raycast(wallsnavPoint2, wallsnavDirectionWall2, out CenterHit, WallSensorDistance, ObstacleDedectionLayer))// Detected
                 {
-                    float PTCT = PredictCollisionTime(CenterHit.transform.gameObject);
+                    float PredictedCollisionTime = PredictCollisionTime(CenterHit.transform.gameObject);
                     if (PredictedCollisionTimeOld == 0f)
                     {
-                        PredictedCollisionTimeOld = PTCT;
+                        PredictedCollisionTimeOld = PredictedCollisionTime;
                         ObstacleIsAvoiding = true;
 
                         if (ShowNavDebugLines)
