@@ -1292,7 +1292,7 @@ public class BikeControl : MonoBehaviour
                         processLoopResult();
                     }
                 }
-                cadSlope();
+                calSlope();
             }
             m_AIWillRecalculate = true;
         }
@@ -2182,7 +2182,7 @@ public class BikeControl : MonoBehaviour
         {
             m_CurrentWaypointIndex = 0; // Refresh Loop for restart
         }
-        cadSlope();
+        calSlope();
     }
 
     /* Velocity Property */
@@ -2258,7 +2258,7 @@ public class BikeControl : MonoBehaviour
         NetworkManager.getInstance().SendServerMessage(np.netPackageBytes());
     }
 
-    void cadSlope()
+    void calSlope()
     {
         Vector3 _CurrentWaypointPosition = m_WPItems[m_CurrentWaypointIndex].position; // This is the current waypoint HardForward (position = x y z)
         int _nextIndex = m_CurrentWaypointIndex + 1;

@@ -314,7 +314,7 @@ public class NetworkPlayerNav : MonoBehaviour {
 			}
 
 			gamePlayer.currentWaypointIndex = m_CurrentWaypointIndex;
-			cadSlope ();
+			calSlope ();
 
 			m_AIWillRecalculate = true;
 		}
@@ -1214,7 +1214,7 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 		}
 		this.transform.LookAt(m_WPItems[m_CurrentWaypointIndex]);
 		Debug.Log ("m_CurrentWaypointIndex:" + m_CurrentWaypointIndex);
-		cadSlope ();
+		calSlope ();
 	}
 
 	private void processLoopResult(){
@@ -1234,7 +1234,7 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 		NetworkManager.getInstance().SendServerMessage (netPackage.netPackageBytes());
 	}
 
-	private void cadSlope() {
+	private void calSlope() {
 		Vector3 currentPos = m_WPItems[m_CurrentWaypointIndex].position;
 		int nextPoint = m_CurrentWaypointIndex + 1;
 		if (m_CurrentWaypointIndex == m_WPItems.Count - 1) {

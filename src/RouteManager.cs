@@ -435,7 +435,7 @@ public class RouteManager : MonoBehaviour
             }
 
             gamePlayer.currentWaypointIndex = m_CurrentWaypointIndex;
-            cadSlope();
+            calSlope();
 
             m_AIWillRecalculate = true;
         }
@@ -1341,7 +1341,7 @@ public class RouteManager : MonoBehaviour
         this.transform.LookAt(this.m_WPItems[this.m_CurrentWaypointIndex]);
         Debug.Log("m_CurrentWaypointIndex:" + m_CurrentWaypointIndex);
 
-        cadSlope();
+        calSlope();
     }
 
     //Puts the bike on the road: the road height between the waypoint behind and the one ahead
@@ -1424,8 +1424,8 @@ public class RouteManager : MonoBehaviour
     }
     #endregion
 
-    #region CadSlope
-    private void cadSlope() {
+    #region CalSlope
+    private void calSlope() {
         //calculate slope
         Vector3 currentPosition = m_WPItems[m_CurrentWaypointIndex].position;
         int nextIndex = m_CurrentWaypointIndex + 1;
