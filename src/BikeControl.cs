@@ -2247,7 +2247,7 @@ public class BikeControl : MonoBehaviour
 
         np.SessionId = GameDataManager.getInstance().SessionID;
         np.MessageId = DateTime.Now.Millisecond;
-        np.MessageType = 610;
+        np.MessageType = (int)MessageType.CMD_3D_GAME_LOOP_FINISHED;
         np.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] data = new byte[8];
         int offset = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, data, 0);

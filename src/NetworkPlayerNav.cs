@@ -1223,7 +1223,7 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 		netPackage.Header = 189;
 		netPackage.SessionId = GameDataManager.getInstance ().SessionID;
 		netPackage.MessageId = DateTime.Now.Millisecond;
-		netPackage.MessageType = 610;
+		netPackage.MessageType = (int)MessageType.CMD_3D_GAME_LOOP_FINISHED;
 		netPackage.UserId =  GameDataManager.getInstance().CurrentPlayer.userId;
 		byte[] data = new byte[8];
 		int index = NetPackage.writeInt32 (GameDataManager.getInstance().MatchID, data, 0);

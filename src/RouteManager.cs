@@ -1310,7 +1310,7 @@ public class RouteManager : MonoBehaviour
             {
                 DecideItBreaks = true;
             }
-            else if (AIStateBehavior == default(eAIBehavior) && AIStressBehavior == eAIStress.Stressed)
+            else if (AIStateBehavior == eAIBehavior.AllRounder && AIStressBehavior == eAIStress.Stressed)
             {
                 DecideItBreaks = true;
             }
@@ -1408,7 +1408,7 @@ public class RouteManager : MonoBehaviour
         netPackage.Header = 0xBD;//(0xbd = 1011 1101)
         netPackage.SessionId = GameDataManager.getInstance().SessionID;
         netPackage.MessageId = System.DateTime.Now.Millisecond;
-        netPackage.MessageType = 610;
+        netPackage.MessageType = (int)MessageType.CMD_3D_GAME_LOOP_FINISHED;
         netPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] byteData = new byte[8];
 
