@@ -1074,43 +1074,43 @@ public class RouteManager : MonoBehaviour
             Debug.DrawRay(StartReverseSensorRight, ReverseLookRight, Color.magenta);
         }
 
-        RaycastHit hit;
-        RaycastHit hit2;
-        RaycastHit hit3;
-        RaycastHit hit4;
-        RaycastHit hit5;
+        RaycastHit forwardHit;
+        RaycastHit leftForwardHit;
+        RaycastHit rightForwardHit;
+        RaycastHit leftSideHit;
+        RaycastHit rightSideHit;
 
         bool ObstacleIsBlocking = false;
 
-        if (Physics.Raycast(DistanceTrans.position, ForwardSensorDirection, out hit, ForwardSensorDistance, AIRacerDedectionLayer))
+        if (Physics.Raycast(DistanceTrans.position, ForwardSensorDirection, out forwardHit, ForwardSensorDistance, AIRacerDedectionLayer))
         {
             ObstacleIsBlocking = true;
         }
-        if (Physics.Raycast(StartSideSensorLeft, LeftSidesensorDirection, out hit2, ForwardSensorDistance, AIRacerDedectionLayer))
+        if (Physics.Raycast(StartSideSensorLeft, LeftSidesensorDirection, out leftForwardHit, ForwardSensorDistance, AIRacerDedectionLayer))
         {
             ObstacleIsBlocking = true;
         }
-        if (Physics.Raycast(StartSideSensorRight, RightSidesensorDirection, out hit3, ForwardSensorDistance, AIRacerDedectionLayer))
+        if (Physics.Raycast(StartSideSensorRight, RightSidesensorDirection, out rightForwardHit, ForwardSensorDistance, AIRacerDedectionLayer))
         {
             ObstacleIsBlocking = true;
         }
 
         if (ObstacleIsBlocking)
         {
-            if (hit.transform != null && !hit.collider.isTrigger)
-                DistHit1 = hit.distance;
-            if (hit2.transform != null && !hit2.collider.isTrigger)
-                DistHit2 = hit2.distance;
-            if (hit3.transform != null && !hit3.collider.isTrigger)
-                DistHit3 = hit3.distance;
+            if (forwardHit.transform != null && !forwardHit.collider.isTrigger)
+                DistHit1 = forwardHit.distance;
+            if (leftForwardHit.transform != null && !leftForwardHit.collider.isTrigger)
+                DistHit2 = leftForwardHit.distance;
+            if (rightForwardHit.transform != null && !rightForwardHit.collider.isTrigger)
+                DistHit3 = rightForwardHit.distance;
 
             lDist.Clear();
             if (DistHit1 > 0)
-                lDist.Add(hit);
+                lDist.Add(forwardHit);
             if (DistHit2 > 0)
-                lDist.Add(hit2);
+                lDist.Add(leftForwardHit);
             if (DistHit3 > 0)
-                lDist.Add(hit3);
+                lDist.Add(rightForwardHit);
 
             if (lDist.Count > 0)
             {
@@ -1152,12 +1152,12 @@ public class RouteManager : MonoBehaviour
                             {
                                 LeftSensorOK = true;
                                 RightSensorOK = true;
-                                if (Physics.Raycast(StartObstacleSensorLeft, ObstacleLeftSidesensorDirection, out hit4, SideSensorDistance,
+                                if (Physics.Raycast(StartObstacleSensorLeft, ObstacleLeftSidesensorDirection, out leftSideHit, SideSensorDistance,
                                     AIRacerDedectionLayer))
                                 {
                                     LeftSensorOK = false;
                                 }
-                                if (Physics.Raycast(StartObstacleSensorRight, ObstacleRightSidesensorDirection, out hit5, SideSensorDistance,
+                                if (Physics.Raycast(StartObstacleSensorRight, ObstacleRightSidesensorDirection, out rightSideHit, SideSensorDistance,
                                     AIRacerDedectionLayer))
                                 {
                                     RightSensorOK = false;
@@ -1252,16 +1252,16 @@ public class RouteManager : MonoBehaviour
 
         if (ObstacleAvoidingEnabled && !m_AIReversing)
         {
-            RaycastHit hit6;
-            if (Physics.Raycast(DistanceTrans.position, ForwardSensorDirection, out hit6, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
-                Physics.Raycast(StartSideSensorLeft, LeftSidesensorDirection, out hit6, ObstacleDetectionDistance,
+            RaycastHit obstacleHit;
+            if (Physics.Raycast(DistanceTrans.position, ForwardSensorDirection, out obstacleHit, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
+                Physics.Raycast(StartSideSensorLeft, LeftSidesensorDirection, out obstacleHit, ObstacleDetectionDistance,
                     ObstacleDedectionLayer) ||
-                Physics.Raycast(StartSideSensorRight, RightSidesensorDirection, out hit6, ObstacleDetectionDistance,
+                Physics.Raycast(StartSideSensorRight, RightSidesensorDirection, out obstacleHit, ObstacleDetectionDistance,
                     ObstacleDedectionLayer) ||
-                Physics.Raycast(StartReverseSensorLeft, ReverseLookLeft, out hit6, WallSensorDistance, ObstacleDedectionLayer) ||
-                Physics.Raycast(StartReverseSensorRight, ReverseLookRight, out hit6, WallSensorDistance, ObstacleDedectionLayer))
+                Physics.Raycast(StartReverseSensorLeft, ReverseLookLeft, out obstacleHit, WallSensorDistance, ObstacleDedectionLayer) ||
+                Physics.Raycast(StartReverseSensorRight, ReverseLookRight, out obstacleHit, WallSensorDistance, ObstacleDedectionLayer))
             {
-                float PredictedCollisionTime = PredictCollisionTime(hit6.transform.gameObject);
+                float PredictedCollisionTime = PredictCollisionTime(obstacleHit.transform.gameObject);
                 if (PredictedCollisionTimeOld == 0)
                 {
                     PredictedCollisionTimeOld = PredictedCollisionTime;
@@ -1275,11 +1275,11 @@ public class RouteManager : MonoBehaviour
                     }
                     ObstacleAvoidToLeft = true;
                     ObstacleAvoidToRight = true;
-                    if (Physics.Raycast(StartObstacleSensorLeft, ObstacleLeftSidesensorDirection, out hit4, SideSensorDistance, ObstacleDedectionLayer))
+                    if (Physics.Raycast(StartObstacleSensorLeft, ObstacleLeftSidesensorDirection, out leftSideHit, SideSensorDistance, ObstacleDedectionLayer))
                     {
                         ObstacleAvoidToLeft = false;
                     }
-                    if (Physics.Raycast(StartObstacleSensorRight, ObstacleRightSidesensorDirection, out hit5, SideSensorDistance,
+                    if (Physics.Raycast(StartObstacleSensorRight, ObstacleRightSidesensorDirection, out rightSideHit, SideSensorDistance,
                         ObstacleDedectionLayer))
                     {
                         ObstacleAvoidToRight = false;
@@ -1434,8 +1434,7 @@ public class RouteManager : MonoBehaviour
             nextIndex = 0;
         }
         Vector3 nextPosition = m_WPItems[nextIndex].position;
-        float h = (float) (nextPosition.y - currentPosition.y);
-        bikeScript.slope = h / new Vector3(nextPosition.x - currentPosition.x, 0f, nextPosition.z - currentPosition.z).magnitude;
+        bikeScript.slope = (nextPosition.y - currentPosition.y) / new Vector3(nextPosition.x - currentPosition.x, 0f, nextPosition.z - currentPosition.z).magnitude;
 
         ClientPacket clientPacket = new ClientPacket();
         clientPacket.head = 0xBD;
