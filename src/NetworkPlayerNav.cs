@@ -336,11 +336,11 @@ public class NetworkPlayerNav : MonoBehaviour {
 				if (Mathf.Abs (RelativeWaypointPositionNew.x / RelativeWaypointPositionNew.magnitude) < 0.25f) {
 					RGKSteerFirst = RelativeWaypointPositionNew.x / RelativeWaypointPositionNew.magnitude;
 				} else {
-					float rGKSteerTarget = RelativeWaypointPositionNew.x / RelativeWaypointPositionNew.magnitude;
-					if ((rGKSteerTarget < 0 && RGKSteerFirst > 0) || (RGKSteerFirst < 0 && rGKSteerTarget > 0)){
+					float steerTarget = RelativeWaypointPositionNew.x / RelativeWaypointPositionNew.magnitude;
+					if ((steerTarget < 0 && RGKSteerFirst > 0) || (RGKSteerFirst < 0 && steerTarget > 0)){
 						RGKSteerFirst = 0;
 					}
-					RGKSteerFirst = Mathf.Lerp (RGKSteerFirst, rGKSteerTarget, Time.deltaTime * UnityEngine.Random.Range (SteerSmoothingLow / 10, SteerSmoothingHigh / 10));
+					RGKSteerFirst = Mathf.Lerp (RGKSteerFirst, steerTarget, Time.deltaTime * UnityEngine.Random.Range (SteerSmoothingLow / 10, SteerSmoothingHigh / 10));
 				}
 		}else {
 				RGKSteerFirst = RelativeWaypointPositionNew.x / RelativeWaypointPositionNew.magnitude;
@@ -398,64 +398,64 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
         // AI Will and Can Escape (The Overtaking Decision)
         else if (AIWillAvoid == true && AIWillEscape == true)
         {
-				bool madNewDecision = false;
-				bool shouldLeft = true;
+				bool isLeft = false;
+				bool hasSpace = true;
 				if (LeftSensorOK == true){
-					RaycastHit rLef;
-					Vector3 pLef1 = m_MyRootTransform.position + new Vector3 (-0.5f, 0, 0);
-					Vector3 pLef2 = m_MyRootTransform.position + new Vector3 (0.5f, 0, 0);
-					Vector3 dLef = m_MyRootTransform.TransformDirection(-1,0,0);
+					RaycastHit leftHit;
+					Vector3 leftNavPoint1 = m_MyRootTransform.position + new Vector3 (-0.5f, 0, 0);
+					Vector3 leftNavPoint2 = m_MyRootTransform.position + new Vector3 (0.5f, 0, 0);
+					Vector3 leftDirection = m_MyRootTransform.TransformDirection(-1,0,0);
 					if (ShowNavDebugLines)
 					{
-						Debug.DrawRay(pLef1, dLef, Color.green);
-						Debug.DrawRay(pLef2, dLef, Color.green);
+						Debug.DrawRay(leftNavPoint1, leftDirection, Color.green);
+						Debug.DrawRay(leftNavPoint2, leftDirection, Color.green);
 					}
 
-					if (Physics.Raycast(pLef1, dLef, out rLef, 0.5f, AIRacerDedectionLayer) || Physics.Raycast(pLef2, dLef, out rLef, 0.5f, AIRacerDedectionLayer)) {
+					if (Physics.Raycast(leftNavPoint1, leftDirection, out leftHit, 0.5f, AIRacerDedectionLayer) || Physics.Raycast(leftNavPoint2, leftDirection, out leftHit, 0.5f, AIRacerDedectionLayer)) {
 						if (ShowNavDebugLines)
 						{
-							Debug.DrawRay(pLef1, dLef, Color.black);
-							Debug.DrawRay(pLef2, dLef, Color.black);
+							Debug.DrawRay(leftNavPoint1, leftDirection, Color.black);
+							Debug.DrawRay(leftNavPoint2, leftDirection, Color.black);
 						}
-						GameObject parent = this.GetParent (rLef.transform);
+						GameObject parent = this.GetParent (leftHit.transform);
 						if (parent.GetComponent (typeof(RouteManager)) != null) {
-							shouldLeft = false;
+							hasSpace = false;
 						}
 					}
-					if (shouldLeft) {
+					if (hasSpace) {
 						m_DecidedEscape = UnityEngine.Random.Range (WideLeft / 2, WideLeft) + 1;
 					}
-					madNewDecision = true;
+					isLeft = true;
 				}
                 else if (RightSensorOK == true)
                 {
-				RaycastHit rRight;
-				Vector3 pLef1 = m_MyRootTransform.position + new Vector3 (-3f, 0, 0);
-				Vector3 pLef2 = m_MyRootTransform.position + new Vector3 (3f, 0, 0);
-				Vector3 dLef = m_MyRootTransform.TransformDirection(3,0,0);
+				RaycastHit rightHit;
+				Vector3 rightNavPoint1 = m_MyRootTransform.position + new Vector3 (-3f, 0, 0);
+				Vector3 rightNavPoint2 = m_MyRootTransform.position + new Vector3 (3f, 0, 0);
+				Vector3 rightDirection = m_MyRootTransform.TransformDirection(3,0,0);
 				if (ShowNavDebugLines)
 				{
-					Debug.DrawRay(pLef1, dLef, Color.yellow);
-					Debug.DrawRay(pLef2, dLef, Color.yellow);
+					Debug.DrawRay(rightNavPoint1, rightDirection, Color.yellow);
+					Debug.DrawRay(rightNavPoint2, rightDirection, Color.yellow);
 				}
 
-				if (Physics.Raycast(pLef1, dLef, out rRight, 3f, AIRacerDedectionLayer) || Physics.Raycast(pLef2, dLef, out rRight, 3f, AIRacerDedectionLayer)) {
+				if (Physics.Raycast(rightNavPoint1, rightDirection, out rightHit, 3f, AIRacerDedectionLayer) || Physics.Raycast(rightNavPoint2, rightDirection, out rightHit, 3f, AIRacerDedectionLayer)) {
 					if (ShowNavDebugLines)
 					{
-						Debug.DrawRay(pLef1, dLef, Color.black);
-						Debug.DrawRay(pLef2, dLef, Color.black);
+						Debug.DrawRay(rightNavPoint1, rightDirection, Color.black);
+						Debug.DrawRay(rightNavPoint2, rightDirection, Color.black);
 					}
-					GameObject parent = this.GetParent (rRight.transform);
+					GameObject parent = this.GetParent (rightHit.transform);
 					if (parent.GetComponent (typeof(RouteManager)) != null) {
-						shouldLeft = false;
+						hasSpace = false;
 					}
 				}
 
-					if (shouldLeft == true){
+					if (hasSpace == true){
 					m_DecidedEscape = UnityEngine.Random.Range(WideRight / 2, WideRight) + 1;
 					}
                 }
-				if (shouldLeft == true && madNewDecision == true)
+				if (hasSpace == true && isLeft == true)
 					m_DecidedEscape *= -1;
             m_DebugStateThinkNewEscapePoint = 2;
         }
@@ -665,18 +665,18 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 			}
 		}
 		if (closestPlayerAI != null && Speed > closestPlayerAI.Speed) {
-			NetworkPlayerNav backPlay = null;
+			NetworkPlayerNav fasterRival = null;
 			foreach (var neighbor in ThreatRivals) {
 				if (neighbor != this) {
 					if ((neighbor.wayManagerIndex > wayManagerIndex) && (neighbor.m_CurrentWaypointIndex >= m_CurrentWaypointIndex)) {
 						if (Speed < neighbor.Speed) {
-							backPlay = neighbor;
+							fasterRival = neighbor;
 							break;
 						}
 					}
 				}
 			}
-			if (backPlay != null)
+			if (fasterRival != null)
 				return false;
 			return true;
 		}
@@ -692,7 +692,7 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 		CollisionAvoidTime = 5.0f;
 
 		float shortestTime = CollisionAvoidTime;
-		Vector3 targetDeltaPositionOneSecond = Vector3.zero;
+		Vector3 threatPosition = Vector3.zero;
 		foreach (var neighbor in ThreatRivals)
 		{
 			if (neighbor != this)
@@ -709,7 +709,7 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 					if (nearestApproachPositionsDistance < probeRadius) {
 						shortestTime = time;
 						closestPlayerAI = neighbor;
-						targetDeltaPositionOneSecond = hisPosition;
+						threatPosition = hisPosition;
 					}
 				}
 			}
@@ -730,7 +730,7 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 					UnityEngine.Debug.Log ("in back");
 				}
 
-				Vector3 offset           =  targetDeltaPositionOneSecond - Position;
+				Vector3 offset           =  threatPosition - Position;
 				float   sideDot          =  Vector3.Dot( offset, base.transform.right );
 				SteerCoef = sideDot > 0 ? -CollisionAvoidFactor : CollisionAvoidFactor;
 
@@ -880,10 +880,10 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 				m_WatchingCollider = collisionInfo.collider;
 				Vector3 offset           =  collisionInfo.transform.position - Position;
 				m_WatchingColliderCenterOffset = Vector3.Dot( offset, base.transform.forward );
-				RouteManager obj = (RouteManager)GetParent (this.m_WatchingCollider.transform).GetComponent(typeof(RouteManager));
-				if (obj != null) {
-					if (obj.Speed > 0) {
-						if (obj.Speed + 5 > Speed && m_WatchingColliderCenterOffset > 0.2f) {
+				RouteManager collisionRouteManager = (RouteManager)GetParent (this.m_WatchingCollider.transform).GetComponent(typeof(RouteManager));
+				if (collisionRouteManager != null) {
+					if (collisionRouteManager.Speed > 0) {
+						if (collisionRouteManager.Speed + 5 > Speed && m_WatchingColliderCenterOffset > 0.2f) {
 							Vector3 offset1 = collisionInfo.transform.position - Position;
 							float sideDot = Vector3.Dot (offset1, base.transform.right);
 							SteerFactor = (sideDot > 0) ? -CollisionAvoidFactor : CollisionAvoidFactor;
@@ -917,54 +917,54 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 			SideSensorWide = Mathf.Tan(SideSensorAngle * Mathf.Deg2Rad) * SideSensorDistance;
 			ForwardSensorWide = Mathf.Tan(ForwardSensorAngle * Mathf.Deg2Rad) * ForwardSensorDistance;
 
-			Transform dTransform = m_CachedDistanceTransform;
-			Vector3 pLeft1 = dTransform.position + dTransform.TransformDirection(Vector3.right * (dTransform.localPosition.x - 0.35f));
-			Vector3 pRight1 = dTransform.position + dTransform.TransformDirection(Vector3.right * (dTransform.localPosition.x + 0.35f));
+			Transform distancePoint = m_CachedDistanceTransform;
+			Vector3 forwardLeftStart = distancePoint.position + distancePoint.TransformDirection(Vector3.right * (distancePoint.localPosition.x - 0.35f));
+			Vector3 forwardRightStart = distancePoint.position + distancePoint.TransformDirection(Vector3.right * (distancePoint.localPosition.x + 0.35f));
 
-			Vector3 dFwrd = dTransform.TransformDirection(Vector3.forward * ForwardSensorDistance);
-			Vector3 dLeft = dTransform.TransformDirection((Vector3.left * ForwardSensorWide) + (Vector3.forward * ForwardSensorDistance));
-			Vector3 dRight = dTransform.TransformDirection((Vector3.right * ForwardSensorWide) + (Vector3.forward * ForwardSensorDistance));
+			Vector3 forwardDirection = distancePoint.TransformDirection(Vector3.forward * ForwardSensorDistance);
+			Vector3 forwardLeftDirection = distancePoint.TransformDirection((Vector3.left * ForwardSensorWide) + (Vector3.forward * ForwardSensorDistance));
+			Vector3 forwardRightDirection = distancePoint.TransformDirection((Vector3.right * ForwardSensorWide) + (Vector3.forward * ForwardSensorDistance));
 
-			Vector3 sLftSrc = dTransform.position + dTransform.TransformDirection(Vector3.right * (dTransform.localPosition.x - 0.5f));
-			Vector3 sRghtSrc = dTransform.position + dTransform.TransformDirection(Vector3.right * (dTransform.localPosition.x + 0.5f));
+			Vector3 sideLeftStart = distancePoint.position + distancePoint.TransformDirection(Vector3.right * (distancePoint.localPosition.x - 0.5f));
+			Vector3 sideRightStart = distancePoint.position + distancePoint.TransformDirection(Vector3.right * (distancePoint.localPosition.x + 0.5f));
 
-			Vector3 sLeft = dTransform.TransformDirection((Vector3.left * SideSensorWide) + (Vector3.forward * SideSensorDistance));
-			Vector3 sRight = dTransform.TransformDirection((Vector3.right * SideSensorWide) + (Vector3.forward * SideSensorDistance));
+			Vector3 sideLeftDirection = distancePoint.TransformDirection((Vector3.left * SideSensorWide) + (Vector3.forward * SideSensorDistance));
+			Vector3 sideRightDirection = distancePoint.TransformDirection((Vector3.right * SideSensorWide) + (Vector3.forward * SideSensorDistance));
 
-			Vector3 wbStart = dTransform.position + dTransform.TransformDirection(Vector3.right * (dTransform.localPosition.x - 0.5f));
-			Vector3 wbEnd = dTransform.position + dTransform.TransformDirection(Vector3.right * (dTransform.localPosition.x + 0.5f));
+			Vector3 wallLeftStart = distancePoint.position + distancePoint.TransformDirection(Vector3.right * (distancePoint.localPosition.x - 0.5f));
+			Vector3 wallRightStart = distancePoint.position + distancePoint.TransformDirection(Vector3.right * (distancePoint.localPosition.x + 0.5f));
 
-			Vector3 dRev1 = dTransform.TransformDirection((-WallSensorDistance) * Vector3.right);
-			Vector3 dRev2 = dTransform.TransformDirection(WallSensorDistance * Vector3.right);
+			Vector3 wallLeftDirection = distancePoint.TransformDirection((-WallSensorDistance) * Vector3.right);
+			Vector3 wallRightDirection = distancePoint.TransformDirection(WallSensorDistance * Vector3.right);
 
 			/// Just for DEBUGGING Purpose - Front-Side view
 			if (ShowNavDebugLines)
 			{
-				Debug.DrawRay(dTransform.position, dFwrd, Color.blue);
-				Debug.DrawRay(pLeft1, dLeft, Color.blue);
-				Debug.DrawRay(pRight1, dRight, Color.blue);
+				Debug.DrawRay(distancePoint.position, forwardDirection, Color.blue);
+				Debug.DrawRay(forwardLeftStart, forwardLeftDirection, Color.blue);
+				Debug.DrawRay(forwardRightStart, forwardRightDirection, Color.blue);
 
-				Debug.DrawRay(wbStart, dRev1, Color.magenta);
-				Debug.DrawRay(wbEnd, dRev2, Color.magenta);
+				Debug.DrawRay(wallLeftStart, wallLeftDirection, Color.magenta);
+				Debug.DrawRay(wallRightStart, wallRightDirection, Color.magenta);
 			}
 
 			RaycastHit forwardHit, leftForwardHit, rightForwardHit, targetHitLeft, targetHitRight;
 			
-			bool shouldBreak = false;
+			bool hits = false;
 			/// Primary collision rays
-			if (Physics.Raycast(dTransform.position, dFwrd, out forwardHit, ForwardSensorDistance, AIRacerDedectionLayer)){
-				shouldBreak = true;
+			if (Physics.Raycast(distancePoint.position, forwardDirection, out forwardHit, ForwardSensorDistance, AIRacerDedectionLayer)){
+				hits = true;
 			}
 
-			if (Physics.Raycast(pLeft1, dLeft, out leftForwardHit, ForwardSensorDistance, AIRacerDedectionLayer)){
-				shouldBreak = true;
+			if (Physics.Raycast(forwardLeftStart, forwardLeftDirection, out leftForwardHit, ForwardSensorDistance, AIRacerDedectionLayer)){
+				hits = true;
 			}
 
-			if (Physics.Raycast(pRight1, dRight, out rightForwardHit, ForwardSensorDistance, AIRacerDedectionLayer)){
-				shouldBreak = true;
+			if (Physics.Raycast(forwardRightStart, forwardRightDirection, out rightForwardHit, ForwardSensorDistance, AIRacerDedectionLayer)){
+				hits = true;
 			}
 
-			if ( shouldBreak) {
+			if ( hits) {
 				if (forwardHit.transform != null && forwardHit.collider.isTrigger == false) {
 					DistHit1 = forwardHit.distance;
 				}
@@ -994,9 +994,7 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 						if (otherNavScript != null) {
 							if ((Speed - otherNavScript.Speed) > 0) {
 								m_PredictedAiCollisionTime = PredictNearestApproachTime (otherNavScript);
-								bool AiShouldBrakeHard = DecideBreaking (m_PredictedAiCollisionTime);
-
-								if (AiShouldBrakeHard) {
+								if (DecideBreaking (m_PredictedAiCollisionTime)) {
 									if (m_PredictedAiCollisionTime <= 0.55f && Speed > 50) {
 										AISoftBraking = true;
 										if (m_PredictedAiCollisionTime <= 0.4f) {
@@ -1015,10 +1013,10 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 									if (m_PredictedAiCollisionTime < 1) {
 										LeftSensorOK = true;
 										RightSensorOK = true;
-										if (Physics.Raycast (sLftSrc, sLeft, out targetHitLeft, SideSensorDistance, AIRacerDedectionLayer)) {
+										if (Physics.Raycast (sideLeftStart, sideLeftDirection, out targetHitLeft, SideSensorDistance, AIRacerDedectionLayer)) {
 											LeftSensorOK = false;
 										}
-										if (Physics.Raycast (sRghtSrc, sRight, out targetHitRight, SideSensorDistance, AIRacerDedectionLayer)) {
+										if (Physics.Raycast (sideRightStart, sideRightDirection, out targetHitRight, SideSensorDistance, AIRacerDedectionLayer)) {
 											RightSensorOK = false;
 										}
 										if (LeftSensorOK || RightSensorOK) {
@@ -1085,31 +1083,31 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 
 		if (ObstacleAvoidingEnabled && m_AIReversing != true)
 		{
-			RaycastHit targetHit2;
-			if (Physics.Raycast(dTransform.position, dFwrd, out targetHit2, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
-				Physics.Raycast(pLeft1, dLeft, out targetHit2, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
-				Physics.Raycast(pRight1, dRight, out targetHit2, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
-				Physics.Raycast(wbStart, dRev1, out targetHit2, WallSensorDistance, ObstacleDedectionLayer) ||
-				Physics.Raycast(wbEnd, dRev2, out targetHit2, WallSensorDistance, ObstacleDedectionLayer))
+			RaycastHit obstacleHit;
+			if (Physics.Raycast(distancePoint.position, forwardDirection, out obstacleHit, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
+				Physics.Raycast(forwardLeftStart, forwardLeftDirection, out obstacleHit, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
+				Physics.Raycast(forwardRightStart, forwardRightDirection, out obstacleHit, ObstacleDetectionDistance, ObstacleDedectionLayer) ||
+				Physics.Raycast(wallLeftStart, wallLeftDirection, out obstacleHit, WallSensorDistance, ObstacleDedectionLayer) ||
+				Physics.Raycast(wallRightStart, wallRightDirection, out obstacleHit, WallSensorDistance, ObstacleDedectionLayer))
 			{
 				RaycastHit obstacleHitLeft, obstacleHitRight;
-				float PredictedCollisionTime = this.PredictCollisionTime(targetHit2.transform.gameObject);
+				float PredictedCollisionTime = this.PredictCollisionTime(obstacleHit.transform.gameObject);
 				if (PredictedCollisionTimeOld == 0)
 				{
 					PredictedCollisionTimeOld = PredictedCollisionTime;
 					ObstacleIsAvoiding = true;
 					if (ShowNavDebugLines)
 					{
-						Debug.DrawRay(sLftSrc, sLeft, Color.magenta);
-						Debug.DrawRay(sRghtSrc, sRight, Color.magenta);
+						Debug.DrawRay(sideLeftStart, sideLeftDirection, Color.magenta);
+						Debug.DrawRay(sideRightStart, sideRightDirection, Color.magenta);
 					}
 					ObstacleAvoidToLeft = true;
 					ObstacleAvoidToRight = true;
-					if (Physics.Raycast(sLftSrc, sLeft, out obstacleHitLeft, SideSensorDistance, ObstacleDedectionLayer))
+					if (Physics.Raycast(sideLeftStart, sideLeftDirection, out obstacleHitLeft, SideSensorDistance, ObstacleDedectionLayer))
 					{
 						ObstacleAvoidToLeft = false;
 					}
-					if (Physics.Raycast(sRghtSrc, sRight, out obstacleHitRight, SideSensorDistance, ObstacleDedectionLayer))
+					if (Physics.Raycast(sideRightStart, sideRightDirection, out obstacleHitRight, SideSensorDistance, ObstacleDedectionLayer))
 					{
 						ObstacleAvoidToRight = false;
 					}
@@ -1246,9 +1244,9 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 		packet = new ClientPacket ();
 		packet.head = 189;
 		packet.type = 3;
-		string rd = "{\"slope\":" + bikeScript.slope.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
-		packet.data = rd;
-		packet.length = rd.Length + 7;
+		string jsonStr = "{\"slope\":" + bikeScript.slope.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
+		packet.data = jsonStr;
+		packet.length = jsonStr.Length + 7;
 
 		NetworkManager.getInstance().SendClientMessage (packet.netPackageBytes());
 
@@ -1341,8 +1339,8 @@ protected float ThinkNewEscapePoint(float WideLeft, float WideRight, int Current
 				foreach (var neighbor in ThreatRivals) {
 					if (neighbor != this) {
 						if ((neighbor.wayManagerIndex == nextIndex) && (neighbor.m_CurrentWaypointIndex >= m_CurrentWaypointIndex)) {
-							float Dot = Vector3.Distance(neighbor.Position, Position);
-							if (Dot <= distDiff) {
+							float neighborDistance = Vector3.Distance(neighbor.Position, Position);
+							if (neighborDistance <= distDiff) {
 								if (neighbor.Speed > Speed) {
 									closestPlayerAI = neighbor;
 									break;
