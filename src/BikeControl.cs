@@ -1683,7 +1683,7 @@ public class BikeControl : MonoBehaviour
         SteerCoef = 0f; // Reset Steer Coefficient
         BikeControl threat = null; // Store the most threatening rival
         float minimumTimeToCollision = CollisionAvoidTime;
-        Vector3 ourPositionOnThreatMoment = Vector3.zero;// Store where we’ll be when the collision takes place
+        Vector3 threatPositionOnThreatMoment = Vector3.zero;// Store where the threat will be when the collision takes place
         foreach (BikeControl rival in ThreatRivals)
         {
             if (rival != this)
@@ -1699,7 +1699,7 @@ public class BikeControl : MonoBehaviour
                     {
                         minimumTimeToCollision = timeToCollision;
                         threat = rival;
-                        ourPositionOnThreatMoment = hisPositionOnThreatMoment;
+                        threatPositionOnThreatMoment = hisPositionOnThreatMoment;
                     }
                 }
             }
@@ -1715,7 +1715,7 @@ public class BikeControl : MonoBehaviour
             if (otherDotSelf < -m_CollisionAvoidCos)
             {
                 // if we and our threat are moving towards eachother
-                Vector3 anticipatedSpearation = ourPositionOnThreatMoment - Position; // Whats the spearation between us
+                Vector3 anticipatedSpearation = threatPositionOnThreatMoment - Position; // Whats the spearation between us
                 float steer = Vector3.Dot(anticipatedSpearation, transform.right); // -1|0 for facing eachother
                 SteerCoef = steer > 0 ? -CollisionAvoidFactor : CollisionAvoidFactor; // Calculate Steer coef for Avoiding algorythm - we  steer only when our threat is not direct to us.
             }
