@@ -673,19 +673,19 @@ public class RouteManager : MonoBehaviour
             ThreatRivals = new List<RouteManager>();
         }
         ThreatRivals.Clear();
-        Collider[] Overlaped = Physics.OverlapSphere(transform.position, DedectionRadius, AIRacerDedectionLayer);
-        foreach (Collider Racers in Overlaped)
+        Collider[] detected = Physics.OverlapSphere(transform.position, DedectionRadius, AIRacerDedectionLayer);
+        foreach (Collider detectedCol in detected)
         {
-            if (!m_MyColliders.Contains(Racers))
+            if (!m_MyColliders.Contains(detectedCol))
             {
-                m_DetectedObjects.Add(Racers);
+                m_DetectedObjects.Add(detectedCol);
                 
-                GameObject ParentHolder=null;
-                ParentHolder = GetParent(Racers.transform);
-                RouteManager TheRacerGame = ParentHolder.GetComponent<RouteManager>();
-                if (TheRacerGame != null && ParentHolder != this.gameObject)
+                GameObject parent=null;
+                parent = GetParent(detectedCol.transform);
+                RouteManager detectedAi = parent.GetComponent<RouteManager>();
+                if (detectedAi != null && parent != this.gameObject)
                 {
-                    ThreatRivals.Add(TheRacerGame);
+                    ThreatRivals.Add(detectedAi);
                 }
             }
         }
