@@ -1669,7 +1669,7 @@ public class MatchScene : MonoBehaviour {
         packet.Header = 0xBD;
         packet.SessionId = SessionId;
         packet.MessageId = System.DateTime.Now.Millisecond;
-        packet.MessageType = 620;
+        packet.MessageType = (int) MessageType.CMD_3D_GAME_SYNC_TIME;
         packet.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
         byte[] tmp = new byte[8];
@@ -2784,7 +2784,7 @@ public class MatchScene : MonoBehaviour {
             packet.Header = 0xBD;
             packet.SessionId = SessionId;
             packet.MessageId = System.DateTime.Now.Millisecond;
-            packet.MessageType = 624;
+            packet.MessageType = (int) MessageType.CMD_3D_GAME_RECORDS;
             packet.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
             byte[] tmp = new byte[4];
             int offset = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, tmp, 0);
