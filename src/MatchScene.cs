@@ -477,8 +477,7 @@ public class MatchScene : MonoBehaviour {
             ResponseData<List<FinalRankUser>> r = JsonUtility.FromJson<ResponseData<List<FinalRankUser>>>(packet.Content);
             topRank.Clear(); 
             for (int i = 0; i < r.data.Count; i++) {
-                FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                topRank.Add(r2);
+                topRank.Add(r.data[i]);
             }
             IsTopRank = true;
         };
@@ -538,7 +537,7 @@ public class MatchScene : MonoBehaviour {
 
                 RankUser pp = null;
                 for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
-                    RankUser rr = (RankUser) GameDataManager.getInstance().PlayerList[i];
+                    RankUser rr = GameDataManager.getInstance().PlayerList[i];
                     if (rr.userId == r.data.userId) {
                         pp = rr;
                         break;
@@ -546,7 +545,7 @@ public class MatchScene : MonoBehaviour {
                 }
 
                 for (int i = 0; i < visiblePlayers.Count; i++) {
-                    GamePlayer gp = (GamePlayer) visiblePlayers[i];
+                    GamePlayer gp = visiblePlayers[i];
                     if (gp.user.userId == pp.userId) {
                         visiblePlayers.Remove(gp);
                         break;
@@ -580,8 +579,7 @@ public class MatchScene : MonoBehaviour {
             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(packet.Content);
             matchFinalRank.Clear();
             for (int i = 0; i < r.data.records.Count; i++) {
-                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                matchFinalRank.Add(r2);
+                matchFinalRank.Add(r.data.records[i]);
             }
             weekRank = r.data.rank;
             ShowBikerLoopRecords();
@@ -660,8 +658,7 @@ public class MatchScene : MonoBehaviour {
                 matchFinalRank.Clear();
                 for (int i = 0; i < r.data.Count; i++)
                 {
-                    FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                    matchFinalRank.Add(r2);
+                    matchFinalRank.Add(r.data[i]);
                 }
                 showTopRank();
             }
@@ -672,8 +669,7 @@ public class MatchScene : MonoBehaviour {
             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(packet.Content);
             matchFinalRank.Clear();
             for (int i = 0; i < r.data.records.Count; i++) {
-                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                matchFinalRank.Add(r2);
+                matchFinalRank.Add(r.data.records[i]);
             }
             weekRank = r.data.rank;
             ShowBikerLoopRecords();
@@ -716,8 +712,7 @@ public class MatchScene : MonoBehaviour {
         topRankController2 = topRankContent.GetComponent<TopRankControl2>();
 
         GameObject g = GameObject.Find("ProgressRadialHollow");
-        ProgressBar.ProgressRadialBehaviour p = g.GetComponent<ProgressBar.ProgressRadialBehaviour>();
-        radiaBehaviour = p;
+        radiaBehaviour = g.GetComponent<ProgressBar.ProgressRadialBehaviour>();
         radiaBehaviour.Value = 5;
 
         initNetwork();
@@ -827,7 +822,7 @@ public class MatchScene : MonoBehaviour {
         rankUserController.addItem(user, currentUsr, this);
         rankUserController.updateDistance();
 
-        GameObject g = Instantiate(biker1Prefab, user.p, user.rotation) as GameObject;
+        GameObject g = Instantiate(biker1Prefab, user.p, user.rotation);
         Transform bikerTransform = g.transform;
         GameRacer racerScript = bikerTransform.gameObject.AddComponent<GameRacer>();
         racerScript.scene = this;
@@ -1256,7 +1251,7 @@ public class MatchScene : MonoBehaviour {
 
                                 RankUser pp = null;
                                 for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
-                                    RankUser rr = (RankUser) GameDataManager.getInstance().PlayerList[i];
+                                    RankUser rr = GameDataManager.getInstance().PlayerList[i];
                                     if (rr.userId == r.data.userId) {
                                         pp = rr;
                                         break;
@@ -1264,7 +1259,7 @@ public class MatchScene : MonoBehaviour {
                                 }
 
                                 for (int i = 0; i < visiblePlayers.Count; i++) {
-                                    GamePlayer gp = (GamePlayer) visiblePlayers[i];
+                                    GamePlayer gp = visiblePlayers[i];
                                     if (gp.user.userId == pp.userId) {
                                         visiblePlayers.Remove(gp);
                                         break;
@@ -1301,8 +1296,7 @@ public class MatchScene : MonoBehaviour {
                             ResponseData<List<FinalRankUser>> r = JsonUtility.FromJson<ResponseData<List<FinalRankUser>>>(args.ServerPacket.Content);
                             topRank.Clear(); 
                             for (int i = 0; i < r.data.Count; i++) {
-                                FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                                topRank.Add(r2);
+                                topRank.Add(r.data[i]);
                             }
                             IsTopRank = true;
                             break;
@@ -1573,8 +1567,7 @@ public class MatchScene : MonoBehaviour {
                                 matchFinalRank.Clear();
                                 for (int i = 0; i < r.data.Count; i++)
                                 {
-                                    FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                                    matchFinalRank.Add(r2);
+                                    matchFinalRank.Add(r.data[i]);
                                 }
                                  handlerQueue.Enqueue(new MyHandler(showTopRank));
                             }
@@ -1596,8 +1589,7 @@ public class MatchScene : MonoBehaviour {
                             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(args.ServerPacket.Content);
                             matchFinalRank.Clear();
                             for (int i = 0; i < r.data.records.Count; i++) {
-                                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                                matchFinalRank.Add(r2);
+                                matchFinalRank.Add(r.data.records[i]);
                             }
                             weekRank = r.data.rank;
                             handlerQueue.Enqueue(new MyHandler(ShowBikerLoopRecords));
@@ -1608,8 +1600,7 @@ public class MatchScene : MonoBehaviour {
                                 ResponseData<GameFinishedInfo> r = JsonUtility.FromJson<ResponseData<GameFinishedInfo>>(args.ServerPacket.Content);
                                 matchFinalRank.Clear();
                                 for (int i = 0; i < r.data.ranking.Count; i++) {
-                                    FinalRankUser r2 = (FinalRankUser)r.data.ranking[i];
-                                    matchFinalRank.Add(r2);
+                                    matchFinalRank.Add(r.data.ranking[i]);
                                 }
                                 handlerQueue.Enqueue(new MyHandler(showTopRank));
                             break;
@@ -1619,8 +1610,7 @@ public class MatchScene : MonoBehaviour {
                             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(args.ServerPacket.Content);
                             matchFinalRank.Clear();
                             for (int i = 0; i < r.data.records.Count; i++) {
-                                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                                matchFinalRank.Add(r2);
+                                matchFinalRank.Add(r.data.records[i]);
                             }
                             weekRank = r.data.rank;
                             handlerQueue.Enqueue(new MyHandler(ShowBikerLoopRecords));
@@ -2148,7 +2138,7 @@ public class MatchScene : MonoBehaviour {
     private IEnumerator initCompleted() {
         yield return new WaitForSeconds(1f);
         radiaBehaviour.Value = 100;
-        ((Animator)LoadingPane.GetComponent<Animator>()).SetBool("anim", true);
+        LoadingPane.GetComponent<Animator>().SetBool("anim", true);
         radiaBehaviour.gameObject.SetActive(false);
 
         if (playType == PlayType.Single) {
@@ -2520,7 +2510,7 @@ public class MatchScene : MonoBehaviour {
         if (gameResultData == null)
         {
             GameObject canvas = GameObject.Find("Canvas");
-            GameObject result = Instantiate(gameOverPrefab, canvas.transform) as GameObject;
+            GameObject result = Instantiate(gameOverPrefab, canvas.transform);
             RectTransform rect = (RectTransform)result.transform;
             rect.anchoredPosition = new Vector2(0.5f, 0.5f);
             rect.anchoredPosition3D  = new Vector3(0.5f, 0.5f, 0f);
@@ -2660,7 +2650,7 @@ public class MatchScene : MonoBehaviour {
 
             flag = false;
             for (int j = 0; j < visiblePlayers.Count; j++) {
-                GamePlayer gp = (GamePlayer)visiblePlayers[j];
+                GamePlayer gp = visiblePlayers[j];
                 if (gp.user.userId == user.userId) {
                     flag = true;
                     break;
