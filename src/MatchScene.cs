@@ -535,24 +535,24 @@ public class MatchScene : MonoBehaviour {
             {
                 removePlayers.Add(r.data.userId + "");
 
-                RankUser pp = null;
+                RankUser exitedUser = null;
                 for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
-                    RankUser rr = GameDataManager.getInstance().PlayerList[i];
-                    if (rr.userId == r.data.userId) {
-                        pp = rr;
+                    RankUser user = GameDataManager.getInstance().PlayerList[i];
+                    if (user.userId == r.data.userId) {
+                        exitedUser = user;
                         break;
                     }
                 }
 
                 for (int i = 0; i < visiblePlayers.Count; i++) {
                     GamePlayer gp = visiblePlayers[i];
-                    if (gp.user.userId == pp.userId) {
+                    if (gp.user.userId == exitedUser.userId) {
                         visiblePlayers.Remove(gp);
                         break;
                     }
                 }
  
-                GameDataManager.getInstance().PlayerList.Remove(pp);
+                GameDataManager.getInstance().PlayerList.Remove(exitedUser);
                 RemovePlayers();
                 Debug.Log("remove player: " + r.data.userId);
             }
@@ -589,18 +589,18 @@ public class MatchScene : MonoBehaviour {
         playerOfflineHandler = delegate(NetPackage packet) {
             ResponseData<Game3DData> offlineUser = null;
             offlineUser = JsonUtility.FromJson<ResponseData<Game3DData>>(packet.Content);
-            RankUser currentUsr = null;
+            RankUser offlinePlayer = null;
             removePlayers.Add(offlineUser.data.userId + "");
             foreach (RankUser user in GameDataManager.getInstance().PlayerList)
             {
                 if (user.userId == offlineUser.data.userId)
                 {
-                    currentUsr = user;
+                    offlinePlayer = user;
                     break;
                 }
             }
             RemovePlayers();
-            GameDataManager.getInstance().PlayerList.Remove(currentUsr);
+            GameDataManager.getInstance().PlayerList.Remove(offlinePlayer);
         };
         agent.PlayerOfflineHandler += playerOfflineHandler;
 
@@ -813,13 +813,13 @@ public class MatchScene : MonoBehaviour {
         if (user.userId == current.userId && currentBiker != null) {
             return;
         }
-        Boolean currentUsr = false;
+        Boolean isCurrentUser = false;
 
         if (user.userId == current.userId) {
-            currentUsr = true;
+            isCurrentUser = true;
         }
 
-        rankUserController.addItem(user, currentUsr, this);
+        rankUserController.addItem(user, isCurrentUser, this);
         rankUserController.updateDistance();
 
         GameObject g = Instantiate(biker1Prefab, user.p, user.rotation);
@@ -858,10 +858,10 @@ public class MatchScene : MonoBehaviour {
             bikerTransform.localScale = new Vector3(0.65f, 0.65f, 0.65f);
         }
         
-        RouteManager gPlayer = player.transform.GetComponent<RouteManager>();
-        gPlayer.gamePlayer = player;
-        gPlayer.CalCurrentIndex();
-        gPlayer.OnGroundCheck();
+        RouteManager route = player.transform.GetComponent<RouteManager>();
+        route.gamePlayer = player;
+        route.CalCurrentIndex();
+        route.OnGroundCheck();
 
         String bikeType = string.Empty;
         String mtsType = string.Empty;
@@ -901,11 +901,11 @@ public class MatchScene : MonoBehaviour {
             mainCameraScript.target = bikerTransform;
             mainCameraScript.setPlayerCamera();
 
-            raceTotalDistance = gPlayer.calRaceDistance();
+            raceTotalDistance = route.calRaceDistance();
 
             RaceTime = user.raceTime;
-            gPlayer.distance = user.distance;
-            gPlayer.loopTime = user.loopTime;
+            route.distance = user.distance;
+            route.loopTime = user.loopTime;
             Debug.Log("loop time:" + user.loopTime);
             StartCoroutine(GameStartAction());
             currentGamePlayer = player;
@@ -952,8 +952,8 @@ public class MatchScene : MonoBehaviour {
             if (currentBike == null) {
                 return;
             }
-            RouteManager gPlayer = currentBike.GetComponent<RouteManager>();
-            racerDistance = gPlayer.distance;
+            RouteManager route = currentBike.GetComponent<RouteManager>();
+            racerDistance = route.distance;
             dashboard.RefreshDistance(racerDistance);
 
             RefreshCurrentPlayerMiles();
@@ -1249,24 +1249,24 @@ public class MatchScene : MonoBehaviour {
                             {
                                 removePlayers.Add(r.data.userId + "");
 
-                                RankUser pp = null;
+                                RankUser exitedUser = null;
                                 for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
-                                    RankUser rr = GameDataManager.getInstance().PlayerList[i];
-                                    if (rr.userId == r.data.userId) {
-                                        pp = rr;
+                                    RankUser user = GameDataManager.getInstance().PlayerList[i];
+                                    if (user.userId == r.data.userId) {
+                                        exitedUser = user;
                                         break;
                                     }
                                 }
 
                                 for (int i = 0; i < visiblePlayers.Count; i++) {
                                     GamePlayer gp = visiblePlayers[i];
-                                    if (gp.user.userId == pp.userId) {
+                                    if (gp.user.userId == exitedUser.userId) {
                                         visiblePlayers.Remove(gp);
                                         break;
                                     }
                                 }
 
-                                GameDataManager.getInstance().PlayerList.Remove(pp);
+                                GameDataManager.getInstance().PlayerList.Remove(exitedUser);
                                 handlerQueue.Enqueue(new MyHandler(RemovePlayers));
                                 Debug.Log("remove player: " + r.data.userId);
                             }
@@ -1276,19 +1276,19 @@ public class MatchScene : MonoBehaviour {
                         {
                             ResponseData<Game3DData> offlineUser = null;
                             offlineUser = JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
-                            RankUser currentUsr = null;
+                            RankUser offlinePlayer = null;
                             removePlayers.Add(offlineUser.data.userId + "");
 
                             foreach (RankUser user in GameDataManager.getInstance().PlayerList)
                             {
                                 if (user.userId == offlineUser.data.userId)
                                 {
-                                    currentUsr = user;
+                                    offlinePlayer = user;
                                     break;
                                 }
                             }
                             handlerQueue.Enqueue(new MyHandler(RemovePlayers));
-                            GameDataManager.getInstance().PlayerList.Remove(currentUsr);
+                            GameDataManager.getInstance().PlayerList.Remove(offlinePlayer);
                             break;
                         }
                         case MessageType.CMD_3D_GAME_FINISHED:
@@ -1725,7 +1725,7 @@ public class MatchScene : MonoBehaviour {
         gameDataPackage.MessageType = (int) MessageType.CMD_GM_GAME_DATA;
         gameDataPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
-        RouteManager gPlayer = currentBiker.GetComponent<RouteManager>();
+        RouteManager route = currentBiker.GetComponent<RouteManager>();
        
         byte[] tmp = gameDataPackage.ByteData;
         int offset = NetPackage.writeInt32 (GameDataManager.getInstance().MatchID, tmp, 0);
@@ -1744,7 +1744,7 @@ public class MatchScene : MonoBehaviour {
         offset = NetPackage.writeFloat(currentBiker.forward.y, tmp, offset);
         offset = NetPackage.writeFloat(currentBiker.forward.z, tmp, offset);
 
-        offset = NetPackage.writeInt32(gPlayer.gamePlayer.currentWaypointIndex, tmp, offset);
+        offset = NetPackage.writeInt32(route.gamePlayer.currentWaypointIndex, tmp, offset);
         offset = NetPackage.writeInt32(GameDataManager.getInstance().Heart, tmp, offset);
         offset = NetPackage.writeFloat(RaceTime, tmp, offset);
         offset = NetPackage.writeInt32(GameDataManager.getInstance().Power, tmp, offset);
@@ -1777,7 +1777,7 @@ public class MatchScene : MonoBehaviour {
         gameDataPackage.MessageType = (int) MessageType.CMD_GM_GAME_POSITION;
         gameDataPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
-        RouteManager gPlayer = currentBiker.GetComponent<RouteManager>();
+        RouteManager route = currentBiker.GetComponent<RouteManager>();
        
         byte[] tmp = gameDataPackage.ByteData;
         int offset = NetPackage.writeInt32 (GameDataManager.getInstance().MatchID, tmp, 0);
@@ -1795,8 +1795,8 @@ public class MatchScene : MonoBehaviour {
         offset = NetPackage.writeFloat(currentBiker.forward.x, tmp, offset);
         offset = NetPackage.writeFloat(currentBiker.forward.y, tmp, offset);
         offset = NetPackage.writeFloat(currentBiker.forward.z, tmp, offset);
-        offset = NetPackage.writeInt32(gPlayer.gamePlayer.currentWaypointIndex, tmp, offset);
-        offset = NetPackage.writeInt32(gPlayer.wayManagerIndex, tmp, offset);
+        offset = NetPackage.writeInt32(route.gamePlayer.currentWaypointIndex, tmp, offset);
+        offset = NetPackage.writeInt32(route.wayManagerIndex, tmp, offset);
 
         gameDataPackage.populateNetPackage();
 
@@ -2496,9 +2496,9 @@ public class MatchScene : MonoBehaviour {
                 rankUserController.updateDistance();
 
                 selectedObTransform = gamePlayer.transform;
-                RouteManager gPlayer = gamePlayer.transform.GetComponent<RouteManager>();
+                RouteManager route = gamePlayer.transform.GetComponent<RouteManager>();
 
-                raceTotalDistance = gPlayer.calRaceDistance();
+                raceTotalDistance = route.calRaceDistance();
                 InitMilesGraph();
                 return true;
             }
@@ -2642,22 +2642,22 @@ public class MatchScene : MonoBehaviour {
         RemovePlayers();
 
         ArrayList ps = new ArrayList();
-        bool flag = false;
+        bool alreadyVisible = false;
         for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
             RankUser user = GameDataManager.getInstance().PlayerList[i];
 
             float distance = Vector3.Distance(user.p, currentBike.position);
 
-            flag = false;
+            alreadyVisible = false;
             for (int j = 0; j < visiblePlayers.Count; j++) {
                 GamePlayer gp = visiblePlayers[j];
                 if (gp.user.userId == user.userId) {
-                    flag = true;
+                    alreadyVisible = true;
                     break;
                 }
             } 
 
-            if (flag == false) {
+            if (alreadyVisible == false) {
 
                 if (distance < 150f || distance > -90f) {
                     addPlayer(user, 0, 0, 0);
