@@ -501,17 +501,17 @@ public class MatchScene : MonoBehaviour {
 
         networkStateHandler = delegate(NetPackage packet){
             int numState = NetPackage.readInt32(packet.ByteData, 0);
-            if (numState == 4) {
+            if (numState == (int) NetworkState.LOSTCONNECTED) {
                 showDisconnectDialog();
             }
-            else if (numState == 3) {
+            else if (numState == (int) NetworkState.NOCONNECT) {
                 NetworkErrHandler(0);
                 ShowInfoDialog();
                 if (bikeScript != null) {
                     bikeScript.ChangeBikeData(0f, 0f, 0f);
                 }
             }
-            else if (numState == 6) {
+            else if (numState == (int) NetworkState.DISCONNECTED) {
                 NetworkErrHandler(0);
                 ShowInfoDialog();
             }
@@ -1808,7 +1808,7 @@ public class MatchScene : MonoBehaviour {
     private void ShowMatchInfo() {
         MatchInfo info = GameDataManager.getInstance().MatchInfo;
 
-        if (info.gameStatus == 1)
+        if (info.gameStatus == GameStatus.MATCH_RUNNING)
         {
             showCountDownTime = true;
             startTimer.gameObject.SetActive(true);
