@@ -477,8 +477,7 @@ public class MatchScene : MonoBehaviour {
             ResponseData<List<FinalRankUser>> r = JsonUtility.FromJson<ResponseData<List<FinalRankUser>>>(packet.Content);
             topRank.Clear(); 
             for (int i = 0; i < r.data.Count; i++) {
-                FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                topRank.Add(r2);
+                topRank.Add(r.data[i]);
             }
             IsTopRank = true;
         };
@@ -502,17 +501,17 @@ public class MatchScene : MonoBehaviour {
 
         networkStateHandler = delegate(NetPackage packet){
             int numState = NetPackage.readInt32(packet.ByteData, 0);
-            if (numState == 4) {
+            if (numState == (int) NetworkState.LOSTCONNECTED) {
                 showDisconnectDialog();
             }
-            else if (numState == 3) {
+            else if (numState == (int) NetworkState.NOCONNECT) {
                 NetworkErrHandler(0);
                 ShowInfoDialog();
                 if (bikeScript != null) {
                     bikeScript.ChangeBikeData(0f, 0f, 0f);
                 }
             }
-            else if (numState == 6) {
+            else if (numState == (int) NetworkState.DISCONNECTED) {
                 NetworkErrHandler(0);
                 ShowInfoDialog();
             }
@@ -536,24 +535,24 @@ public class MatchScene : MonoBehaviour {
             {
                 removePlayers.Add(r.data.userId + "");
 
-                RankUser pp = null;
+                RankUser exitedUser = null;
                 for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
-                    RankUser rr = (RankUser) GameDataManager.getInstance().PlayerList[i];
-                    if (rr.userId == r.data.userId) {
-                        pp = rr;
+                    RankUser user = GameDataManager.getInstance().PlayerList[i];
+                    if (user.userId == r.data.userId) {
+                        exitedUser = user;
                         break;
                     }
                 }
 
                 for (int i = 0; i < visiblePlayers.Count; i++) {
-                    GamePlayer gp = (GamePlayer) visiblePlayers[i];
-                    if (gp.user.userId == pp.userId) {
+                    GamePlayer gp = visiblePlayers[i];
+                    if (gp.user.userId == exitedUser.userId) {
                         visiblePlayers.Remove(gp);
                         break;
                     }
                 }
  
-                GameDataManager.getInstance().PlayerList.Remove(pp);
+                GameDataManager.getInstance().PlayerList.Remove(exitedUser);
                 RemovePlayers();
                 Debug.Log("remove player: " + r.data.userId);
             }
@@ -580,8 +579,7 @@ public class MatchScene : MonoBehaviour {
             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(packet.Content);
             matchFinalRank.Clear();
             for (int i = 0; i < r.data.records.Count; i++) {
-                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                matchFinalRank.Add(r2);
+                matchFinalRank.Add(r.data.records[i]);
             }
             weekRank = r.data.rank;
             ShowBikerLoopRecords();
@@ -591,18 +589,18 @@ public class MatchScene : MonoBehaviour {
         playerOfflineHandler = delegate(NetPackage packet) {
             ResponseData<Game3DData> offlineUser = null;
             offlineUser = JsonUtility.FromJson<ResponseData<Game3DData>>(packet.Content);
-            RankUser currentUsr = null;
+            RankUser offlinePlayer = null;
             removePlayers.Add(offlineUser.data.userId + "");
             foreach (RankUser user in GameDataManager.getInstance().PlayerList)
             {
                 if (user.userId == offlineUser.data.userId)
                 {
-                    currentUsr = user;
+                    offlinePlayer = user;
                     break;
                 }
             }
             RemovePlayers();
-            GameDataManager.getInstance().PlayerList.Remove(currentUsr);
+            GameDataManager.getInstance().PlayerList.Remove(offlinePlayer);
         };
         agent.PlayerOfflineHandler += playerOfflineHandler;
 
@@ -660,8 +658,7 @@ public class MatchScene : MonoBehaviour {
                 matchFinalRank.Clear();
                 for (int i = 0; i < r.data.Count; i++)
                 {
-                    FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                    matchFinalRank.Add(r2);
+                    matchFinalRank.Add(r.data[i]);
                 }
                 showTopRank();
             }
@@ -672,8 +669,7 @@ public class MatchScene : MonoBehaviour {
             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(packet.Content);
             matchFinalRank.Clear();
             for (int i = 0; i < r.data.records.Count; i++) {
-                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                matchFinalRank.Add(r2);
+                matchFinalRank.Add(r.data.records[i]);
             }
             weekRank = r.data.rank;
             ShowBikerLoopRecords();
@@ -716,8 +712,7 @@ public class MatchScene : MonoBehaviour {
         topRankController2 = topRankContent.GetComponent<TopRankControl2>();
 
         GameObject g = GameObject.Find("ProgressRadialHollow");
-        ProgressBar.ProgressRadialBehaviour p = g.GetComponent<ProgressBar.ProgressRadialBehaviour>();
-        radiaBehaviour = p;
+        radiaBehaviour = g.GetComponent<ProgressBar.ProgressRadialBehaviour>();
         radiaBehaviour.Value = 5;
 
         initNetwork();
@@ -818,16 +813,16 @@ public class MatchScene : MonoBehaviour {
         if (user.userId == current.userId && currentBiker != null) {
             return;
         }
-        Boolean currentUsr = false;
+        Boolean isCurrentUser = false;
 
         if (user.userId == current.userId) {
-            currentUsr = true;
+            isCurrentUser = true;
         }
 
-        rankUserController.addItem(user, currentUsr, this);
+        rankUserController.addItem(user, isCurrentUser, this);
         rankUserController.updateDistance();
 
-        GameObject g = Instantiate(biker1Prefab, user.p, user.rotation) as GameObject;
+        GameObject g = Instantiate(biker1Prefab, user.p, user.rotation);
         Transform bikerTransform = g.transform;
         GameRacer racerScript = bikerTransform.gameObject.AddComponent<GameRacer>();
         racerScript.scene = this;
@@ -863,10 +858,10 @@ public class MatchScene : MonoBehaviour {
             bikerTransform.localScale = new Vector3(0.65f, 0.65f, 0.65f);
         }
         
-        RouteManager gPlayer = player.transform.GetComponent<RouteManager>();
-        gPlayer.gamePlayer = player;
-        gPlayer.CalCurrentIndex();
-        gPlayer.OnGroundCheck();
+        RouteManager route = player.transform.GetComponent<RouteManager>();
+        route.gamePlayer = player;
+        route.CalCurrentIndex();
+        route.OnGroundCheck();
 
         String bikeType = string.Empty;
         String mtsType = string.Empty;
@@ -906,11 +901,11 @@ public class MatchScene : MonoBehaviour {
             mainCameraScript.target = bikerTransform;
             mainCameraScript.setPlayerCamera();
 
-            raceTotalDistance = gPlayer.calRaceDistance();
+            raceTotalDistance = route.calRaceDistance();
 
             RaceTime = user.raceTime;
-            gPlayer.distance = user.distance;
-            gPlayer.loopTime = user.loopTime;
+            route.distance = user.distance;
+            route.loopTime = user.loopTime;
             Debug.Log("loop time:" + user.loopTime);
             StartCoroutine(GameStartAction());
             currentGamePlayer = player;
@@ -957,8 +952,8 @@ public class MatchScene : MonoBehaviour {
             if (currentBike == null) {
                 return;
             }
-            RouteManager gPlayer = currentBike.GetComponent<RouteManager>();
-            racerDistance = gPlayer.distance;
+            RouteManager route = currentBike.GetComponent<RouteManager>();
+            racerDistance = route.distance;
             dashboard.RefreshDistance(racerDistance);
 
             RefreshCurrentPlayerMiles();
@@ -1254,24 +1249,24 @@ public class MatchScene : MonoBehaviour {
                             {
                                 removePlayers.Add(r.data.userId + "");
 
-                                RankUser pp = null;
+                                RankUser exitedUser = null;
                                 for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
-                                    RankUser rr = (RankUser) GameDataManager.getInstance().PlayerList[i];
-                                    if (rr.userId == r.data.userId) {
-                                        pp = rr;
+                                    RankUser user = GameDataManager.getInstance().PlayerList[i];
+                                    if (user.userId == r.data.userId) {
+                                        exitedUser = user;
                                         break;
                                     }
                                 }
 
                                 for (int i = 0; i < visiblePlayers.Count; i++) {
-                                    GamePlayer gp = (GamePlayer) visiblePlayers[i];
-                                    if (gp.user.userId == pp.userId) {
+                                    GamePlayer gp = visiblePlayers[i];
+                                    if (gp.user.userId == exitedUser.userId) {
                                         visiblePlayers.Remove(gp);
                                         break;
                                     }
                                 }
 
-                                GameDataManager.getInstance().PlayerList.Remove(pp);
+                                GameDataManager.getInstance().PlayerList.Remove(exitedUser);
                                 handlerQueue.Enqueue(new MyHandler(RemovePlayers));
                                 Debug.Log("remove player: " + r.data.userId);
                             }
@@ -1281,19 +1276,19 @@ public class MatchScene : MonoBehaviour {
                         {
                             ResponseData<Game3DData> offlineUser = null;
                             offlineUser = JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
-                            RankUser currentUsr = null;
+                            RankUser offlinePlayer = null;
                             removePlayers.Add(offlineUser.data.userId + "");
 
                             foreach (RankUser user in GameDataManager.getInstance().PlayerList)
                             {
                                 if (user.userId == offlineUser.data.userId)
                                 {
-                                    currentUsr = user;
+                                    offlinePlayer = user;
                                     break;
                                 }
                             }
                             handlerQueue.Enqueue(new MyHandler(RemovePlayers));
-                            GameDataManager.getInstance().PlayerList.Remove(currentUsr);
+                            GameDataManager.getInstance().PlayerList.Remove(offlinePlayer);
                             break;
                         }
                         case MessageType.CMD_3D_GAME_FINISHED:
@@ -1301,8 +1296,7 @@ public class MatchScene : MonoBehaviour {
                             ResponseData<List<FinalRankUser>> r = JsonUtility.FromJson<ResponseData<List<FinalRankUser>>>(args.ServerPacket.Content);
                             topRank.Clear(); 
                             for (int i = 0; i < r.data.Count; i++) {
-                                FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                                topRank.Add(r2);
+                                topRank.Add(r.data[i]);
                             }
                             IsTopRank = true;
                             break;
@@ -1573,8 +1567,7 @@ public class MatchScene : MonoBehaviour {
                                 matchFinalRank.Clear();
                                 for (int i = 0; i < r.data.Count; i++)
                                 {
-                                    FinalRankUser r2 = (FinalRankUser)r.data[i]; 
-                                    matchFinalRank.Add(r2);
+                                    matchFinalRank.Add(r.data[i]);
                                 }
                                  handlerQueue.Enqueue(new MyHandler(showTopRank));
                             }
@@ -1596,8 +1589,7 @@ public class MatchScene : MonoBehaviour {
                             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(args.ServerPacket.Content);
                             matchFinalRank.Clear();
                             for (int i = 0; i < r.data.records.Count; i++) {
-                                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                                matchFinalRank.Add(r2);
+                                matchFinalRank.Add(r.data.records[i]);
                             }
                             weekRank = r.data.rank;
                             handlerQueue.Enqueue(new MyHandler(ShowBikerLoopRecords));
@@ -1608,8 +1600,7 @@ public class MatchScene : MonoBehaviour {
                                 ResponseData<GameFinishedInfo> r = JsonUtility.FromJson<ResponseData<GameFinishedInfo>>(args.ServerPacket.Content);
                                 matchFinalRank.Clear();
                                 for (int i = 0; i < r.data.ranking.Count; i++) {
-                                    FinalRankUser r2 = (FinalRankUser)r.data.ranking[i];
-                                    matchFinalRank.Add(r2);
+                                    matchFinalRank.Add(r.data.ranking[i]);
                                 }
                                 handlerQueue.Enqueue(new MyHandler(showTopRank));
                             break;
@@ -1619,8 +1610,7 @@ public class MatchScene : MonoBehaviour {
                             ResponseData<LoopRecordsResp> r = JsonUtility.FromJson<ResponseData<LoopRecordsResp>>(args.ServerPacket.Content);
                             matchFinalRank.Clear();
                             for (int i = 0; i < r.data.records.Count; i++) {
-                                FinalRankUser r2 = (FinalRankUser)r.data.records[i];
-                                matchFinalRank.Add(r2);
+                                matchFinalRank.Add(r.data.records[i]);
                             }
                             weekRank = r.data.rank;
                             handlerQueue.Enqueue(new MyHandler(ShowBikerLoopRecords));
@@ -1669,7 +1659,7 @@ public class MatchScene : MonoBehaviour {
         packet.Header = 0xBD;
         packet.SessionId = SessionId;
         packet.MessageId = System.DateTime.Now.Millisecond;
-        packet.MessageType = 620;
+        packet.MessageType = (int) MessageType.CMD_3D_GAME_SYNC_TIME;
         packet.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
         byte[] tmp = new byte[8];
@@ -1735,7 +1725,7 @@ public class MatchScene : MonoBehaviour {
         gameDataPackage.MessageType = (int) MessageType.CMD_GM_GAME_DATA;
         gameDataPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
-        RouteManager gPlayer = currentBiker.GetComponent<RouteManager>();
+        RouteManager route = currentBiker.GetComponent<RouteManager>();
        
         byte[] tmp = gameDataPackage.ByteData;
         int offset = NetPackage.writeInt32 (GameDataManager.getInstance().MatchID, tmp, 0);
@@ -1754,7 +1744,7 @@ public class MatchScene : MonoBehaviour {
         offset = NetPackage.writeFloat(currentBiker.forward.y, tmp, offset);
         offset = NetPackage.writeFloat(currentBiker.forward.z, tmp, offset);
 
-        offset = NetPackage.writeInt32(gPlayer.gamePlayer.currentWaypointIndex, tmp, offset);
+        offset = NetPackage.writeInt32(route.gamePlayer.currentWaypointIndex, tmp, offset);
         offset = NetPackage.writeInt32(GameDataManager.getInstance().Heart, tmp, offset);
         offset = NetPackage.writeFloat(RaceTime, tmp, offset);
         offset = NetPackage.writeInt32(GameDataManager.getInstance().Power, tmp, offset);
@@ -1787,7 +1777,7 @@ public class MatchScene : MonoBehaviour {
         gameDataPackage.MessageType = (int) MessageType.CMD_GM_GAME_POSITION;
         gameDataPackage.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
-        RouteManager gPlayer = currentBiker.GetComponent<RouteManager>();
+        RouteManager route = currentBiker.GetComponent<RouteManager>();
        
         byte[] tmp = gameDataPackage.ByteData;
         int offset = NetPackage.writeInt32 (GameDataManager.getInstance().MatchID, tmp, 0);
@@ -1805,8 +1795,8 @@ public class MatchScene : MonoBehaviour {
         offset = NetPackage.writeFloat(currentBiker.forward.x, tmp, offset);
         offset = NetPackage.writeFloat(currentBiker.forward.y, tmp, offset);
         offset = NetPackage.writeFloat(currentBiker.forward.z, tmp, offset);
-        offset = NetPackage.writeInt32(gPlayer.gamePlayer.currentWaypointIndex, tmp, offset);
-        offset = NetPackage.writeInt32(gPlayer.wayManagerIndex, tmp, offset);
+        offset = NetPackage.writeInt32(route.gamePlayer.currentWaypointIndex, tmp, offset);
+        offset = NetPackage.writeInt32(route.wayManagerIndex, tmp, offset);
 
         gameDataPackage.populateNetPackage();
 
@@ -1818,7 +1808,7 @@ public class MatchScene : MonoBehaviour {
     private void ShowMatchInfo() {
         MatchInfo info = GameDataManager.getInstance().MatchInfo;
 
-        if (info.gameStatus == 1)
+        if (info.gameStatus == GameStatus.MATCH_RUNNING)
         {
             showCountDownTime = true;
             startTimer.gameObject.SetActive(true);
@@ -2148,7 +2138,7 @@ public class MatchScene : MonoBehaviour {
     private IEnumerator initCompleted() {
         yield return new WaitForSeconds(1f);
         radiaBehaviour.Value = 100;
-        ((Animator)LoadingPane.GetComponent<Animator>()).SetBool("anim", true);
+        LoadingPane.GetComponent<Animator>().SetBool("anim", true);
         radiaBehaviour.gameObject.SetActive(false);
 
         if (playType == PlayType.Single) {
@@ -2506,9 +2496,9 @@ public class MatchScene : MonoBehaviour {
                 rankUserController.updateDistance();
 
                 selectedObTransform = gamePlayer.transform;
-                RouteManager gPlayer = gamePlayer.transform.GetComponent<RouteManager>();
+                RouteManager route = gamePlayer.transform.GetComponent<RouteManager>();
 
-                raceTotalDistance = gPlayer.calRaceDistance();
+                raceTotalDistance = route.calRaceDistance();
                 InitMilesGraph();
                 return true;
             }
@@ -2520,7 +2510,7 @@ public class MatchScene : MonoBehaviour {
         if (gameResultData == null)
         {
             GameObject canvas = GameObject.Find("Canvas");
-            GameObject result = Instantiate(gameOverPrefab, canvas.transform) as GameObject;
+            GameObject result = Instantiate(gameOverPrefab, canvas.transform);
             RectTransform rect = (RectTransform)result.transform;
             rect.anchoredPosition = new Vector2(0.5f, 0.5f);
             rect.anchoredPosition3D  = new Vector3(0.5f, 0.5f, 0f);
@@ -2652,22 +2642,22 @@ public class MatchScene : MonoBehaviour {
         RemovePlayers();
 
         ArrayList ps = new ArrayList();
-        bool flag = false;
+        bool alreadyVisible = false;
         for (int i = 0; i < GameDataManager.getInstance().PlayerList.Count; i++) {
             RankUser user = GameDataManager.getInstance().PlayerList[i];
 
             float distance = Vector3.Distance(user.p, currentBike.position);
 
-            flag = false;
+            alreadyVisible = false;
             for (int j = 0; j < visiblePlayers.Count; j++) {
-                GamePlayer gp = (GamePlayer)visiblePlayers[j];
+                GamePlayer gp = visiblePlayers[j];
                 if (gp.user.userId == user.userId) {
-                    flag = true;
+                    alreadyVisible = true;
                     break;
                 }
             } 
 
-            if (flag == false) {
+            if (alreadyVisible == false) {
 
                 if (distance < 150f || distance > -90f) {
                     addPlayer(user, 0, 0, 0);
@@ -2784,7 +2774,7 @@ public class MatchScene : MonoBehaviour {
             packet.Header = 0xBD;
             packet.SessionId = SessionId;
             packet.MessageId = System.DateTime.Now.Millisecond;
-            packet.MessageType = 624;
+            packet.MessageType = (int) MessageType.CMD_3D_GAME_RECORDS;
             packet.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
             byte[] tmp = new byte[4];
             int offset = NetPackage.writeInt32(GameDataManager.getInstance().MatchID, tmp, 0);
