@@ -18,22 +18,22 @@ public class CanvasScaleHandler : MonoBehaviour {
     /// (0). Equal or wider screens match height (1). This needs a CanvasScaler on the same object.
     /// </summary>
     private void ScaleCanvas() {
-        float currentWidth = 1920f;
-        float currentHeigth = 1080f;
-        float standarWidth = 0;
-        float standarHeigth = 0;
-        float radio = 0;
-        standarWidth = Screen.width;
-        standarHeigth = Screen.height;
-        float crr = currentWidth / currentHeigth;
-        float srr = standarWidth / standarHeigth;
-        if (srr < crr) {
-            radio = crr / srr;
+        float referenceWidth = 1920f;
+        float referenceHeight = 1080f;
+        float screenWidth = 0;
+        float screenHeight = 0;
+        float scaleRatio = 0;
+        screenWidth = Screen.width;
+        screenHeight = Screen.height;
+        float referenceRatio = referenceWidth / referenceHeight;
+        float screenRatio = screenWidth / screenHeight;
+        if (screenRatio < referenceRatio) {
+            scaleRatio = referenceRatio / screenRatio;
         }
         CanvasScaler cs = transform.GetComponent<CanvasScaler>();
 
 
-        if (radio == 0) {
+        if (scaleRatio == 0) {
             cs.matchWidthOrHeight = 1;
         } else {
             cs.matchWidthOrHeight = 0;
