@@ -224,21 +224,21 @@ public class GameResultDialog : MonoBehaviour {
             this.avgHeartText.text = "<size=18><color=#787878>平均心率</color></size>\n0<size=12>bpm</size>";
         }
 
-        List<Vector2> series2Data = new List<Vector2>();
-        computeSeriesData(player.speedRecords, series2Data);
-        this.speedSeries.pointValues.SetList(series2Data);
+        List<Vector2> speedData = new List<Vector2>();
+        computeSeriesData(player.speedRecords, speedData);
+        this.speedSeries.pointValues.SetList(speedData);
 
-        List<Vector2> series3Data = new List<Vector2>();
-        computeSeriesData(player.cadRecords, series3Data);
-        this.cadSeries.pointValues.SetList(series3Data);
+        List<Vector2> cadData = new List<Vector2>();
+        computeSeriesData(player.cadRecords, cadData);
+        this.cadSeries.pointValues.SetList(cadData);
 
-        List<Vector2> series4Data = new List<Vector2>();
-        computeSeriesData2(player.powerRecords, series4Data);
-        this.powerSeries.pointValues.SetList(series4Data);
+        List<Vector2> powerData = new List<Vector2>();
+        computePowerSeriesData(player.powerRecords, powerData);
+        this.powerSeries.pointValues.SetList(powerData);
 
-        List<Vector2> series5Data = new List<Vector2>();
-        computeSeriesData3(player.heartRatingRecords, series5Data);
-        this.heartSeries.pointValues.SetList(series5Data);
+        List<Vector2> heartData = new List<Vector2>();
+        computeHeartSeriesData(player.heartRatingRecords, heartData);
+        this.heartSeries.pointValues.SetList(heartData);
     }
 
     public void fillRank(List<RankUser> list, bool loopTime)
@@ -260,7 +260,7 @@ public class GameResultDialog : MonoBehaviour {
         {
             RankUser user = list[count];
 
-            this.rankController.addItem(user as RankUser, count);
+            this.rankController.addItem(user, count);
 
             if (user.userId == this.cPlayer.user.userId && !loopTime)
             {
@@ -289,75 +289,75 @@ public class GameResultDialog : MonoBehaviour {
     {
     }
 
-    private void computeSeriesData(System.Collections.ArrayList list1 ,List<Vector2> series2Data)
+    private void computeSeriesData(System.Collections.ArrayList records ,List<Vector2> seriesData)
     {
-        if (list1.Count == 0)
+        if (records.Count == 0)
         {
             return;
         }
         // 図表でズーム
-        int dataFilter = Mathf.CeilToInt(list1.Count / 100.0f);
+        int dataFilter = Mathf.CeilToInt(records.Count / 100.0f);
         if (dataFilter == 0)
         {
             return;
         }
-        int dataCount = list1.Count / dataFilter;
+        int dataCount = records.Count / dataFilter;
         for (int i = 0; i < dataCount; i++)
         {
             float sum = 0.0f;
             for (int j = i * dataFilter; j < (i + 1) * dataFilter; j++)
             {
-                sum += (float)list1[j];
+                sum += (float)records[j];
             }
-            series2Data.Add(new Vector2(i, sum / dataFilter / 10.0f));
+            seriesData.Add(new Vector2(i, sum / dataFilter / 10.0f));
         }
     }
 
-    private void computeSeriesData2(System.Collections.ArrayList list1, List<Vector2> series2Data)
+    private void computePowerSeriesData(System.Collections.ArrayList records, List<Vector2> seriesData)
     {
-        if (list1.Count == 0)
+        if (records.Count == 0)
         {
             return;
         }
         // 図表でズーム
-        int dataFilter = Mathf.CeilToInt(list1.Count / 100.0f);
+        int dataFilter = Mathf.CeilToInt(records.Count / 100.0f);
         if (dataFilter == 0)
         {
             return;
         }
-        int dataCount = list1.Count / dataFilter;
+        int dataCount = records.Count / dataFilter;
         for (int i = 0; i < dataCount; i++)
         {
             int sum = 0;
             for (int j = i * dataFilter; j < (i + 1) * dataFilter; j++)
             {
-                sum += (int)list1[j];
+                sum += (int)records[j];
             }
-            series2Data.Add(new Vector2(i, sum / dataFilter / 100.0f));
+            seriesData.Add(new Vector2(i, sum / dataFilter / 100.0f));
         }
     }
 
-    private void computeSeriesData3(System.Collections.ArrayList list1, List<Vector2> series2Data)
+    private void computeHeartSeriesData(System.Collections.ArrayList records, List<Vector2> seriesData)
     {
-        if (list1.Count == 0)
+        if (records.Count == 0)
         {
             return;
         }
         // 図表でズーム
-        int dataFilter = Mathf.CeilToInt(list1.Count / 100.0f);
+        int dataFilter = Mathf.CeilToInt(records.Count / 100.0f);
         if (dataFilter == 0)
         {
             return;
         }
-        int dataCount = list1.Count / dataFilter;
+        int dataCount = records.Count / dataFilter;
         for (int i = 0; i < dataCount; i++)
         {
             int sum = 0;
             for (int j = i * dataFilter; j < (i + 1) * dataFilter; j++)
             {
-                sum += (int)list1[j];
+                sum += (int)records[j];
             }
-            series2Data.Add(new Vector2(i, sum / dataFilter / 10.0f));
+            seriesData.Add(new Vector2(i, sum / dataFilter / 10.0f));
         }
     }
 
