@@ -13,7 +13,7 @@ public class GameManager : MonoBehaviour
 {
 	public Transform currentBiker;
 
-	GameNetwork socketHelper;
+	GameNetwork serverHelper;
 	SocketHelper clientHelper;
 	public Transform biker1Prefab, biker2Prefab, biker3Prefab,mainCamera;
 	public BikeCamera mainCameraScript;
@@ -186,9 +186,9 @@ public class GameManager : MonoBehaviour
 	void closeSockets ()
 	{
 
-		if (socketHelper != null) {
-			socketHelper.Closed ();
-			socketHelper.ReciviedEvent -= onReceivedEvent;
+		if (serverHelper != null) {
+			serverHelper.Closed ();
+			serverHelper.ReciviedEvent -= onReceivedEvent;
 		}
 
 
@@ -285,7 +285,7 @@ public class GameManager : MonoBehaviour
 					package.UserId = currentPlayer.userId;
 					package.Content =  JsonUtility.ToJson(new Game3DDataReq(){MatchId = matchId,Speed=0, Cadence=0, Steer=0});
 					package.populateNetPackage();				
-					socketHelper.SendMessage( package.netPackageBytes());
+					serverHelper.SendMessage( package.netPackageBytes());
 
 					sessionId = args.Data.SessionId;
 					networkStatus = true;
@@ -604,7 +604,7 @@ public class GameManager : MonoBehaviour
 
 		package.ByteData = data;
 		package.populateNetPackage ();				
-		socketHelper.SendMessage (package.netPackageBytes ());
+		serverHelper.SendMessage (package.netPackageBytes ());
 
 	}
 
@@ -691,9 +691,9 @@ public class GameManager : MonoBehaviour
 		
 
 
-		socketHelper = new GameNetwork ();
-		socketHelper.ReciviedEvent += onReceivedEvent;
-		socketHelper.connect (serverIP, 8080);
+		serverHelper = new GameNetwork ();
+		serverHelper.ReciviedEvent += onReceivedEvent;
+		serverHelper.connect (serverIP, 8080);
 		loadState = SceneLoadState.CONNECTING_SERVER;
 
     }
@@ -937,7 +937,7 @@ public class GameManager : MonoBehaviour
 
 		package.ByteData = data;
 		package.populateNetPackage ();				
-		socketHelper.SendMessage (package.netPackageBytes ());
+		serverHelper.SendMessage (package.netPackageBytes ());
 
 	}
 
@@ -1005,7 +1005,7 @@ public class GameManager : MonoBehaviour
 		package.ByteData = content;
 
 		package.populateNetPackage ();				
-		socketHelper.SendMessage (package.netPackageBytes ());
+		serverHelper.SendMessage (package.netPackageBytes ());
 	}
 
 	public void showRankList() {
