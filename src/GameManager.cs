@@ -364,16 +364,14 @@ public class GameManager : MonoBehaviour
 						break;
 
 				case MessageType.CMD_GM_GAME_EXIT:{
-						ResponseData<Game3DData> response = null;
-						response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
+						ResponseData<Game3DData> response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
 
 						removePlayers.Add(string.Empty + response.data.userId);
 						break;
 					}
 				case MessageType.CMD_GM_GAME_FINISHED: 
 					{
-						ResponseData<Game3DData> response = null;
-						response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
+						ResponseData<Game3DData> response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
 
 						removePlayers.Add(string.Empty + response.data.userId);
 
@@ -381,8 +379,7 @@ public class GameManager : MonoBehaviour
 					}
 				case MessageType.CMD_GM_GAME_OFFLINE: 
 					{
-						ResponseData<Game3DData> response = null;
-						response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
+						ResponseData<Game3DData> response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
 						
 						removePlayers.Add(string.Empty + response.data.userId);
 
@@ -509,7 +506,7 @@ public class GameManager : MonoBehaviour
 		}
 		rankUserController.updateDistance ();
 
-		Transform biker = Instantiate (biker1Prefab) as Transform;
+		Transform biker = Instantiate (biker1Prefab);
 		GamePlayer player = new GamePlayer ();
 		player.user = user;
 		player.transform = biker;
@@ -611,7 +608,7 @@ public class GameManager : MonoBehaviour
 	public void addUserPosition (GamePlayer user)
 	{
 
-		RectTransform beacon = Instantiate(playerBeaconPrefab) as RectTransform;
+		RectTransform beacon = Instantiate(playerBeaconPrefab);
 	
 		beacon.transform.parent = playersBeaconPanel.transform;
 
@@ -766,7 +763,7 @@ public class GameManager : MonoBehaviour
 		
 		m_NextWPDistance = Vector3.Distance(currentBiker.position, ProbableWaypointPosition);
 		
-		m_DirectionFactor = Mathf.Sin(RelativeWaypointPosition.x * 0.0174532924f) * m_NextWPDistance;
+		m_DirectionFactor = Mathf.Sin(RelativeWaypointPosition.x * Mathf.Deg2Rad) * m_NextWPDistance;
 		
 		
 		if (m_WPItems [m_CurrentWaypointIndex].eulerAngles.y > 180f) {
