@@ -98,8 +98,7 @@ public class ReadyScene : MonoBehaviour {
     {
         loading.gameObject.SetActive(true);
 
-        ProgressRadialBehaviour behaviour = loadingBar.GetComponent<ProgressRadialBehaviour>();
-        radiaBehaviour = behaviour;
+        radiaBehaviour = loadingBar.GetComponent<ProgressRadialBehaviour>();
 
         radiaBehaviour.Value = 5;
 
@@ -238,7 +237,7 @@ public class ReadyScene : MonoBehaviour {
                         np.Header = args.ServerPacket.Header;
                         np.SessionId = args.ServerPacket.SessionId;
                         np.MessageId = System.DateTime.Now.Millisecond;
-                        np.MessageType = 605;
+                        np.MessageType = (int)MessageType.CMD_GM_GAME_ENTRY;
                         np.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
                          GameDataManager.getInstance().SessionID = args.ServerPacket.SessionId;
@@ -290,8 +289,7 @@ public class ReadyScene : MonoBehaviour {
                         break;
                     case MessageType.CMD_GM_GAME_EXIT:
                     case MessageType.CMD_GM_GAME_OFFLINE:
-                        ResponseData<Game3DData> response = null;
-                        response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
+                        ResponseData<Game3DData> response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.ServerPacket.Content);
                         RankUser user = null;
                         foreach (RankUser player in waitingPlayers)
                         {
@@ -324,7 +322,7 @@ public class ReadyScene : MonoBehaviour {
         np.Header = 189;
         np.SessionId = GameDataManager.getInstance().SessionID;
         np.MessageId = System.DateTime.Now.Millisecond;
-        np.MessageType = 601;
+        np.MessageType = (int)MessageType.CMD_GM_GAME_START;
         np.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
         byte[] bytes = new byte[4];
         NetPackage.writeInt32(GameDataManager.getInstance().MatchID, bytes, 0);
