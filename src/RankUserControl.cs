@@ -107,55 +107,55 @@ public class RankUserControl : MonoBehaviour
     public void addItem(RankUser user, bool isMe, MatchScene scene)
     {
         if (user == null) return;
-        RectTransform prefab = Instantiate(rankUserItemPrefab);
-        prefab.SetParent(this.transform, false);
-        prefab.anchorMax = Vector2.up;
-        prefab.anchorMin = Vector2.up;
-        prefab.pivot = Vector2.up;
-        prefab.localScale = Vector3.one;
-        prefab.localPosition = Vector3.zero;
+        RectTransform itemTransform = Instantiate(rankUserItemPrefab);
+        itemTransform.SetParent(this.transform, false);
+        itemTransform.anchorMax = Vector2.up;
+        itemTransform.anchorMin = Vector2.up;
+        itemTransform.pivot = Vector2.up;
+        itemTransform.localScale = Vector3.one;
+        itemTransform.localPosition = Vector3.zero;
         GamePlayer player = new GamePlayer();
-        player.transform = prefab;
+        player.transform = itemTransform;
         player.user = user;
         player.isMe = isMe;
         playerList.Add(player);
 
         if (user != null)
         {
-            var item = prefab.GetComponent<RankUserItem>();
+            var item = itemTransform.GetComponent<RankUserItem>();
 
             item.popComps();
 
-            string doStr = string.Empty;
-            string lnStr = string.Empty;
-            // For each of doStr and lnStr, the last matching device in the array wins.
+            string bikeType = string.Empty;
+            string linkType = string.Empty;
+            // For each of bikeType and linkType, the last matching device in the array wins.
             if (user.devices != null)
             {
                 for (int j = 0; j < user.devices.Length; j++)
                 {
                     if (user.devices[j] == (sbyte)DataSerialization.Machinery.DLMachinery)
                     {
-                        doStr = "X3";
+                        bikeType = "X3";
                     }
                     else if (user.devices[j] == (sbyte)DataSerialization.Machinery.FBMachinery)
                     {
-                        doStr = "X5";
+                        bikeType = "X5";
                     }
                     else if (user.devices[j] == (sbyte)DataSerialization.Machinery.FCMachinery)
                     {
-                        doStr = "X7";
+                        bikeType = "X7";
                     }
                     if (user.devices[j] == (sbyte)DataSerialization.Machinery.CFEMachinery)
                     {
-                        lnStr = "MTS";
+                        linkType = "MTS";
                     }
                     if (user.devices[j] == (sbyte)DataSerialization.Machinery.ANTMachinery)
                     {
-                        lnStr = "ANT+";
+                        linkType = "ANT+";
                     }
                 }
             }
-            item.nameText.text = string.Format("{0} <size=14>{1}{2}</size>", user.nickname, doStr, lnStr);
+            item.nameText.text = string.Format("{0} <size=14>{1}{2}</size>", user.nickname, bikeType, linkType);
             // Raw distance plus "km" until the next layout pass reformats it.
             item.kmText.text = user.distance + "km";
             item.user = user;
@@ -166,8 +166,8 @@ public class RankUserControl : MonoBehaviour
             }
             item.scene = scene;
             // Content grows to rows times step: 5 rows at 34 px gives 170.
-            float py = playerList.Count * cellHeight;
-            rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, py);
+            float contentHeight = playerList.Count * cellHeight;
+            rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, contentHeight);
         }
 
     }
@@ -177,14 +177,14 @@ public class RankUserControl : MonoBehaviour
     public void addItem(RankUser user, bool isMe, MatchTestScene scene)
     {
         if (user == null) return;
-        RectTransform prefab = Instantiate(rankUserItemPrefab);
+        RectTransform itemTransform = Instantiate(rankUserItemPrefab);
 
-        prefab.transform.localPosition = Vector3.zero;
-        prefab.transform.localScale = Vector3.one;
+        itemTransform.transform.localPosition = Vector3.zero;
+        itemTransform.transform.localScale = Vector3.one;
 
-        prefab.SetParent(this.transform, false);
+        itemTransform.SetParent(this.transform, false);
         GamePlayer player = new GamePlayer();
-        player.transform = prefab;
+        player.transform = itemTransform;
         player.user = user;
         player.isMe = isMe;
 
@@ -192,39 +192,39 @@ public class RankUserControl : MonoBehaviour
 
         if (user != null)
         {
-            var item = prefab.GetComponent<RankUserItem>();
+            var item = itemTransform.GetComponent<RankUserItem>();
 
             item.popComps();
 
-            string doStr = string.Empty;
-            string lnStr = string.Empty;
+            string bikeType = string.Empty;
+            string linkType = string.Empty;
             if (user.devices != null)
             {
                 for (int j = 0; j < user.devices.Length; j++)
                 {
                     if (user.devices[j] == (sbyte)DataSerialization.Machinery.DLMachinery)
                     {
-                        doStr = "X3";
+                        bikeType = "X3";
                     }
                     else if (user.devices[j] == (sbyte)DataSerialization.Machinery.FBMachinery)
                     {
-                        doStr = "X5";
+                        bikeType = "X5";
                     }
                     else if (user.devices[j] == (sbyte)DataSerialization.Machinery.FCMachinery)
                     {
-                        doStr = "X7";
+                        bikeType = "X7";
                     }
                     if (user.devices[j] == (sbyte)DataSerialization.Machinery.CFEMachinery)
                     {
-                        lnStr = "MTS";
+                        linkType = "MTS";
                     }
                     if (user.devices[j] == (sbyte)DataSerialization.Machinery.ANTMachinery)
                     {
-                        lnStr = "ANT+";
+                        linkType = "ANT+";
                     }
                 }
             }
-            item.nameText.text = string.Format("{0} <size=14>{1}{2}</size>", user.nickname, doStr, lnStr);
+            item.nameText.text = string.Format("{0} <size=14>{1}{2}</size>", user.nickname, bikeType, linkType);
             item.kmText.text = user.distance + "km";
             item.user = user;
             if (isMe)
@@ -301,14 +301,14 @@ public class RankUserControl : MonoBehaviour
     {
         for(int i=0;i<playerList.Count;i++)
         {
-            var user = playerList[i];
-            if(user.user.userId == userId)
+            var player = playerList[i];
+            if(player.user.userId == userId)
             {
-                user.isMe = true;
+                player.isMe = true;
             }
             else
             {
-                user.isMe = false;
+                player.isMe = false;
             }
         }
     }
