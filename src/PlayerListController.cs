@@ -21,18 +21,15 @@ public class PlayerListController : MonoBehaviour
 
     public void addItems(List<RankUser> userList)
     {
-        int i = 0;
         foreach (RankUser user in userList)
         {
             addItem(user);
-
-            i++;
         }
     }
 
     public void addItem(RankUser user)
     {
-        Transform item = (Transform)Instantiate(itemPrefab);
+        Transform item = Instantiate(itemPrefab);
         item.transform.localPosition = Vector3.zero;
         item.transform.localScale = Vector3.one;
         // Passing false keeps the zero position and unit scale as local values.
