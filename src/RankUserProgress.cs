@@ -49,7 +49,7 @@ public class RankUserProgress : MonoBehaviour {
         foreach (var a in players)
         {
             if (a.transform.GetComponent<iTween>() != null) continue;
-            var moveByHaah = iTween.Hash(
+            var moveByHash = iTween.Hash(
                 "x",
                 2,
 
@@ -61,7 +61,7 @@ public class RankUserProgress : MonoBehaviour {
 
                 "delay",
                 0.1);
-            iTween.MoveBy(a.transform.gameObject, moveByHaah);
+            iTween.MoveBy(a.transform.gameObject, moveByHash);
         }
     }
     void createLine(Vector3 start, Vector3 end, float lineSize, Color c)
