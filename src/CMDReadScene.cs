@@ -99,10 +99,10 @@ public class CMDReadScene : MonoBehaviour {
         // The expected form is "name.version.platform". For example, "track.3.pc" gives scene
         // "track", version 3 and the bundle "track.pc.unity3d". A non-numeric version or fewer
         // than three parts throws. Scene names cannot contain dots.
-        string[] temp = filename.Split(new char[]{'.'});
-        sceneName = temp[0];
-        int version = int.Parse(temp[1]);
-        string platform = temp[2];
+        string[] parts = filename.Split(new char[]{'.'});
+        sceneName = parts[0];
+        int version = int.Parse(parts[1]);
+        string platform = parts[2];
 
         // The version is not part of the URL. It only decides whether LoadFromCacheOrDownload
         // reuses a cached copy.
