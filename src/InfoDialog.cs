@@ -28,11 +28,11 @@ public class InfoDialog : MonoBehaviour
 
     }
 
-    public void showDialog(string title1, string content1)
+    public void showDialog(string dialogTitle, string dialogContent)
     {
 
-        this.title.GetComponent<Text>().text = title1;
-        this.content.GetComponent<Text>().text = content1;
+        this.title.GetComponent<Text>().text = dialogTitle;
+        this.content.GetComponent<Text>().text = dialogContent;
 
         this.gameObject.SetActive(true);
     }
