@@ -13,7 +13,7 @@ public class GameManager : MonoBehaviour
 {
 	public Transform currentBiker;
 
-	GameNetwork socketHelper;
+	GameNetwork serverHelper;
 	SocketHelper clientHelper;
 	public Transform biker1Prefab, biker2Prefab, biker3Prefab,mainCamera;
 	public BikeCamera mainCameraScript;
@@ -186,9 +186,9 @@ public class GameManager : MonoBehaviour
 	void closeSockets ()
 	{
 
-		if (socketHelper != null) {
-			socketHelper.Closed ();
-			socketHelper.ReciviedEvent -= onReceivedEvent;
+		if (serverHelper != null) {
+			serverHelper.Closed ();
+			serverHelper.ReciviedEvent -= onReceivedEvent;
 		}
 
 
@@ -285,7 +285,7 @@ public class GameManager : MonoBehaviour
 					package.UserId = currentPlayer.userId;
 					package.Content =  JsonUtility.ToJson(new Game3DDataReq(){MatchId = matchId,Speed=0, Cadence=0, Steer=0});
 					package.populateNetPackage();				
-					socketHelper.SendMessage( package.netPackageBytes());
+					serverHelper.SendMessage( package.netPackageBytes());
 
 					sessionId = args.Data.SessionId;
 					networkStatus = true;
@@ -364,16 +364,14 @@ public class GameManager : MonoBehaviour
 						break;
 
 				case MessageType.CMD_GM_GAME_EXIT:{
-						ResponseData<Game3DData> response = null;
-						response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
+						ResponseData<Game3DData> response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
 
 						removePlayers.Add(string.Empty + response.data.userId);
 						break;
 					}
 				case MessageType.CMD_GM_GAME_FINISHED: 
 					{
-						ResponseData<Game3DData> response = null;
-						response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
+						ResponseData<Game3DData> response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
 
 						removePlayers.Add(string.Empty + response.data.userId);
 
@@ -381,8 +379,7 @@ public class GameManager : MonoBehaviour
 					}
 				case MessageType.CMD_GM_GAME_OFFLINE: 
 					{
-						ResponseData<Game3DData> response = null;
-						response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
+						ResponseData<Game3DData> response = JsonUtility.FromJson<ResponseData<Game3DData>>(args.Data.Content);
 						
 						removePlayers.Add(string.Empty + response.data.userId);
 
@@ -509,7 +506,7 @@ public class GameManager : MonoBehaviour
 		}
 		rankUserController.updateDistance ();
 
-		Transform biker = Instantiate (biker1Prefab) as Transform;
+		Transform biker = Instantiate (biker1Prefab);
 		GamePlayer player = new GamePlayer ();
 		player.user = user;
 		player.transform = biker;
@@ -604,14 +601,14 @@ public class GameManager : MonoBehaviour
 
 		package.ByteData = data;
 		package.populateNetPackage ();				
-		socketHelper.SendMessage (package.netPackageBytes ());
+		serverHelper.SendMessage (package.netPackageBytes ());
 
 	}
 
 	public void addUserPosition (GamePlayer user)
 	{
 
-		RectTransform beacon = Instantiate(playerBeaconPrefab) as RectTransform;
+		RectTransform beacon = Instantiate(playerBeaconPrefab);
 	
 		beacon.transform.parent = playersBeaconPanel.transform;
 
@@ -691,9 +688,9 @@ public class GameManager : MonoBehaviour
 		
 
 
-		socketHelper = new GameNetwork ();
-		socketHelper.ReciviedEvent += onReceivedEvent;
-		socketHelper.connect (serverIP, 8080);
+		serverHelper = new GameNetwork ();
+		serverHelper.ReciviedEvent += onReceivedEvent;
+		serverHelper.connect (serverIP, 8080);
 		loadState = SceneLoadState.CONNECTING_SERVER;
 
     }
@@ -766,7 +763,7 @@ public class GameManager : MonoBehaviour
 		
 		m_NextWPDistance = Vector3.Distance(currentBiker.position, ProbableWaypointPosition);
 		
-		m_DirectionFactor = Mathf.Sin(RelativeWaypointPosition.x * 0.0174532924f) * m_NextWPDistance;
+		m_DirectionFactor = Mathf.Sin(RelativeWaypointPosition.x * Mathf.Deg2Rad) * m_NextWPDistance;
 		
 		
 		if (m_WPItems [m_CurrentWaypointIndex].eulerAngles.y > 180f) {
@@ -937,7 +934,7 @@ public class GameManager : MonoBehaviour
 
 		package.ByteData = data;
 		package.populateNetPackage ();				
-		socketHelper.SendMessage (package.netPackageBytes ());
+		serverHelper.SendMessage (package.netPackageBytes ());
 
 	}
 
@@ -1005,7 +1002,7 @@ public class GameManager : MonoBehaviour
 		package.ByteData = content;
 
 		package.populateNetPackage ();				
-		socketHelper.SendMessage (package.netPackageBytes ());
+		serverHelper.SendMessage (package.netPackageBytes ());
 	}
 
 	public void showRankList() {
