@@ -10,8 +10,8 @@ public class NetworkManager
 
     private static readonly object lockHelper = new object();
 
-    //platfrom socketHelper
-    private GameNetwork socketHelper;
+    //platfrom serverHelper
+    private GameNetwork serverHelper;
 
     //client socketHelper
     private SocketHelper clientHelper;
@@ -107,8 +107,8 @@ public class NetworkManager
         clientHelper = new SocketHelper();
         clientHelper.ReciviedEvent += OnClientReceivedEvent;
 
-        socketHelper = new GameNetwork();
-        socketHelper.ReciviedEvent += OnReceivedEvent;
+        serverHelper = new GameNetwork();
+        serverHelper.ReciviedEvent += OnReceivedEvent;
     }
 
     public void ClientConnect(string ip, int port)
@@ -117,7 +117,7 @@ public class NetworkManager
     }
 
     public void ServerConnect(string ip, int port) {
-        socketHelper.connect(ip, port);
+        serverHelper.connect(ip, port);
     }
 
     public void OnClientReceivedEvent(object sender,SocketHelper.SocketCustomEventArgs args)
@@ -160,13 +160,13 @@ public class NetworkManager
     public void Close()
     {
         clientHelper.Closed();
-        socketHelper.Closed();
+        serverHelper.Closed();
     }
 
     public Boolean SendServerMessage(byte[] data) {
-        if (socketHelper != null && socketHelper.IsConnected)
+        if (serverHelper != null && serverHelper.IsConnected)
         {
-            socketHelper.SendMessage(data);
+            serverHelper.SendMessage(data);
             return true;
         }
         else
